@@ -13,7 +13,6 @@ using System.Net.Http;//dùng post get web
 using System.Net.Http.Headers;
 using Newtonsoft.Json;//sử dụng thư viện tạo chuổi json
 using Newtonsoft.Json.Linq;
-using AutoClosingMessageBoxNamespace;
 using System.Globalization;
 
 namespace Xem_gio

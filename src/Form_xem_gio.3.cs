@@ -17,6 +17,7 @@ namespace Xem_gio
             Thread.Sleep(100);
             Application.DoEvents();
             int so_loi = 0;
+            int so_dong = 0;
             SqlConnection Connection = new SqlConnection(connectionString_4750);
             string select_string = "UPDATE " + lbl_ProcessorId.Text + " set ketqua = ''";
             if (loai_kt == "BN")
@@ -816,10 +817,6 @@ namespace Xem_gio
                                         string mo_ta = dr["ailam"].ToString();
                                         MessageBox.Show(tenhhbn, sttbn);
                                         Clipboard.SetText(select_string_ct);
-                                    }
-                                    else
-                                    {
-                                        tmp_ketqua = "Kết quả & mô tả trống";
                                     }
 
                                     connection_his_ct.Close();

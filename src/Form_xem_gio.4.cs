@@ -1,5 +1,4 @@
 using System;
-using AutoClosingMessageBox;
 using System.ComponentModel;
 using System.Data;
 using System.Data.SqlClient;

@@ -4,14 +4,11 @@ using System.Text;
 using System.Data.Sql;
 using System.Data.SqlClient;
 using System.Windows.Forms;
-using AutoClosingMessageBoxFactory;
 using System.IO;
 using System.Security.Principal;
 using System.Data;
 using System.Threading;
 using Microsoft.Win32;
-using NguoiXemKetQua;
-using Cryptography;
 using System.Media;
 using System.Management;
 using System.Net.Http;
@@ -33,7 +30,10 @@ namespace Xem_gio
             int i = 0;
             try
             {
-                tao_tabel_temp();
+                // "BN": Xem_bn đã tạo bảng BN, nạp dịch vụ của một bệnh nhân vào bảng đó
+                string ten_bang = lbl_ProcessorId.Text;
+                if (loai == "BN") { ten_bang = lbl_ProcessorId.Text + "BN"; }
+                else { tao_tabel_temp(); }
                 dua_ra_dataGridView(loai);
                 string tu_ngay = DateTime.ParseExact(this.dateTimePicker_tu_ngay_xem.Text, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
                 string den_ngay = DateTime.ParseExact(this.dateTimePicker_den_ngay_xem.Text, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
@@ -47,9 +47,9 @@ namespace Xem_gio
 
                 int dem = 0;
                 string code_xoa = "";
-                if (cbo_loai_kt_all.Text == "" || cbo_loai_kt_all.Text == "Tất cả" || cbo_loai_kt_all.Text == "CĐHA-TDCN")
+                if (cbo_loai_kt_all.Text == "" || cbo_loai_kt_all.Text == "Tất cả" || cbo_loai_kt_all.Text == "CĐHA-TDCN" || loai == "BN")
                 {
-                    string SQL_GIO_6 = "SELECT CONVERT(varchar, tt.ngay, 23) + ' ' + CONVERT(varchar, tt.gio, 24) AS ngaychidinh, dl.ngaygiobd, CONVERT(varchar, dl.ngay, 103) + ' ' + CONVERT(varchar, dl.gio, 108)AS ngaygiokt, tt.makcb, dm." + ten_cot_sql(txt_ngay_ad_gia.Text) + " tenhh, dl.manv, dl.manvktv, dmm.mamay, ct.sophieu, ct.mahh,dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv,dl.idtt, rv.gio ngayrv, dl.InstrumentID, makkn,dk.ngay ngay_dk";
+                    string SQL_GIO_6 = "SELECT CONVERT(varchar, tt.ngay, 23) + ' ' + CONVERT(varchar, tt.gio, 24) AS ngaychidinh, dl.ngaygiobd, CONVERT(varchar, dl.ngay, 103) + ' ' + CONVERT(varchar, dl.gio, 108)AS ngaygiokt, tt.makcb, dm." + ten_cot_sql(txt_ngay_ad_gia.Text) + " tenhh, dl.manv, dl.manvktv, dmm.mamay, ct.sophieu, ct.mahh,dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv,dl.idtt, rv.gio ngayrv, dl.InstrumentID, makkn,dk.ngay ngay_dk, tt.bschidinh bs_chi_dinh";
                     string SQL_from_6 = " FROM dalam dl JOIN thanhtoanct ct on ct.idtt = dl.idtt " +
                     "JOIN thanhtoan tt on tt.sophieu = ct.sophieu " +
                     "JOIN dmchitietdichvu dm on dm.mahh = ct.mahh " +
@@ -70,7 +70,7 @@ namespace Xem_gio
                     if (this.cbo_phien_ban_his.Text == "6.0")
                     {
                         string _ngaythuchien = "kq.ngayth";
-                        SQL_GIO_6 = "SELECT  " + _ngaythuchien + " ngaygiobd, kq.ngaylam ngaygiokt,tt.ngay ngaychidinh, kq.makcb, dm.tendichvu tenhh, kq.manvlam manv, kq.maktvlam manvktv, mamay,tt.sophieu, tt.sophieu sophieutt, kq.mahh,'' ketquakt, dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv ,tt.ngay ngaychidinh, kq.mathanhtoanct idtt, dkrv.ngay ngayrv, kq.InstrumentID, tt.makk makkn, dk.ngaydk ngay_dk";
+                        SQL_GIO_6 = "SELECT  " + _ngaythuchien + " ngaygiobd, kq.ngaylam ngaygiokt,tt.ngay ngaychidinh, kq.makcb, dm.tendichvu tenhh, kq.manvlam manv, kq.maktvlam manvktv, mamay,tt.sophieu, tt.sophieu sophieutt, kq.mahh,'' ketquakt, dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv ,tt.ngay ngaychidinh, kq.mathanhtoanct idtt, dkrv.ngay ngayrv, kq.InstrumentID, tt.makk makkn, dk.ngaydk ngay_dk, tt.bschidinh bs_chi_dinh";
                         SQL_from_6 = " FROM ketquacls kq JOIN dmdichvu dm on dm.mahh = kq.mahh " +
                             "JOIN thanhtoan tt on tt.mathanhtoan = kq.mathanhtoan " +
                             "FULL JOIN dmmaycls on dmmaycls.InstrumentID = kq.InstrumentID " +
@@ -80,6 +80,15 @@ namespace Xem_gio
                         SQL_where_6 = " WHERE ((kq.ngayth >= CONVERT(datetime,'" + tu_ngay + " 00:00:00',120) AND kq.ngayth <= CONVERT(datetime,'" + den_ngay + " 23:59:59',120))" +
                             " OR (kq.ngaylam >= CONVERT(datetime,'" + tu_ngay + " 00:00:00',120)) AND kq.ngaylam <= CONVERT(datetime,'" + den_ngay + " 23:59:59',120)) " +
                             "AND ngaykhopBC IS NULL AND tt.mathanhtoan in (select mathanhtoan from thanhtoanct where tienbh<>'0') ORDER BY " + _ngaythuchien;
+                    }
+
+                    if (loai == "BN")
+                    {
+                        SQL_where_6 = " WHERE tt.makcb = @makcb AND dk.madt = '1' AND ct.tienbh <>'0' ORDER BY dl.ngaygiobd";
+                        if (this.cbo_phien_ban_his.Text == "6.0")
+                        {
+                            SQL_where_6 = " WHERE tt.makcb = @makcb AND ngaykhopBC IS NULL AND tt.mathanhtoan in (select mathanhtoan from thanhtoanct where tienbh<>'0') ORDER BY kq.ngayth";
+                        }
                     }
 
                     string sql_full = SQL_GIO_6 + "\r\n" + SQL_from_6 + "\r\n" + SQL_where_6;
@@ -94,6 +103,7 @@ namespace Xem_gio
                     }
 
                     SqlCommand myCommand_6 = new SqlCommand(sql_full, Connection_his);
+                    myCommand_6.Parameters.AddWithValue("@makcb", txt_makcb.Text);
 
                     try
                     {
@@ -130,6 +140,7 @@ namespace Xem_gio
                                     string makcb = row["makcb"].ToString();
                                     string instrumentid = row["InstrumentID"].ToString();
                                     string makkn = row["makkn"].ToString();
+                                    string bs_chi_dinh = row["bs_chi_dinh"].ToString();
                                     string ngayravien = "1900-01-01 00:00:00";
                                     try
                                     {
@@ -170,7 +181,7 @@ namespace Xem_gio
 
                                     if (idtt != "" &  manhom!="1" & batloitrung!="")
                                     {
-                                        string chuoi_insert = " INSERT INTO " + lbl_ProcessorId.Text + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,ngay_dk) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + ngaygioxn + "') ";
+                                        string chuoi_insert = " INSERT INTO " + ten_bang + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,ngay_dk,bs_chi_dinh) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + ngaygioxn + "','" + chuoi_sql(bs_chi_dinh) + "') ";
                                         lbl_dv.Text = dem + " - " + idtt + " - " + tenhh;
 
                                         i++;
@@ -208,10 +219,10 @@ namespace Xem_gio
                     }
                 }
 
-                if (cbo_loai_kt_all.Text == "" || cbo_loai_kt_all.Text == "Tất cả" || cbo_loai_kt_all.Text == "Phẫu thuật - Thủ thuật")
+                if (cbo_loai_kt_all.Text == "" || cbo_loai_kt_all.Text == "Tất cả" || cbo_loai_kt_all.Text == "Phẫu thuật - Thủ thuật" || loai == "BN")
                 {
                     //SELECT GIO PTTT
-                    string SQL_GIO_14 = "SELECT CONVERT(varchar, tt.ngay, 23) + ' ' + CONVERT(varchar, tt.gio, 24) ngaychidinh, pt.ngaygiobdmo ngaygiobd, pt.ngaygioktmo ngaygiokt, tt.makcb, dm." + ten_cot_sql(txt_ngay_ad_gia.Text) + " tenhh, dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv, nth.manv,'' manvktv, pt.sophieutt, pt.sophieu, pt.mahh, ct.idtt, rv.gio ngayrv,'' InstrumentID, makkn,'' madoituong, dk.ngay ngay_dk";
+                    string SQL_GIO_14 = "SELECT CONVERT(varchar, tt.ngay, 23) + ' ' + CONVERT(varchar, tt.gio, 24) ngaychidinh, pt.ngaygiobdmo ngaygiobd, pt.ngaygioktmo ngaygiokt, tt.makcb, dm." + ten_cot_sql(txt_ngay_ad_gia.Text) + " tenhh, dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv, nth.manv,'' manvktv, pt.sophieutt, pt.sophieu, pt.mahh, ct.idtt, rv.gio ngayrv,'' InstrumentID, makkn,'' madoituong, dk.ngay ngay_dk, tt.bschidinh bs_chi_dinh";
                     string SQL_FROM_14 = " FROM phauthuat pt " +
                         "JOIN thanhtoan tt on tt.sophieu = pt.sophieutt " +
                         "JOIN dmchitietdichvu dm on dm.mahh = pt.mahh " +
@@ -226,7 +237,7 @@ namespace Xem_gio
 
                     if (this.cbo_phien_ban_his.Text == "6.0")
                     {
-                        SQL_GIO_14 = "SELECT pt.ngaybatdaumo ngaygiobd, pt.ngayketthucmo ngaygiokt, pt.makcb, dm.tendichvu tenhh, ptth.manv,tt.ngay ngaychidinh,'' manvktv, pt.sophieu, pt.sophieu sophieutt, pt.mahh, dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv, tt.mathanhtoan idtt,dkrv.ngay ngayrv,'' InstrumentID, tt.makk makkn, dk.madoituong,dk.ngaydk ngay_dk ";
+                        SQL_GIO_14 = "SELECT pt.ngaybatdaumo ngaygiobd, pt.ngayketthucmo ngaygiokt, pt.makcb, dm.tendichvu tenhh, ptth.manv,tt.ngay ngaychidinh,'' manvktv, pt.sophieu, pt.sophieu sophieutt, pt.mahh, dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv, tt.mathanhtoan idtt,dkrv.ngay ngayrv,'' InstrumentID, tt.makk makkn, dk.madoituong,dk.ngaydk ngay_dk, tt.bschidinh bs_chi_dinh ";
                         SQL_FROM_14 = " FROM phauthuat pt " +
                             "LEFT JOIN dmdichvu dm on dm.mahh = pt.mahh " +
                             "JOIN phauthuatthuchien ptth on ptth.maphauthuat = pt.maphauthuat " +
@@ -237,6 +248,15 @@ namespace Xem_gio
                         SQL_WHERE_14 = " WHERE  ((pt.ngaybatdaumo >= CONVERT(datetime,'" + tu_ngay + " 00:00:00',120) AND pt.ngaybatdaumo <= CONVERT(datetime,'" + den_ngay + " 23:59:59',120))" +
                             " OR (pt.ngayketthucmo >= CONVERT(datetime,'" + tu_ngay + " 00:00:00',120) " +
                             "AND pt.ngayketthucmo <= CONVERT(datetime,'" + den_ngay + " 23:59:59',120))) AND tt.mathanhtoan in (select mathanhtoan from thanhtoanct where tienbh<>'0') ORDER BY pt.ngaybatdaumo";
+                    }
+
+                    if (loai == "BN")
+                    {
+                        SQL_WHERE_14 = " WHERE bcode is null AND tt.makcb = @makcb AND dk.madt = '1' AND t_bhtt<>'0' ORDER BY pt.ngaygiobdmo";
+                        if (this.cbo_phien_ban_his.Text == "6.0")
+                        {
+                            SQL_WHERE_14 = " WHERE tt.makcb = @makcb AND tt.mathanhtoan in (select mathanhtoan from thanhtoanct where tienbh<>'0') ORDER BY pt.ngaybatdaumo";
+                        }
                     }
 
                     string sql_full = SQL_GIO_14 + "\r\n" + SQL_FROM_14 + "\r\n" + SQL_WHERE_14;
@@ -251,6 +271,7 @@ namespace Xem_gio
                     }
 
                     SqlCommand myCommand_14 = new SqlCommand(sql_full, Connection_his);
+                    myCommand_14.Parameters.AddWithValue("@makcb", txt_makcb.Text);
 
                     try
                     {
@@ -286,6 +307,7 @@ namespace Xem_gio
                                     string makcb = row["makcb"].ToString();
                                     string instrumentid = row["InstrumentID"].ToString();
                                     string makkn = row["makkn"].ToString();
+                                    string bs_chi_dinh = row["bs_chi_dinh"].ToString();
                                     string madoituong = row["madoituong"].ToString();
 
                                     string ngayravien = "1900-01-01 00:00:00";
@@ -328,7 +350,7 @@ namespace Xem_gio
 
                                     if (manhom != "1"  & batloitrung != "")
                                     {
-                                        string chuoi_insert = "\r\n INSERT INTO " + lbl_ProcessorId.Text + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,madoituong,ngay_dk) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + chuoi_sql(madoituong) + "','" + ngaygioxn + "') ";
+                                        string chuoi_insert = "\r\n INSERT INTO " + ten_bang + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,madoituong,ngay_dk,bs_chi_dinh) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + chuoi_sql(madoituong) + "','" + ngaygioxn + "','" + chuoi_sql(bs_chi_dinh) + "') ";
                                         i++;
                                         if (loai == "HN") lbl_st.Text = "Thực hiên nạp dữ liệu PTTT: " + datas_14.Rows.Count + "/" + vong;
                                         if (loai == "CB") lbl_dv.Text = "Thực hiên nạp dữ liệu PTTT: " + datas_14.Rows.Count + "/" + vong;
@@ -397,6 +419,21 @@ namespace Xem_gio
             }
         }
 
+        /// <summary>
+        /// Xem dịch vụ của một bệnh nhân: tên, bảng BN, các dịch vụ CLS và PTTT từ HIS
+        /// </summary>
+        public void Xem_bn()
+        {
+            lay_ten_bn();
+            if (txt_ho_ten_bn.Text == "")
+            {
+                return;
+            }
+            tao_tabel_temp_bn();
+            nap_ngay("BN");
+            dua_ra_dataGridView("BN");
+        }
+
         private void btn_kiem_tra_ngay_Click(object sender, EventArgs e)
         {
             kiem_tra("HN");
@@ -455,6 +492,7 @@ namespace Xem_gio
         {
             try
             {
+                dongchon = e.RowIndex;
                 txt_stt_all.Text = dataGridView_xem_ngay.Rows[e.RowIndex].Cells["stt_all"].Value.ToString();
 
                 try
@@ -575,6 +613,7 @@ namespace Xem_gio
             cbo_ten_ktv_bn.Text = "";
             try
             {
+                dongchon = e.RowIndex;
                 txt_stt_bn.Text = dataGridView_cls_bn.Rows[e.RowIndex].Cells["stt_bn"].Value.ToString();
 
                 try
@@ -624,14 +663,6 @@ namespace Xem_gio
         private static string chuoi_sql(string gia_tri)
         {
             return (gia_tri ?? "").Replace("'", "''");
-        }
-
-        private static string ten_cot_sql(string ten_cot)
-        {
-            using (SqlCommandBuilder builder = new SqlCommandBuilder())
-            {
-                return builder.QuoteIdentifier(ten_cot.Trim());
-            }
         }
     }
 }

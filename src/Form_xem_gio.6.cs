@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.Sql;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO.Compression;
-using AutoClosingMessageBox;
 using System.Net.Http.Formatting;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
@@ -550,6 +549,35 @@ namespace Xem_gio
             return tennv;
         }
         /// <summary>
+        /// Tên máy theo mã InstrumentID trong danh mục máy của HIS, "" khi không tìm thấy
+        /// </summary>
+        public string lay_ten_may_xn(string InstrumentID)
+        {
+            string tenmay = "";
+            string sqlqeury = "SELECT tenmay FROM dmmayxetnghiem WHERE InstrumentID = @InstrumentID";
+            if (cbo_phien_ban_his.Text == "6.0")
+            {
+                sqlqeury = "SELECT tenmay FROM dmmaycls WHERE InstrumentID = @InstrumentID";
+            }
+            try
+            {
+                SqlCommand cmd = new SqlCommand(sqlqeury, Connection_his);
+                cmd.Parameters.Add("@InstrumentID", SqlDbType.NVarChar).Value = InstrumentID ?? "";
+                Connection_his.Open();
+                SqlDataReader data = cmd.ExecuteReader();
+                if (data.Read())
+                {
+                    tenmay = data[0].ToString();
+                }
+                Connection_his.Close();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Lỗi tìm máy: " + ex.Message, "THÔNG BÁO");
+            }
+            return tenmay;
+        }
+        /// <summary>
         /// Fills the doctor and technician drop-downs for one tab. Lists are cached per tab:
         /// da_load remembers the last tab loaded, so switching tabs reloads them and repeat calls
         /// on the same tab do nothing. A failed load leaves da_load unchanged, so the next
@@ -666,6 +694,60 @@ namespace Xem_gio
         private void btn_luu_sua_cb_Click(object sender, EventArgs e)
         {
             luu_thay_doi("CB");
+        }
+
+        private void btn_luu_sua_bn_Click(object sender, EventArgs e)
+        {
+            luu_thay_doi("BN");
+        }
+
+        private void cbo_ten_bs_bn_DropDown(object sender, EventArgs e)
+        {
+            load_dscb("BN");
+        }
+
+        private void cbo_ten_ktv_bn_DropDown(object sender, EventArgs e)
+        {
+            load_dscb("BN");
+        }
+
+        /// <summary>
+        /// Chọn cán bộ dạng "tên (mã)" trong danh sách load_dscb: mã đưa vào ô mã của tab
+        /// </summary>
+        private static string ma_trong_ngoac(ComboBox cbo)
+        {
+            String[] arrListStr = cbo.SelectedItem.ToString().Split('(');
+            return arrListStr[arrListStr.Length - 1].Replace(")", "");
+        }
+
+        private void cbo_ten_bs_all_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cbo_ten_bs_all.SelectedItem != null) { txt_ma_bs_all.Text = ma_trong_ngoac(cbo_ten_bs_all); }
+        }
+
+        private void cbo_ten_ktv_all_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cbo_ten_ktv_all.SelectedItem != null) { txt_ma_ktv_all.Text = ma_trong_ngoac(cbo_ten_ktv_all); }
+        }
+
+        private void cbo_ten_bs_cb_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cbo_ten_bs_cb.SelectedItem != null) { txt_ma_bs_cb.Text = ma_trong_ngoac(cbo_ten_bs_cb); }
+        }
+
+        private void cbo_ten_ktv_cb_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cbo_ten_ktv_cb.SelectedItem != null) { txt_ma_ktv_cb.Text = ma_trong_ngoac(cbo_ten_ktv_cb); }
+        }
+
+        private void cbo_ten_bs_bn_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cbo_ten_bs_bn.SelectedItem != null) { txt_ma_bs_bn.Text = ma_trong_ngoac(cbo_ten_bs_bn); }
+        }
+
+        private void cbo_ten_ktv_bn_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cbo_ten_ktv_bn.SelectedItem != null) { txt_ma_ktv_bn.Text = ma_trong_ngoac(cbo_ten_ktv_bn); }
         }
 
         private void label17_Click(object sender, EventArgs e)

@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using Newtonsoft.Json;
 using System.Net.Http;
-using AutoClosingMessageBox;
 using System.Globalization;
 using Microsoft.VisualBasic.Logging;
 using System.Net.Http.Formatting;
@@ -87,7 +86,7 @@ namespace Xem_gio
                     if (cbo_phien_ban_his.Text == "6.0")
                     {
                         query_dalam_khanh = " UPDATE ketquacls SET manvlam  = @manv_moi WHERE manvlam=@manv_cu and ngaylam = @ngay AND idtt= @idtt";
-                        query_dalam_gm = "\r\n UPDATE dalam SET manvktvlam  = @manv_moi WHERE manvktvlam=@manv_cu and ngaylam = @ngay AND idtt= @idtt";
+                        query_dalam_gm = "\r\n UPDATE ketquacls SET maktvlam  = @manv_moi WHERE maktvlam=@manv_cu and ngaylam = @ngay AND idtt= @idtt";
                     }
 
                     string query_dalam = query_dalam_khanh + query_dalam_gm;
@@ -232,6 +231,20 @@ namespace Xem_gio
             if (e.KeyCode == Keys.Enter)
             {
                 Xem_bn();
+            }
+        }
+
+        private void button_xem_bn_Click(object sender, EventArgs e)
+        {
+            Xem_bn();
+        }
+
+        private void lbl_copy_makcb_Click(object sender, EventArgs e)
+        {
+            if (txt_makcb.Text != "")
+            {
+                Clipboard.SetText(txt_makcb.Text);
+                lbl_copy_makcb.Text = "ĐÃ COPY";
             }
         }
 

@@ -21,6 +21,27 @@ namespace Xem_gio
 {
     public partial class Form_xem_gio : Form
     {
+        public SqlConnection Connection_4750;
+        public SqlConnection Connection_his;
+        public string connectionString_4750 = "";
+        public string connectionString_his = "";
+        // Định dạng ngày ngắn của hệ thống và định dạng ngày giờ cổng giám định trả về
+        public string sys_Date_Format = CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern;
+        public string format_date = "yyyyMMddHHmm";
+        public int ngay_con = 0;
+        public int danap = 0;
+        public int dongchon = 0;
+        public string da_load = "";
+        public int load_dskhoa = 0;
+        public int load_dskhoa_giuong = 0;
+        public int laytt = 0;
+        public string dia_chi_ip = "";
+
+        public Form_xem_gio()
+        {
+            InitializeComponent();
+        }
+
         private void Form_xem_gio_Load(object sender, EventArgs e)
         {
             /// Check định dạnh ngày giờ
@@ -95,6 +116,73 @@ namespace Xem_gio
             chu_thich();
 
         }
+        /// <summary>
+        /// Phiên bản .NET Framework theo khoá Release (bảng của Microsoft)
+        /// </summary>
+        public string CheckFor45DotVersion(int releaseKey)
+        {
+            if (releaseKey >= 528040) return "4.8 or later";
+            if (releaseKey >= 461808) return "4.7.2";
+            if (releaseKey >= 461308) return "4.7.1";
+            if (releaseKey >= 460798) return "4.7";
+            if (releaseKey >= 394802) return "4.6.2";
+            if (releaseKey >= 394254) return "4.6.1";
+            if (releaseKey >= 393295) return "4.6";
+            if (releaseKey >= 379893) return "4.5.2";
+            if (releaseKey >= 378675) return "4.5.1";
+            if (releaseKey >= 378389) return "4.5";
+            return "No 4.5 or later version detected";
+        }
+
+        /// <summary>
+        /// Lấy địa chỉ IPv4 của máy, Bao_cao_online gửi kèm
+        /// </summary>
+        public void get_ip()
+        {
+            try
+            {
+                foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (ni.OperationalStatus != OperationalStatus.Up) continue;
+                    foreach (UnicastIPAddressInformation dia_chi in ni.GetIPProperties().UnicastAddresses)
+                    {
+                        if (dia_chi.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(dia_chi.Address))
+                        {
+                            dia_chi_ip = dia_chi.Address.ToString();
+                            return;
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// Báo cáo lần nạp dữ liệu về máy chủ cập nhật; lỗi kết nối bỏ qua như check_ver
+        /// </summary>
+        public void Bao_cao_online()
+        {
+            string bao_cao = Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                may = lbl_ProcessorId.Text,
+                ip = dia_chi_ip,
+                co_so = txt_username_gdbh.Text,
+                phien_ban = lbl_ver.Text,
+                tu_ngay = dateTimePicker_tu_ngay_xem.Text,
+                den_ngay = dateTimePicker_den_ngay_xem.Text
+            });
+            try
+            {
+                using (WebClient client = new WebClient())
+                {
+                    client.Encoding = Encoding.UTF8;
+                    client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    client.UploadStringAsync(new Uri("https://update-server.example/BAO_CAO"), bao_cao);
+                }
+            }
+            catch { }
+        }
+
         public void chu_thich()
         {
             ToolTip tt = new ToolTip();
