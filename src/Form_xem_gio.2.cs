@@ -220,6 +220,9 @@ namespace Xem_gio
                 catch (Exception ex)
                 {
                     MessageBox.Show("Không nạp được giờ ra viện " + ex.Message, "LỖI E_RV_003");
+                    // The failed command left the connection open; it is closed so that the
+                    // start-time lookup below can open it again and the visit is still listed.
+                    Connection_his.Close();
                     // This copies the failing query so it can be run by hand.
                     Clipboard.SetText(kiem_tra_kcb);
                 }
@@ -386,7 +389,9 @@ namespace Xem_gio
                             try { giobdkham2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygiobdkham"].Value.ToString()); } catch { loikiemtra = "E1"; }
                             DateTime gioktkham2 = DateTime.Now;
                             try { gioktkham2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygiokedon"].Value.ToString()); } catch { loikiemtra = "E2"; }
-                            DateTime gioktkhamCLS2 = DateTime.Now;
+                            // A visit with no end time has no window: MinValue makes E5-E7 never
+                            // match it (a DateTime.Now here never equals the later DateTime.Now checks).
+                            DateTime gioktkhamCLS2 = DateTime.MinValue;
                             try { gioktkhamCLS2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygioktkham"].Value.ToString()); } catch { loikiemtra = "E3"; }
 
                             // Rule E4: two different visits of the same doctor with exactly the
@@ -525,6 +530,8 @@ namespace Xem_gio
                     SqlDataAdapter da_cc_check = new SqlDataAdapter(data_cc_check);
                     DataTable table_cc_check = new DataTable();
                     da_cc_check.Fill(table_cc_check);
+                    // The list is refilled on every visit to the tab, so it is emptied first.
+                    cbo_ten_bs_kham.Items.Clear();
                     foreach (DataRow row_cc_check in table_cc_check.Rows)
                     {
                         cbo_ten_bs_kham.Items.Add(row_cc_check["tennv"].ToString());

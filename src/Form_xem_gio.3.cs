@@ -693,11 +693,11 @@ namespace Xem_gio
                                                             {
                                                                 if (ketquacb == "")
                                                                 {
-                                                                    ketquacb = ketquacb + ", Thực hiện đồng thời: ";
+                                                                    ketquacb = ketquacb + "Thực hiện đồng thời: ";
                                                                 }
                                                                 else
                                                                 {
-                                                                    ketquacb = ketquacb + ", ";
+                                                                    ketquacb = ketquacb + ", Thực hiện đồng thời: ";
                                                                 }
                                                             }
                                                             else
@@ -723,23 +723,6 @@ namespace Xem_gio
                                             {
                                                 MessageBox.Show("Lỗi: " + ex.Message, "*LỖI KT_DT_E002*", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                             }
-                                            if (ketquacb != "")
-                                            {
-                                                string update_ketquacb = "UPDATE " + lbl_ProcessorId.Text + " set ketqua = @ketqua WHERE stt= @stt";
-                                                if (Control.ModifierKeys == Keys.Alt)
-                                                {
-                                                    if (MessageBox.Show(update_ketquacb, "OK để 6", MessageBoxButtons.OKCancel) == DialogResult.OK)
-                                                    {
-                                                        Clipboard.SetText(update_ketquacb);
-                                                    }
-                                                }
-                                                Connection_mt.Open();
-                                                SqlCommand SqlCommand_cbd = new SqlCommand(update_ketquacb, Connection_mt);
-                                                SqlCommand_cbd.Parameters.AddWithValue("@ketqua", ketquacb);
-                                                SqlCommand_cbd.Parameters.AddWithValue("@stt", sttcb);
-                                                SqlCommand_cbd.ExecuteNonQuery();
-                                                Connection_mt.Close();
-                                            }
 
 
 
@@ -750,6 +733,24 @@ namespace Xem_gio
                                         }
                                     }
 
+                                }
+                                // Ghi ketqua cả khi bỏ chọn "Đồng thời BN" hoặc dịch vụ không bắt lỗi trùng
+                                if (ketquacb != "")
+                                {
+                                    string update_ketquacb = "UPDATE " + lbl_ProcessorId.Text + " set ketqua = @ketqua WHERE stt= @stt";
+                                    if (Control.ModifierKeys == Keys.Alt)
+                                    {
+                                        if (MessageBox.Show(update_ketquacb, "OK để 6", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                                        {
+                                            Clipboard.SetText(update_ketquacb);
+                                        }
+                                    }
+                                    Connection_mt.Open();
+                                    SqlCommand SqlCommand_cbd = new SqlCommand(update_ketquacb, Connection_mt);
+                                    SqlCommand_cbd.Parameters.AddWithValue("@ketqua", ketquacb);
+                                    SqlCommand_cbd.Parameters.AddWithValue("@stt", sttcb);
+                                    SqlCommand_cbd.ExecuteNonQuery();
+                                    Connection_mt.Close();
                                 }
 
                             }
@@ -841,7 +842,7 @@ namespace Xem_gio
 
                             if (manhombn != "1")
                             {
-                                if (chk_mo_ta_bn.Checked && manhombn == "2")
+                                if (chk_mo_ta_bn.Checked && manhombn == "2" && cbo_phien_ban_his.Text == "3.0")
                                 {
                                     SqlConnection connection_his_mo_ta = new SqlConnection(connectionString_his);
                                     string select_string_his_mo_ta = "SELECT * FROM ketquadichvu WHERE idtt = @idtt";
@@ -883,8 +884,9 @@ namespace Xem_gio
                                 int ngay_giokt = int.Parse(DateTime.Parse(ngaykt_gio_full).ToString("yyyyMMdd"));
                                 if (ngay_giobd != ngay_giokt)
                                 {
-                                    richTextBox_log_loi_bn.Text = richTextBox_log_loi_bn.Text + "\r\n" + sttbn + " - " + tenhhbn + tmp_ketqua + " - \r\n";
                                     tmp_ketqua += "Ngày BĐ khác ngày KT";
+                                    so_loi++;
+                                    richTextBox_log_loi_bn.Text = richTextBox_log_loi_bn.Text + "\r\n" + sttbn + " - " + tenhhbn + tmp_ketqua + " - \r\n";
                                 }
                                 if (chk_thoi_gian_bn.Checked)
                                 {
@@ -968,7 +970,7 @@ namespace Xem_gio
                                                 kiem_tra_trung_g = "((kq.ngayth >= CONVERT(datetime,'" + ngaybdbn + "',120) AND  kq.ngayth <= CONVERT(datetime,'" + ngaykt_gio_full + "',120)) OR ( kq.ngaylam >= CONVERT(datetime,'" + ngaybdbn + "',120) AND kq.ngaylam <= CONVERT(datetime,'" + ngaykt_gio_full + "',120))";
                                                 string select_string_6 = "SELECT  top 1000 kq.ngayth ngaygiobd, kq.ngaylam ngaygiokt,tt.ngay ngaychidinh, kq.makcb, dm.tendichvu tenhh, kq.manvlam manv, kq.maktvlam manvktv, mamay,tt.sophieu, tt.sophieu sophieutt, kq.mahh,'' ketquakt, dm." + txt_ten_cot_madv.Text + " madv ,tt.ngay ngaychidinh, kq.mathanhtoanct idtt, '' 'CD_6'  ";
                                                 string from_join_6 = " FROM ketquacls kq JOIN dmdichvu dm on dm.mahh = kq.mahh JOIN thanhtoan tt on tt.mathanhtoan = kq.mathanhtoan JOIN dmmaycls on dmmaycls.InstrumentID = kq.InstrumentID";
-                                                string left_join_6 = " JOIN dangky dk on dk.makcb=tt.makcb WHERE dk.madoituong = 1 AND " + kiem_tra_trung_g + "  AND " + kiem_tra_trung_bs + " AND ngaykhopBC IS NULL AND (docketqua <>'' OR ketluan<>'') AND kq.mahh in (select mahh from thanhtoanct where tienbh<>'0'))";
+                                                string left_join_6 = " JOIN dangky dk on dk.makcb=tt.makcb WHERE dk.madoituong = 1 AND " + kiem_tra_trung_g + ")  AND " + kiem_tra_trung_bs + " AND ngaykhopBC IS NULL AND (docketqua <>'' OR ketluan<>'') AND kq.mahh in (select mahh from thanhtoanct where tienbh<>'0')";
                                                 select_string_bsg = select_string_6 + from_join_6 + left_join_6;
                                             }
 

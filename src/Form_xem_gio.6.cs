@@ -300,9 +300,8 @@ namespace Xem_gio
                                 Connection_his.Open();
                                 cmd_luu.ExecuteNonQuery();
                                 Connection_his.Close();
-                                // This condition reads the HN tab's ticket label whatever loai is.
-                                // The "T" test matches the surgery branch above.
-                                if (cbo_phien_ban_his.Text == "3.0" && lbl_sophieu_all.Text.IndexOf("T") == -1)
+                                // The "T" test on the tab's ticket matches the surgery branch above.
+                                if (cbo_phien_ban_his.Text == "3.0" && sophieu.IndexOf("T") == -1)
                                 {
                                     // The target database name is the chosen HIS database name
                                     // with "ST" replaced by "HA". It uses the server and login

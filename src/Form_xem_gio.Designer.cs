@@ -53,11 +53,11 @@ namespace Xem_gio
             this.chk_thoi_gian_ngay = new CheckBox();
             this.chk_mo_ta_ngay = new CheckBox();
             label_khoa_all = new Label();
-            this.cbo_khoa_all = new ComboBox();
+            this.cbo_khoa_all = new HopChon();
             this.lbl_ma_khoa = new Label();
             this.btn_loc_loi_all = new Button();
             this.lbl_st = new Label();
-            this.dataGridView_xem_ngay = new DataGridView();
+            this.dataGridView_xem_ngay = new LuoiDuLieu();
             this.col_xn_stt_all = new DataGridViewTextBoxColumn();
             this.col_xn_tenhh_all = new DataGridViewTextBoxColumn();
             this.col_xn_makcb_all = new DataGridViewTextBoxColumn();
@@ -116,10 +116,10 @@ namespace Xem_gio
             this.lbl_ver = new Label();
             this.tabPage_cb = new TabPage();
             label_khoa_cb = new Label();
-            this.cbo_khoa_cb = new ComboBox();
+            this.cbo_khoa_cb = new HopChon();
             this.lbl_makk_cb = new Label();
             label_hoten_cb = new Label();
-            this.cbo_hoten = new ComboBox();
+            this.cbo_hoten = new HopChon();
             label_manv_cb = new Label();
             this.txt_manv = new TextBox();
             label_ngay_cb = new Label();
@@ -133,7 +133,7 @@ namespace Xem_gio
             this.chk_mo_ta_cb = new CheckBox();
             this.lbl_tong = new Label();
             this.lbl_dv = new Label();
-            this.dataGridView_cls_cb = new DataGridView();
+            this.dataGridView_cls_cb = new LuoiDuLieu();
             this.col_cb_stt01 = new DataGridViewTextBoxColumn();
             this.col_cb_tenhh01 = new DataGridViewTextBoxColumn();
             this.col_cb_ngaygiocdcb = new DataGridViewTextBoxColumn();
@@ -252,7 +252,7 @@ namespace Xem_gio
             this.chk_thoi_gian_bn = new CheckBox();
             this.chk_mo_ta_bn = new CheckBox();
             this.lbl_st_bn = new Label();
-            this.dataGridView_cls_bn = new DataGridView();
+            this.dataGridView_cls_bn = new LuoiDuLieu();
             this.col_bn_stt_bn = new DataGridViewTextBoxColumn();
             this.col_bn_tenhh = new DataGridViewTextBoxColumn();
             this.col_bn_ngaychidinh_bn = new DataGridViewTextBoxColumn();
@@ -390,7 +390,7 @@ namespace Xem_gio
             this.col_dl_idtt = new DataGridViewTextBoxColumn();
             this.tabPage_giuong = new TabPage();
             label_khoa_giuong = new Label();
-            this.cbo_khoa_xep_giuong = new ComboBox();
+            this.cbo_khoa_xep_giuong = new HopChon();
             this.label_ma_kk_giuong = new Label();
             label_ngay_giuong = new Label();
             this.dateTimePicker_giuong = new ChonNgayGio();
@@ -785,6 +785,7 @@ namespace Xem_gio
             this.cbo_ten_bs_all.Size = new Size(186, 21);
             this.cbo_ten_bs_all.DropDown += new EventHandler(this.cbo_ten_bs_all_DropDown);
             this.cbo_ten_bs_all.SelectedIndexChanged += new EventHandler(this.cbo_ten_bs_all_SelectedIndexChanged);
+            this.cbo_ten_bs_all.SelectionChangeCommitted += new EventHandler(this.cbo_ten_bs_all_SelectedIndexChanged);
             label_ma_ktv_all.AutoSize = true;
             label_ma_ktv_all.Location = new Point(8, 201);
             label_ma_ktv_all.Name = "label_ma_ktv_all";
@@ -798,6 +799,7 @@ namespace Xem_gio
             this.cbo_ten_ktv_all.Size = new Size(186, 21);
             this.cbo_ten_ktv_all.DropDown += new EventHandler(this.cbo_ten_ktv_all_DropDown);
             this.cbo_ten_ktv_all.SelectedIndexChanged += new EventHandler(this.cbo_ten_ktv_all_SelectedIndexChanged);
+            this.cbo_ten_ktv_all.SelectionChangeCommitted += new EventHandler(this.cbo_ten_ktv_all_SelectedIndexChanged);
             label_ma_may_all.AutoSize = true;
             label_ma_may_all.Location = new Point(8, 227);
             label_ma_may_all.Name = "label_ma_may_all";
@@ -1150,6 +1152,7 @@ namespace Xem_gio
             this.cbo_ten_bs_cb.Size = new Size(186, 21);
             this.cbo_ten_bs_cb.DropDown += new EventHandler(this.cbo_ten_bs_cb_DropDown);
             this.cbo_ten_bs_cb.SelectedIndexChanged += new EventHandler(this.cbo_ten_bs_cb_SelectedIndexChanged);
+            this.cbo_ten_bs_cb.SelectionChangeCommitted += new EventHandler(this.cbo_ten_bs_cb_SelectedIndexChanged);
             label_ma_ktv_cb.AutoSize = true;
             label_ma_ktv_cb.Location = new Point(8, 201);
             label_ma_ktv_cb.Name = "label_ma_ktv_cb";
@@ -1163,6 +1166,7 @@ namespace Xem_gio
             this.cbo_ten_ktv_cb.Size = new Size(186, 21);
             this.cbo_ten_ktv_cb.DropDown += new EventHandler(this.cbo_ten_ktv_cb_DropDown);
             this.cbo_ten_ktv_cb.SelectedIndexChanged += new EventHandler(this.cbo_ten_ktv_cb_SelectedIndexChanged);
+            this.cbo_ten_ktv_cb.SelectionChangeCommitted += new EventHandler(this.cbo_ten_ktv_cb_SelectedIndexChanged);
             this.cbo_ten_ktv_cb.MouseClick += new MouseEventHandler(this.cbo_ten_ktv_cb_MouseClick);
             label_ma_may_cb.AutoSize = true;
             label_ma_may_cb.Location = new Point(8, 227);
@@ -1847,6 +1851,7 @@ namespace Xem_gio
             this.cbo_ten_bs_bn.Size = new Size(186, 21);
             this.cbo_ten_bs_bn.DropDown += new EventHandler(this.cbo_ten_bs_bn_DropDown);
             this.cbo_ten_bs_bn.SelectedIndexChanged += new EventHandler(this.cbo_ten_bs_bn_SelectedIndexChanged);
+            this.cbo_ten_bs_bn.SelectionChangeCommitted += new EventHandler(this.cbo_ten_bs_bn_SelectedIndexChanged);
             label_ma_ktv_bn.AutoSize = true;
             label_ma_ktv_bn.Location = new Point(8, 227);
             label_ma_ktv_bn.Name = "label_ma_ktv_bn";
@@ -1860,6 +1865,7 @@ namespace Xem_gio
             this.cbo_ten_ktv_bn.Size = new Size(186, 21);
             this.cbo_ten_ktv_bn.DropDown += new EventHandler(this.cbo_ten_ktv_bn_DropDown);
             this.cbo_ten_ktv_bn.SelectedIndexChanged += new EventHandler(this.cbo_ten_ktv_bn_SelectedIndexChanged);
+            this.cbo_ten_ktv_bn.SelectionChangeCommitted += new EventHandler(this.cbo_ten_ktv_bn_SelectedIndexChanged);
             label_ma_may_bn.AutoSize = true;
             label_ma_may_bn.Location = new Point(8, 253);
             label_ma_may_bn.Name = "label_ma_may_bn";
@@ -2620,11 +2626,11 @@ namespace Xem_gio
         private CheckBox chk_dong_thoi_ngay;
         private CheckBox chk_thoi_gian_ngay;
         private CheckBox chk_mo_ta_ngay;
-        private ComboBox cbo_khoa_all;
+        private HopChon cbo_khoa_all;
         private Label lbl_ma_khoa;
         private Button btn_loc_loi_all;
         private Label lbl_st;
-        private DataGridView dataGridView_xem_ngay;
+        private LuoiDuLieu dataGridView_xem_ngay;
         private DataGridViewTextBoxColumn col_xn_stt_all, col_xn_tenhh_all, col_xn_makcb_all, col_xn_ngaychidinh_all,
             col_xn_ngaygiobd_all, col_xn_ngaygiokt_all, col_xn_ketqua, col_xn_trung,
             col_xn_dongthoi, col_xn_manv, col_xn_manvktv, col_xn_mamay,
@@ -2654,9 +2660,9 @@ namespace Xem_gio
         private RichTextBox richTextBox_sql;
         private Label lbl_ver;
         private TabPage tabPage_cb;
-        private ComboBox cbo_khoa_cb;
+        private HopChon cbo_khoa_cb;
         private Label lbl_makk_cb;
-        private ComboBox cbo_hoten;
+        private HopChon cbo_hoten;
         private TextBox txt_manv;
         private ChonNgayGio txt_ngay_cb;
         private Button button_xem_cb;
@@ -2668,7 +2674,7 @@ namespace Xem_gio
         private CheckBox chk_mo_ta_cb;
         private Label lbl_tong;
         private Label lbl_dv;
-        private DataGridView dataGridView_cls_cb;
+        private LuoiDuLieu dataGridView_cls_cb;
         private DataGridViewTextBoxColumn col_cb_stt01, col_cb_tenhh01, col_cb_ngaygiocdcb, col_cb_ngaygiobdclscb,
             col_cb_ngaygioktclscb, col_cb_ketqua, col_cb_makcb, col_cb_manv,
             col_cb_manvktv, col_cb_mamay, col_cb_sophieu, col_cb_idtt,
@@ -2740,7 +2746,7 @@ namespace Xem_gio
         private CheckBox chk_thoi_gian_bn;
         private CheckBox chk_mo_ta_bn;
         private Label lbl_st_bn;
-        private DataGridView dataGridView_cls_bn;
+        private LuoiDuLieu dataGridView_cls_bn;
         private DataGridViewTextBoxColumn col_bn_stt_bn, col_bn_tenhh, col_bn_ngaychidinh_bn, col_bn_ngaygiobd_bn,
             col_bn_ngaygiokt_bn, col_bn_ketqua, col_bn_makcb, col_bn_manv,
             col_bn_manvktv, col_bn_mamay, col_bn_sophieu, col_bn_idtt,
@@ -2817,7 +2823,7 @@ namespace Xem_gio
         private DataGridView dataGridView_ds_lam;
         private DataGridViewTextBoxColumn col_dl_idtt;
         private TabPage tabPage_giuong;
-        private ComboBox cbo_khoa_xep_giuong;
+        private HopChon cbo_khoa_xep_giuong;
         private Label label_ma_kk_giuong;
         private ChonNgayGio dateTimePicker_giuong;
         private Button btn_nap_giuong;
