@@ -13,8 +13,6 @@ namespace Xem_gio.Tests
     {
         public BenhNhanTests() { BatDau(); MoKhoa(); }
 
-        static string BangBn() { return Chay(() => O<Label>("lbl_ProcessorId").Text) + "BN"; }
-
         static string Chu(string ten) { return Chay(() => O<Control>(ten).Text); }
 
         static List<string> Cot(string cot)
@@ -44,12 +42,7 @@ namespace Xem_gio.Tests
 
         static Dictionary<string, string> KetQua()
         {
-            return Sql("XEM_GIO", "SELECT idtt, ketqua FROM " + BangBn()).Rows.Cast<DataRow>().ToDictionary(r => r[0].ToString(), r => r[1].ToString());
-        }
-
-        static string Dong(string du_lieu, string lenh)
-        {
-            return string.Join("|", Sql(du_lieu, lenh).Rows[0].ItemArray);
+            return Sql("XEM_GIO", "SELECT idtt, ketqua FROM " + BangTheoMay() + "BN").Rows.Cast<DataRow>().ToDictionary(r => r[0].ToString(), r => r[1].ToString());
         }
 
         /// <summary>Mã có dấu cách + Enter, rồi nút Xem: tên, dịch vụ CLS và PTTT vào bảng BN và lưới; COPY mã</summary>
@@ -60,7 +53,7 @@ namespace Xem_gio.Tests
             Assert.Equal("2600000101", Chu("txt_makcb"));
             Assert.Equal("NGUYỄN VĂN HÙNG", Chu("txt_ho_ten_bn"));
             Assert.Equal(new[] { "ID001", "ID002" }, Cot("idtt"));
-            Assert.Equal(2, Sql("XEM_GIO", "SELECT stt FROM " + BangBn()).Rows.Count);
+            Assert.Equal(2, Sql("XEM_GIO", "SELECT stt FROM " + BangTheoMay() + "BN").Rows.Count);
             Bam("lbl_copy_makcb");
             Assert.Equal("ĐÃ COPY 2600000101", Chay(() => O<Label>("lbl_copy_makcb").Text + " " + Clipboard.GetText()));
 
@@ -168,8 +161,8 @@ namespace Xem_gio.Tests
                     O<ComboBox>("cbo_ten_bs_bn").SelectedItem = "Nguyễn Văn An (1001)";
                     O<ComboBox>("cbo_ten_ktv_bn").SelectedItem = "Trần Thị Bình (1002)";
                     O<DateTimePicker>("DT_gio_bd_bn").Text = "01/12/2026 07:45";
-                    O<TextBox>("txt_admin_password").Text = DateTime.Now.ToString("ddHHmm");
                 });
+                MatKhauQuanTri();
                 Assert.Equal("1001 1002", Chu("txt_ma_bs_bn") + " " + Chu("txt_ma_ktv_bn"));
                 Assert.True(Chay(() => O<Button>("btn_luu_sua_bn").Enabled));
                 LayThongBao();
@@ -182,9 +175,9 @@ namespace Xem_gio.Tests
                 List<string> tb = LayThongBao();
                 Assert.Equal(6, tb.Count(t => t == "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không"));
                 Assert.Equal(2, tb.Count(t => t == "THÔNG BÁO!!!|CẬP NHẬT THÔNG TIN THÀNH CÔNG."));
-                Assert.Equal("01/12/2026 08:06:00|01/01/1900 08:21:00|1001|1002", Dong("HIS_ST", "SELECT ngaygiobd, gio, manv, manvktv FROM dalam WHERE idtt = 'ID002'"));
+                Assert.Equal("01/12/2026 08:06:00 | 01/01/1900 08:21:00 | 1001 | 1002", Dong("HIS_ST", "SELECT ngaygiobd, gio, manv, manvktv FROM dalam WHERE idtt = 'ID002'"));
                 Assert.Equal("01/12/2026 08:21:00", Dong("HIS_HA", "SELECT giolap FROM dsbn WHERE idtt = 'ID002'"));
-                Assert.Equal("01/12/2026 08:06:00|01/12/2026 08:21:00", Dong("XEM_GIO", "SELECT ngaygiobd, ngaygiokt FROM " + BangBn() + " WHERE stt = 2"));
+                Assert.Equal("01/12/2026 08:06:00 | 01/12/2026 08:21:00", Dong("XEM_GIO", "SELECT ngaygiobd, ngaygiokt FROM " + BangTheoMay() + "BN" + " WHERE stt = 2"));
                 Assert.Equal(new[] { "01/12/2026 08:00:00", "01/12/2026 08:06:00" }, Cot("ngaygiobd_bn"));
                 Assert.Equal(1, Chu("txt_da_sua").Split(';').Count(m => m == "2600000101"));
             }

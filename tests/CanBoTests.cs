@@ -71,14 +71,13 @@ namespace Xem_gio.Tests
                 BamMuc(O<ComboBox>("cbo_ten_bs_cb"), bac_si);
                 O<DateTimePicker>("DT_gio_bd_cb").Text = bd;
                 O<DateTimePicker>("DT_gio_kt_cb").Text = kt;
-                O<TextBox>("txt_admin_password").Text = DateTime.Now.ToString("ddHHmm");
             });
+            MatKhauQuanTri();
             Assert.True(Chay(() => O<Button>("btn_luu_sua_cb").Enabled));
             Bam("btn_luu_sua_cb");
             return LayThongBao();
         }
 
-        static string Dong(string du_lieu, string lenh) { return string.Join(" | ", Sql(du_lieu, lenh).Rows[0].ItemArray); }
 
         /// <summary>J5: khoa → cán bộ → ngày → Xem → Kiểm tra; bốn cặp bat_loi_trung, cặp không tính, ghi chú đồng thời</summary>
         [Fact]
@@ -99,7 +98,7 @@ namespace Xem_gio.Tests
             Assert.Matches(@"^Trùng giờ STT: .*, Thực hiện đồng thời: STT: \d+ - D26001$", kq["ID001"]);
             Assert.Equal("", kq["ID015"]);
             Assert.Equal("", kq["ID009"]);
-            Assert.Equal(kq["ID001"], Dong("XEM_GIO", "SELECT ketqua FROM " + Chay(() => O<Label>("lbl_ProcessorId").Text) + " WHERE idtt = 'ID001'"));
+            Assert.Equal(kq["ID001"], Dong("XEM_GIO", "SELECT ketqua FROM " + BangTheoMay() + " WHERE idtt = 'ID001'"));
         }
 
         /// <summary>Xem lại ngày đang xem: Cancel giữ nguyên lưới, OK nạp lại</summary>
@@ -137,7 +136,7 @@ namespace Xem_gio.Tests
         public void J7_sua_gio_can_bo_luu_HIS_bang_may_va_luoi()
         {
             Xem("K01", "1001");
-            string bang = Chay(() => O<Label>("lbl_ProcessorId").Text);
+            string bang = BangTheoMay();
             Chay(() => O<Label>("lbl_sophieu_all").Text = "T26001");
             try
             {

@@ -112,6 +112,15 @@ namespace Xem_gio.Tests
 
         public static void Bam(string ten_nut) { Goi(ten_nut + "_Click", null, EventArgs.Empty); }
 
+        /// <summary>Bảng theo máy mà chương trình tạo, đặt tên theo lbl_ProcessorId</summary>
+        public static string BangTheoMay() { return Chay(() => O<Label>("lbl_ProcessorId").Text); }
+
+        /// <summary>Mật khẩu quản trị của giờ hiện tại (ddHHmm) mở các nút lưu</summary>
+        public static void MatKhauQuanTri() { Chay(() => O<TextBox>("txt_admin_password").Text = DateTime.Now.ToString("ddHHmm")); }
+
+        /// <summary>Dòng đầu của câu truy vấn, các giá trị nối bằng " | "</summary>
+        public static string Dong(string du_lieu, string lenh) { return string.Join(" | ", Sql(du_lieu, lenh).Rows[0].ItemArray); }
+
         public static string ChuoiKetNoi(string du_lieu)
         {
             return string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", may_chu, du_lieu, nguoi_dung, mat_khau);

@@ -38,7 +38,7 @@ namespace Xem_gio.Tests
 
         static Dictionary<string, DataRow> Bang()
         {
-            return Sql("XEM_GIO", "SELECT * FROM " + Chay(() => O<Label>("lbl_ProcessorId").Text)).Rows.Cast<DataRow>().ToDictionary(r => (string)r["idtt"]);
+            return Sql("XEM_GIO", "SELECT * FROM " + BangTheoMay()).Rows.Cast<DataRow>().ToDictionary(r => (string)r["idtt"]);
         }
 
         static int ChonDong(string idtt)
@@ -48,17 +48,15 @@ namespace Xem_gio.Tests
             return d;
         }
 
-        static void MatKhau() { Chay(() => O<TextBox>("txt_admin_password").Text = DateTime.Now.ToString("ddHHmm")); }
-
         static List<string> Luu(string ten_o, string gio)
         {
-            MatKhau();
+            MatKhauQuanTri();
             Chay(() => O<DateTimePicker>(ten_o).Text = gio);
             Bam("btn_luu_sua_all");
             return LayThongBao();
         }
 
-        static object[] Dong(string du_lieu, string lenh) { return Sql(du_lieu, lenh).Rows[0].ItemArray; }
+        static object[] GiaTriDong(string du_lieu, string lenh) { return Sql(du_lieu, lenh).Rows[0].ItemArray; }
 
         static readonly string[] thanh_cong = { "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không", "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không",
             "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không", "THÔNG BÁO!!!|CẬP NHẬT THÔNG TIN THÀNH CÔNG." };
@@ -112,7 +110,7 @@ namespace Xem_gio.Tests
             TraLoi("phát hiện", DialogResult.Cancel);
             Assert.Equal(new[] { "CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 12 lỗi. Bạn có muốn lọc lỗi không?" }, Nap("01/12/2026", tu_kiem_tra: true));
             Assert.Equal(16, Luoi().Count);
-            Sql("XEM_GIO", "UPDATE " + Chay(() => O<Label>("lbl_ProcessorId").Text) + " SET ngaygiobd = '2026-12-01 08:05:00' WHERE idtt = 'ID013'");
+            Sql("XEM_GIO", "UPDATE " + BangTheoMay() + " SET ngaygiobd = '2026-12-01 08:05:00' WHERE idtt = 'ID013'");
             TraLoi("phát hiện", DialogResult.Cancel);
             Bam("btn_kiem_tra_ngay");
             Assert.Contains("phát hiện 13 lỗi", LayThongBao().Single());
@@ -167,8 +165,8 @@ namespace Xem_gio.Tests
                 Chay(() => O<ComboBox>("cbo_ten_ktv_all").SelectedItem = "Phạm Thị Dung (1004)");
                 Assert.Equal("1005 1004", Chay(() => O<TextBox>("txt_ma_bs_all").Text + " " + O<TextBox>("txt_ma_ktv_all").Text));
                 Assert.Equal(thanh_cong, Luu("DT_gio_kt_all", "01/12/2026 13:20"));
-                Assert.Equal(new object[] { new DateTime(1900, 1, 1, 13, 20, 0), "1005", "1004" }, Dong("HIS_ST", "SELECT gio, manv, manvktv FROM dalam WHERE idtt = 'ID009'"));
-                Assert.Equal(new DateTime(2026, 12, 1, 13, 20, 0), Dong("HIS_HA", "SELECT giolap FROM dsbn WHERE idtt = 'ID009'")[0]);
+                Assert.Equal(new object[] { new DateTime(1900, 1, 1, 13, 20, 0), "1005", "1004" }, GiaTriDong("HIS_ST", "SELECT gio, manv, manvktv FROM dalam WHERE idtt = 'ID009'"));
+                Assert.Equal(new DateTime(2026, 12, 1, 13, 20, 0), GiaTriDong("HIS_HA", "SELECT giolap FROM dsbn WHERE idtt = 'ID009'")[0]);
                 Assert.Equal(new DateTime(2026, 12, 1, 13, 20, 0), Bang()["ID009"]["ngaygiokt"]);
                 Assert.Equal("ID009", Luoi()[d]);
                 Assert.Equal(new[] { d }, Luoi("ngaygiokt_all").Select((g, i) => g == "01/12/2026 13:20:00" ? i : -1).Where(i => i >= 0));
@@ -190,14 +188,14 @@ namespace Xem_gio.Tests
             ChonDong("ID001");
             TraLoi("Bạn có chắc", DialogResult.Cancel);
             Assert.Single(Luu("DT_gio_kt_all", "01/12/2026 08:40"));
-            Assert.Equal(new DateTime(1900, 1, 1, 8, 10, 0), Dong("HIS_ST", "SELECT gio FROM dalam WHERE idtt = 'ID001'")[0]);
+            Assert.Equal(new DateTime(1900, 1, 1, 8, 10, 0), GiaTriDong("HIS_ST", "SELECT gio FROM dalam WHERE idtt = 'ID001'")[0]);
             try
             {
-                MatKhau();
+                MatKhauQuanTri();
                 Chay(() => O<CheckBox>("chk_auto_save").Checked = true);
                 int d = ChonDong("ID004");
                 Assert.Equal(thanh_cong, LayThongBao());
-                Assert.Equal(new DateTime(1900, 1, 1, 9, 2, 0), Dong("HIS_ST", "SELECT gio FROM dalam WHERE idtt = 'ID004'")[0]);
+                Assert.Equal(new DateTime(1900, 1, 1, 9, 2, 0), GiaTriDong("HIS_ST", "SELECT gio FROM dalam WHERE idtt = 'ID004'")[0]);
                 Assert.Equal("01/12/2026 09:02:00", Luoi("ngaygiokt_all")[d]);
             }
             finally
@@ -219,8 +217,8 @@ namespace Xem_gio.Tests
                 ChonDong("ID021");
                 Chay(() => O<TextBox>("txt_ma_bs_all").Text = "1003");
                 Assert.Equal(thanh_cong, Luu("DT_gio_kt_all", "01/12/2026 11:20"));
-                Assert.Equal(new DateTime(2026, 12, 1, 11, 20, 0), Dong("HIS_ST", "SELECT ngaygioktmo FROM phauthuat WHERE sophieu = 'T26002'")[0]);
-                Assert.Equal("1003", Dong("HIS_ST", "SELECT manv FROM nguoithuchien WHERE sophieu = 'T26002'")[0]);
+                Assert.Equal(new DateTime(2026, 12, 1, 11, 20, 0), GiaTriDong("HIS_ST", "SELECT ngaygioktmo FROM phauthuat WHERE sophieu = 'T26002'")[0]);
+                Assert.Equal("1003", GiaTriDong("HIS_ST", "SELECT manv FROM nguoithuchien WHERE sophieu = 'T26002'")[0]);
                 GhiUpdateXml(phien_ban);
                 Bam("btn_kiem_tra_ngay");
                 Assert.Contains("XIN CHÚC MỪNG BẠN", LayThongBao().Single());
@@ -250,7 +248,7 @@ namespace Xem_gio.Tests
             try
             {
                 Assert.Equal(thanh_cong, Luu("DT_gio_kt_all", "01/12/2026 09:15"));
-                Assert.Equal(new object[] { new DateTime(2026, 12, 1, 8, 5, 0), new DateTime(2026, 12, 1, 9, 15, 0), "1001" }, Dong("HIS_V6", "SELECT ngayth, ngaylam, manvlam FROM ketquacls WHERE mathanhtoanct = 'CT603'"));
+                Assert.Equal(new object[] { new DateTime(2026, 12, 1, 8, 5, 0), new DateTime(2026, 12, 1, 9, 15, 0), "1001" }, GiaTriDong("HIS_V6", "SELECT ngayth, ngaylam, manvlam FROM ketquacls WHERE mathanhtoanct = 'CT603'"));
                 Assert.Equal("01/12/2026 09:15:00", Luoi("ngaygiokt_all")[d]);
             }
             finally { Sql("HIS_V6", "UPDATE ketquacls SET ngayth = '2026-12-01 08:05:00', ngaylam = '2026-12-01 08:12:00', manvlam = '1001', maktvlam = '1002', InstrumentID = 'M01' WHERE mathanhtoanct = 'CT603'"); }

@@ -51,7 +51,7 @@ namespace Xem_gio.Tests
 
             Chay(() => { O<Button>("btn_save").Enabled = false; O<TextBox>("txt_admin_password").Text = "000000"; });
             Assert.False(Chay(() => O<Button>("btn_save").Enabled));
-            Chay(() => O<TextBox>("txt_admin_password").Text = DateTime.Now.ToString("ddHHmm"));
+            MatKhauQuanTri();
             Assert.True(Chay(() => O<Button>("btn_save").Enabled));
             Chay(() => O<ComboBox>("cbo_data_130").Text = "XEM_GIO");
             Bam("btn_save");

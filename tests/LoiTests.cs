@@ -45,7 +45,8 @@ namespace Xem_gio.Tests
                 Goi("dataGridView1_CellClick", null, new DataGridViewCellEventArgs(0, 1));
                 Assert.Equal("XML1: thiếu mã bệnh kèm theo của hồ sơ|2600000102|2600000102|NT|2600000102", Chay(() => O<RichTextBox>("richTextBox_loi_4750").Text + "|" + O<TextBox>("txt_makcb").Text
                     + "|" + O<TextBox>("txt_makcb_bo_loi").Text + "|" + O<Label>("lbl_loai_hs").Text + "|" + Clipboard.GetText()));
-                Chay(() => { O<TextBox>("txt_admin_password").Text = DateTime.Now.ToString("ddHHmm"); O<ComboBox>("cbo_loai_loi").Text = "Chưa xử lý"; });
+                MatKhauQuanTri();
+                Chay(() => O<ComboBox>("cbo_loai_loi").Text = "Chưa xử lý");
                 Assert.True(Chay(() => O<Button>("btn_bo_loi").Enabled));
                 Bam("btn_bo_loi");
                 Assert.Equal("2600000101", DsMaLk());
