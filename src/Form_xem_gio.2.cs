@@ -164,6 +164,7 @@ namespace Xem_gio
                 catch (Exception ex)
                 {
                     MessageBox.Show("Không nạp được giờ ra viện " + ex.Message, "LỖI E_RV_001");
+                    Connection_his.Close();
                 }
 
                 try
@@ -194,6 +195,7 @@ namespace Xem_gio
                 catch (Exception ex)
                 {
                     MessageBox.Show("Không nạp được giờ ra viện " + ex.Message, "LỖI E_RV_002");
+                    Connection_his.Close();
                 }
 
                 //tìm giờ ra viện
@@ -249,6 +251,7 @@ namespace Xem_gio
                 catch (Exception ex)
                 {
                     MessageBox.Show("Không nạp được giờ BĐ khám: " + ex.Message, "LỖI E_KB_003");
+                    Connection_his.Close();
                 }
 
 
@@ -499,6 +502,7 @@ namespace Xem_gio
             catch (Exception loi)
             {
                 MessageBox.Show("Không nạp được mã nhân viên: " + loi.Message, "THÔNG BÁO");
+                Connection_130.Close();
             }
         }
 
@@ -647,7 +651,7 @@ namespace Xem_gio
                     txt_ketqua.Text = response.ghiChu;
                     string kiem_tra_ten_bn = "Kết quả: ";
                     // The name comparison ignores case; the other fields must match exactly.
-                    if (txt_hoten.Text.ToUpper() != response.hoTen.ToUpper())
+                    if (txt_hoten.Text.ToUpper() != (response.hoTen ?? "").ToUpper())
                     {
                         kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai họ tên. ";
                         txt_loi.Text = kiem_tra_ten_bn;
@@ -664,10 +668,9 @@ namespace Xem_gio
 
                     if (txt_hantu.Text != response.gtTheTu)
                     {
-                        // A mismatch is flagged if the field also differs from the new value, or
-                        // if a new value exists at all. It is not flagged only when it equals an
-                        // empty new value.
-                        if (txt_hantu.Text != response.gtTheTuMoi || response.gtTheTuMoi != "")
+                        // A mismatch is flagged unless the field equals the card's new value, when
+                        // the card has one.
+                        if (txt_hantu.Text != response.gtTheTuMoi || response.gtTheTuMoi == "")
                         {
                             kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai hạn thẻ từ. ";
                             txt_loi.Text = kiem_tra_ten_bn;
@@ -677,7 +680,7 @@ namespace Xem_gio
 
                     if (txt_handen.Text != response.gtTheDen)
                     {
-                        if (txt_handen.Text != response.gtTheDenMoi || response.gtTheDenMoi != "")
+                        if (txt_handen.Text != response.gtTheDenMoi || response.gtTheDenMoi == "")
                         {
                             kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai hạn thẻ đến. ";
                             txt_loi.Text = kiem_tra_ten_bn;
@@ -687,7 +690,7 @@ namespace Xem_gio
 
                     if (txt_noi_kbd.Text != response.maDKBD)
                     {
-                        if (txt_noi_kbd.Text != response.maDKBD || response.maDKBDMoi != "")
+                        if (txt_noi_kbd.Text != response.maDKBDMoi || response.maDKBDMoi == "")
                         {
                             kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai nơi ĐK.KBĐ. ";
                             txt_loi.Text = kiem_tra_ten_bn;

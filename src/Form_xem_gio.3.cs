@@ -157,7 +157,7 @@ namespace Xem_gio
                             int phut_lam = int.Parse(so_phut_lam);
                             if (so_phut < phut_lam && phut_lam != 0)
                             {
-                                ketqua = "Thiếu thời gian: " + phut_lam.ToString();
+                                ketqua = (ketqua == "" ? "" : ketqua + ", ") + "Thiếu thời gian: " + phut_lam.ToString();
                                 so_loi++;
                             }
 
@@ -166,7 +166,7 @@ namespace Xem_gio
                         int ngay_giokt = int.Parse(DateTime.Parse(ngaygiokt).ToString("yyyyMMdd"));
                         if (ngay_giobd != ngay_giokt)
                         {
-                            ketqua = "Ngày BĐ khác ngày KT";
+                            ketqua = (ketqua == "" ? "" : ketqua + ", ") + "Ngày BĐ khác ngày KT";
                             so_loi++;
                             richTextBox_log_loi_bn.Text = richTextBox_log_loi_bn.Text + "\r\n" + stt + " - " + tenhh + ketqua + " - \r\n";
                         }
@@ -495,7 +495,6 @@ namespace Xem_gio
                                     int phut_lam = int.Parse(so_phut_lam);
                                     if (so_phut < phut_lam && phut_lam != 0)
                                     {
-                                        so_loi++;
                                         if (ketquacb == "")
                                         {
                                             ketquacb = "Thiếu thời gian: " + phut_lam.ToString();
@@ -804,7 +803,7 @@ namespace Xem_gio
 
                             if (cbo_phien_ban_his.Text == "3.0")
                             {
-                                string select_string_ct = "SELECT * FROM dalam WHERE manv = @manv AND ngaygiobd <='" + ngaychidinh + "' AND CONVERT(varchar, ngay, 21) + ' ' + CONVERT(varchar, gio, 108) >= '" + ngaychidinh + "'";
+                                string select_string_ct = "SELECT * FROM dalam WHERE manv = @manv AND ngaygiobd <='" + ngaychidinh + "' AND CONVERT(varchar, ngay, 23) + ' ' + CONVERT(varchar, gio, 108) >= '" + ngaychidinh + "'";
 
                                 SqlConnection connection_his_ct = new SqlConnection(connectionString_his);
                                 try
@@ -816,8 +815,9 @@ namespace Xem_gio
                                     if (dr.Read())
                                     {
                                         string mo_ta = dr["ailam"].ToString();
-                                        MessageBox.Show(tenhhbn, sttbn);
-                                        Clipboard.SetText(select_string_ct);
+                                        tmp_ketqua = "BS chỉ định đang thực hiện dịch vụ khác";
+                                        so_loi++;
+                                        richTextBox_log_loi_bn.Text = richTextBox_log_loi_bn.Text + "\r\n" + sttbn + " - " + tenhhbn + " - " + tmp_ketqua + " \r\n";
                                     }
 
                                     connection_his_ct.Close();
@@ -915,7 +915,6 @@ namespace Xem_gio
                                     int phut_lam = int.Parse(so_phut_lam);
                                     if (so_phut < phut_lam && phut_lam != 0)
                                     {
-                                        so_loi++;
                                         if (tmp_ketqua == "")
                                         {
                                             tmp_ketqua = "Thiếu thời gian: " + phut_lam.ToString();
@@ -961,11 +960,11 @@ namespace Xem_gio
                                                 kiem_tra_trung_bs = "(kq.manvlam  = @manv OR kq.manvlam  = @manvktv OR kq.maktvlam  = @manvktv OR kq.maktvlam  = @manv)";
                                                 if (manvbn == "")
                                                 {
-                                                    kiem_tra_trung_bs = "kq.maktvlam  = @manv OR kq.maktvlam = @manvktv";
+                                                    kiem_tra_trung_bs = "(kq.maktvlam  = @manv OR kq.maktvlam = @manvktv)";
                                                 }
                                                 if (manvktvbn == "")
                                                 {
-                                                    kiem_tra_trung_bs = "kq.manvlam  = @manv OR kq.manvlam = @manvktv";
+                                                    kiem_tra_trung_bs = "(kq.manvlam  = @manv OR kq.manvlam = @manvktv)";
                                                 }
                                                 kiem_tra_trung_g = "((kq.ngayth >= CONVERT(datetime,'" + ngaybdbn + "',120) AND  kq.ngayth <= CONVERT(datetime,'" + ngaykt_gio_full + "',120)) OR ( kq.ngaylam >= CONVERT(datetime,'" + ngaybdbn + "',120) AND kq.ngaylam <= CONVERT(datetime,'" + ngaykt_gio_full + "',120))";
                                                 string select_string_6 = "SELECT  top 1000 kq.ngayth ngaygiobd, kq.ngaylam ngaygiokt,tt.ngay ngaychidinh, kq.makcb, dm.tendichvu tenhh, kq.manvlam manv, kq.maktvlam manvktv, mamay,tt.sophieu, tt.sophieu sophieutt, kq.mahh,'' ketquakt, dm." + txt_ten_cot_madv.Text + " madv ,tt.ngay ngaychidinh, kq.mathanhtoanct idtt, '' 'CD_6'  ";
@@ -1180,30 +1179,30 @@ namespace Xem_gio
                                     }
 
                                 }
-                                if (tmp_ketqua != "")
-                                {
-                                    string update_kq_bn = "UPDATE " + lbl_ProcessorId.Text + "BN set ketqua =  @ketqua WHERE stt= @stt";
-                                    SqlCommand SqlCommand_kq_bn = new SqlCommand(update_kq_bn, Connection);
-                                    SqlCommand_kq_bn.Parameters.AddWithValue("@ketqua", tmp_ketqua);
-                                    SqlCommand_kq_bn.Parameters.AddWithValue("@stt", sttbn);
-                                    if (Control.ModifierKeys == Keys.Alt)
-                                    {
-                                        if (MessageBox.Show(update_kq_bn, "OK để copy 8", MessageBoxButtons.OKCancel) == DialogResult.OK)
-                                        {
-                                            Clipboard.SetText(update_kq_bn);
-                                        }
-                                    }
-                                    SqlCommand_kq_bn.ExecuteNonQuery();
-                                }
-                                if (loai_kt == "BN")
-                                {
-                                    lbl_st_bn.Text = "Thực hiện kiểm tra: " + sttbn + " - " + tenhhbn;
-                                }
-                                Thread.Sleep(100); Application.DoEvents();
-
-
-
                             }
+                            if (tmp_ketqua != "")
+                            {
+                                string update_kq_bn = "UPDATE " + lbl_ProcessorId.Text + "BN set ketqua =  @ketqua WHERE stt= @stt";
+                                SqlCommand SqlCommand_kq_bn = new SqlCommand(update_kq_bn, Connection);
+                                SqlCommand_kq_bn.Parameters.AddWithValue("@ketqua", tmp_ketqua);
+                                SqlCommand_kq_bn.Parameters.AddWithValue("@stt", sttbn);
+                                if (Control.ModifierKeys == Keys.Alt)
+                                {
+                                    if (MessageBox.Show(update_kq_bn, "OK để copy 8", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                                    {
+                                        Clipboard.SetText(update_kq_bn);
+                                    }
+                                }
+                                SqlCommand_kq_bn.ExecuteNonQuery();
+                            }
+                            if (loai_kt == "BN")
+                            {
+                                lbl_st_bn.Text = "Thực hiện kiểm tra: " + sttbn + " - " + tenhhbn;
+                            }
+                            Thread.Sleep(100); Application.DoEvents();
+
+
+
                         }
                     }
                     Connection.Close();

@@ -69,14 +69,14 @@ namespace Xem_gio
                         this.richTextBox_log_loi_bn.Text = this.richTextBox_log_loi_bn.Text + "\r\n - Ngày " + str3 + " - " + text + " - " + str + " - " + str2 + " (Thông tin thầu trống)";
                     }
                 }
-                // Close is reached only on success; if Fill throws, the connection stays open when
-                // the temporary card check below calls Open.
                 Connection_his.Close();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("E0541: " + ex.Message + "\r\n" + cmdText, "Lỗi kiểm tra thuốc");
                 richTextBox_sql.Text = richTextBox_sql.Text + "\r\n" + cmdText;
+                // Closed so that the temporary card check below can open it again.
+                Connection_his.Close();
             }
             // The temporary insurance card check (thetam = 1) runs only for version "3.0".
             if (this.cbo_phien_ban_his.Text == "3.0")
@@ -97,6 +97,7 @@ namespace Xem_gio
                 catch (Exception ex4)
                 {
                     MessageBox.Show("Lỗi: " + ex4.Message, "*LỖI THỰC THI E0073*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    Connection_his.Close();
                 }
             }
         }
@@ -149,6 +150,7 @@ namespace Xem_gio
             catch (Exception ex)
             {
                 MessageBox.Show("E0541: " + ex.Message + "\r\n" + cmdText, "Lỗi kiểm tra thuốc");
+                Connection_his.Close();
             }
         }
 
@@ -200,6 +202,7 @@ namespace Xem_gio
             catch(Exception exep)
             {
                 MessageBox.Show("Không thực hiện được câu lệnh truy vấn. Lỗi: " + exep.Message, "LỖI THỰC THI CLS EL_11", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                Connection_4750.Close();
                 // The query is copied on error only if it was built before the failure.
                 if (cmdText != "")
                 {
@@ -229,7 +232,10 @@ namespace Xem_gio
                 }
                 if (loai == "CB")
                 {
+                    // Only the rows of the staff member on view, as dua_ra_dataGridView lists them.
+                    cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE ketqua <> '' AND (manv = @manv OR manvktv = @manv)";
                     SqlDataAdapter sqlDataAdapter2 = new SqlDataAdapter(cmdText, Connection_4750);
+                    sqlDataAdapter2.SelectCommand.Parameters.AddWithValue("@manv", txt_manv.Text);
                     DataTable dataTable2 = new DataTable();
                     sqlDataAdapter2.Fill(dataTable2);
                     dataGridView_cls_cb.DataSource = dataTable2;
@@ -253,6 +259,7 @@ namespace Xem_gio
             catch (Exception ex)
             {
                 MessageBox.Show("Không thực hiện được câu lệnh truy vấn. Lỗi: " + ex.Message, "LỖI KHI LỌC LỖI EL_12", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                Connection_4750.Close();
             }
 
         }
@@ -379,6 +386,7 @@ namespace Xem_gio
                 catch(Exception exep)
                 {
                     MessageBox.Show("Không thực hiện được câu lệnh truy vấn. Lỗi: " + exep.Message, "LỖI THỰC THI CLS EL_10", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    Connection_4750.Close();
                 }
                 // When auto-check is on, mo_btn is not called here, so the buttons stay disabled
                 // after khoa_btn.

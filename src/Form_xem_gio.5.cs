@@ -177,6 +177,7 @@ namespace Xem_gio
                                     catch (Exception E)
                                     {
                                         MessageBox.Show("Lỗi: " + E.Message, "*LỖI THỰC THI E0074*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                                        connection_4751.Close();
                                     }
 
                                     if (idtt != "" &  manhom!="1" & batloitrung!="")
@@ -346,6 +347,7 @@ namespace Xem_gio
                                     catch (Exception E)
                                     {
                                         MessageBox.Show("Lỗi: " + E.Message, "*LỖI THỰC THI E0075*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                                        connection_4751.Close();
                                     }
 
                                     if (manhom != "1"  & batloitrung != "")
@@ -403,6 +405,7 @@ namespace Xem_gio
                     catch (Exception E)
                     {
                         MessageBox.Show("Lỗi: " + E.Message, "*LỖI INSERT 2*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                        Connection_4750.Close();
                         richTextBox_sql.Text = code_xoa;
                         DialogResult a = MessageBox.Show(code_xoa, "OK để copy", MessageBoxButtons.OKCancel);
                         if (a == DialogResult.OK)

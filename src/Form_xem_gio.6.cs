@@ -202,9 +202,9 @@ namespace Xem_gio
                     }
                     string queryupdatephauthuatthuchien = "\r\n UPDATE phauthuatthuchien SET manv=@mabs WHERE manv = @manvlam AND maphauthuat in (SELECT maphauthuat FROM phauthuat WHERE sophieu = @sophieu)";
                     // The performer is reassigned only when the doctor code typed in differs from
-                    // the one loaded with the row. The extra statement is appended after whatever
-                    // sqlquery holds at this point.
-                    if (manvlam != mabs_cls)
+                    // the one loaded with the row, and only to a save that is still going ahead
+                    // (not after E001 or a ticket with neither letter).
+                    if (manvlam != mabs_cls && sqlquery != "")
                     {
                         sqlquery += queryupdatephauthuatthuchien;
                     }
@@ -330,6 +330,7 @@ namespace Xem_gio
                                     catch (Exception ex1)
                                     {
                                         MessageBox.Show("E3424: " + ex1.Message, "Lỗi lưu giờ");
+                                        Xenlang.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -376,6 +377,7 @@ namespace Xem_gio
                                     catch (Exception ex)
                                     {
                                         MessageBox.Show("E3424: " + ex.Message, "Lỗi lưu giờ");
+                                        Xentunut_130.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -410,6 +412,7 @@ namespace Xem_gio
                                     catch (Exception ex)
                                     {
                                         MessageBox.Show("E342: " + ex.Message, "Lỗi lưu giờ");
+                                        Xentunut.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -448,6 +451,8 @@ namespace Xem_gio
                                     catch (Exception ex)
                                     {
                                         MessageBox.Show("E3423: " + ex.Message, "Lỗi lưu giờ");
+                                        // Closed so that the second update below can open it again.
+                                        Xentunut.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -469,6 +474,7 @@ namespace Xem_gio
                                     }
                                     catch (Exception)
                                     {
+                                        Xentunut.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                  "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -544,6 +550,7 @@ namespace Xem_gio
             catch (Exception ex)
             {
                 MessageBox.Show("Lỗi tìm nhân viên: " + ex.Message, "THÔNG BÁO");
+                Connection_his?.Close();
             }
             return tennv;
         }
@@ -573,6 +580,7 @@ namespace Xem_gio
             catch (Exception ex)
             {
                 MessageBox.Show("Lỗi tìm máy: " + ex.Message, "THÔNG BÁO");
+                Connection_his?.Close();
             }
             return tenmay;
         }
@@ -671,6 +679,7 @@ namespace Xem_gio
                 {
                     MessageBox.Show("Không nạp được danh sách cán bộ do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                     MessageBox.Show(ex.Message);
+                    Connection_his?.Close();
                 }
             }
                
@@ -789,6 +798,7 @@ namespace Xem_gio
                     MessageBox.Show("Không nạp được danh sách khoa do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                     MessageBox.Show(ex.Message);
                     MessageBox.Show(sqlQuery_static);
+                    Connection_his?.Close();
                 }
             }
         }
@@ -916,6 +926,7 @@ namespace Xem_gio
             {
                 MessageBox.Show("Không nạp được danh sách cán bộ do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                 MessageBox.Show(ex.Message);
+                Connection_his?.Close();
             }
         }
 

@@ -51,6 +51,7 @@ namespace Xem_gio
                 catch (Exception ex)
                 {
                     MessageBox.Show("Không thực hiện được câu lệnh truy vấn. Lỗi: " + ex.Message, "LỖI THỰC THI CLS EL_11", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Connection_4750?.Close();
                 }
             }
             else
@@ -107,6 +108,7 @@ namespace Xem_gio
                     catch (Exception ex)
                     {
                         MessageBox.Show("E3424: " + ex.Message, "Lỗi lưu giờ");
+                        sqlConnection.Close();
                     }
                     // The completion message appears only once, after the last data row. Its
                     // caption is the index of that row, for example "2" when three rows were
@@ -156,6 +158,7 @@ namespace Xem_gio
             {
                 MessageBox.Show("Không nạp được danh sách cán bộ do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                 MessageBox.Show(ex.Message);
+                Connection_his?.Close();
             }
         }
         private void cbo_ten_nv_cu_SelectedIndexChanged(object sender, EventArgs e)
@@ -202,6 +205,7 @@ namespace Xem_gio
             {
                 MessageBox.Show("Không nạp được danh sách cán bộ do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                 MessageBox.Show(ex.Message);
+                Connection_his?.Close();
             }
         }
 
@@ -368,11 +372,17 @@ namespace Xem_gio
             // Marks every record with this MA_LK and LOAI_HS handled at the current local time.
             string query = "UPDATE DS_HS_LOI set ngay_bo_loi = '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "' WHERE MA_LK = @ma_lk AND LOAI_HS = @loai_hs";
             Connection_4750.Open();
-            SqlCommand command = new SqlCommand(query, Connection_4750);
-            command.Parameters.AddWithValue("@ma_lk", txt_makcb_bo_loi.Text);
-            command.Parameters.AddWithValue("@loai_hs", lbl_loai_hs.Text);
-            command.ExecuteNonQuery();                   //Thực thi query
-            Connection_4750.Close();
+            try
+            {
+                SqlCommand command = new SqlCommand(query, Connection_4750);
+                command.Parameters.AddWithValue("@ma_lk", txt_makcb_bo_loi.Text);
+                command.Parameters.AddWithValue("@loai_hs", lbl_loai_hs.Text);
+                command.ExecuteNonQuery();                   //Thực thi query
+            }
+            finally
+            {
+                Connection_4750.Close();
+            }
 
             // Reloads the grid so the change shows. When cbo_loai_loi is set, the handled records
             // drop out of the list.
@@ -440,6 +450,7 @@ namespace Xem_gio
             catch (Exception ex)
             {
                 MessageBox.Show("Lỗi: " + ex.Message, "Lỗi thực thi E0076", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Connection_4750.Close();
                 MessageBox.Show(query_load_loi);
             }
         }
@@ -531,6 +542,7 @@ namespace Xem_gio
                     MessageBox.Show(ex.Message);
 
                     MessageBox.Show(query_manv_cu);
+                    Connection_his?.Close();
                 }
             }
         }

@@ -36,6 +36,8 @@ namespace Xem_gio
         public int load_dskhoa_giuong = 0;
         public int laytt = 0;
         public string dia_chi_ip = "";
+        // Giữ mutex "XemGio" suốt lúc chương trình chạy, để nó không bị thu gom và nhả ra sớm
+        Mutex mutex_chuong_trinh;
 
         public Form_xem_gio()
         {
@@ -83,7 +85,7 @@ namespace Xem_gio
                 }
                 step = "4";
                 Boolean createdNew;
-                Mutex m = new Mutex(true, "XemGio", out createdNew);
+                mutex_chuong_trinh = new Mutex(true, "XemGio", out createdNew);
                 if (!createdNew)
                 {
                     MessageBox.Show("Chương trình đã được mở rồi. Bạn hãy kiểm tra lại!", "CẢNH BÁO!", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -240,7 +242,7 @@ namespace Xem_gio
                         {
                             using (WebClient client = new WebClient())
                             {
-                                client.DownloadFileAsync(new Uri("https://update-server.example/UPDATE/LIB.zip"), path_exe1 + "\\" + fileName1);
+                                client.DownloadFile(new Uri("https://update-server.example/UPDATE/LIB.zip"), path_exe1 + "\\" + fileName1);
                             }
                         }
                         catch (Exception)
@@ -351,7 +353,7 @@ namespace Xem_gio
                         {
                             XmlDocument doc = new XmlDocument();
                             doc.XmlResolver = null;
-                            doc.Load("UPDATE.xml");
+                            doc.Load(path_openfile1);
                             foreach (XmlNode node0 in doc.ChildNodes)
                             {
                                 if(node0.Name == "Danh_Muc_Phan_Mem")
@@ -411,7 +413,7 @@ namespace Xem_gio
                                     {
                                         using (WebClient client = new WebClient())
                                         {
-                                            client.DownloadFileAsync(new Uri("https://update-server.example/UPDATE/Update.exe"), path_exe + "\\update.exe");
+                                            client.DownloadFile(new Uri("https://update-server.example/UPDATE/Update.exe"), path_exe + "\\update.exe");
                                         }
                                     }
                                     catch (Exception)
@@ -691,6 +693,7 @@ namespace Xem_gio
             catch (Exception ex)
             {
                 MessageBox.Show("Lỗi config. Thông tin config trống." + ex.Message + "\r\n", "Lỗi E0002", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Connection_4750.Close();
                 tabControl.SelectedIndex = 2;
             }
             ngay_lau_nhat = DateTime.Now;

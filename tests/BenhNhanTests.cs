@@ -99,13 +99,24 @@ namespace Xem_gio.Tests
             Assert.DoesNotContain("Oxy", nhat_ky);
             Assert.DoesNotContain("Bơm tiêm", nhat_ky);
             Assert.EndsWith("* Kiểm tra kỹ mã thẻ tạm, BN đang được chọn trạng thải thẻ BHYT là thẻ tạm", nhat_ky);
+
+            // Cột mã thuốc sai: kiểm tra thuốc báo lỗi, kiểm tra thẻ tạm sau đó vẫn chạy
+            try
+            {
+                Chay(() => O<TextBox>("txt_ten_cot_ma_thuoc").Text = "dm.khong_co");
+                tb = KiemTra("2600000101");
+                Assert.Contains(tb, t => t.StartsWith("Lỗi kiểm tra thuốc|E0541: "));
+                Assert.DoesNotContain(tb, t => t.Contains("E0073"));
+                Assert.EndsWith("là thẻ tạm", Chu("richTextBox_log_loi_bn"));
+            }
+            finally { Chay(() => O<TextBox>("txt_ten_cot_ma_thuoc").Text = "dm.mabhyt"); }
         }
 
         /// <summary>Các quy tắc còn lại trên mẫu 3.0: thiếu thời gian, kết quả trống, khác ngày, BS chỉ định đang làm; dòng sạch</summary>
         [Fact]
         public void J6_quy_tac_kiem_tra_bn_tren_mau()
         {
-            Assert.Contains("CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 2 lỗi. Bạn có muốn lọc lỗi không?", KiemTra("2600000103"));
+            Assert.Contains("CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 1 lỗi. Bạn có muốn lọc lỗi không?", KiemTra("2600000103"));
             Dictionary<string, string> kq = KetQua();
             Assert.Equal("Thiếu thời gian: 10", kq["ID004"]);
             Assert.Equal("Kết quả trống", kq["ID005"]);
@@ -120,10 +131,21 @@ namespace Xem_gio.Tests
             Assert.Equal(new[] { "ID008" }, Cot("idtt"));
             Assert.Contains("2 - Điện tim thườngNgày BĐ khác ngày KT - ", Chu("richTextBox_log_loi_bn"));
 
-            List<string> tb = KiemTra("2600000112");
-            Assert.Contains("1|Điện tim thường", tb);
-            Assert.Contains(tb, t => t.Contains("QUÁ TRÌNH KIỂM TRA KHÔNG PHÁT HIỆN LỖI"));
-            Assert.Equal("", KetQua()["ID018"]);
+            // BS chỉ định đang thực hiện dịch vụ khác lúc chỉ định: ghi vào kết quả, không hộp thoại, không copy
+            Chay(() => Clipboard.SetText("truoc"));
+            Assert.Equal(new[] { "CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 1 lỗi. Bạn có muốn lọc lỗi không?" }, KiemTra("2600000112"));
+            Assert.Equal("BS chỉ định đang thực hiện dịch vụ khác", KetQua()["ID018"]);
+            Assert.Equal("truoc", Chay(() => Clipboard.GetText()));
+            KiemTra("2600000111");
+            Assert.StartsWith("BS chỉ định đang thực hiện dịch vụ khác", KetQua()["ID020"]);
+            Assert.Equal("Thiếu thời gian: 15", KetQua()["ID021"]);
+
+            // Dòng nhóm 1 có giờ BĐ trùng giờ KT: lỗi được ghi
+            Xem("2600000103");
+            Sql("XEM_GIO", "UPDATE " + BangTheoMay() + "BN SET manhom = '1', ngaygiokt = ngaygiobd WHERE idtt = 'ID005'");
+            Bam("button_kt_bn");
+            LayThongBao();
+            Assert.Equal("Ngày giờ BĐ trùng ngày giờ KT, ", KetQua()["ID005"]);
         }
 
         /// <summary>HIS 6.0: trùng giờ qua ketquacls chỉ khi cùng cán bộ, đồng thời, thuốc; không đọc ketquadichvu, không thẻ tạm</summary>
@@ -141,8 +163,15 @@ namespace Xem_gio.Tests
                 string nhat_ky = Chu("richTextBox_log_loi_bn");
                 Assert.EndsWith("\n - Ngày 01/12/2026 - D60001 - Paracetamol 500mg - TH01 (Thông tin thầu trống)", nhat_ky);
                 Assert.DoesNotContain("Oxy", nhat_ky);
+
+                // Phiếu PTTT không có KTV, dịch vụ khác chưa có người làm: chỉ cán bộ của phiếu, đúng khung giờ, mới tính trùng
+                Sql("HIS_V6", "UPDATE ketquacls SET manvlam = '' WHERE idtt = 'CT604'");
+                KiemTra("2600000202");
+                kq = KetQua();
+                Assert.Equal("", kq["TT603"]);
+                Assert.StartsWith("Trùng giờ  (-1001-1002: 2600000201 - D60001", kq["CT603"]);
             }
-            finally { MoKhoa(); }
+            finally { Sql("HIS_V6", "UPDATE ketquacls SET manvlam = '1004' WHERE idtt = 'CT604'"); MoKhoa(); }
         }
 
         /// <summary>J7 trên tab BN: chọn dòng, chọn BS/KTV từ danh sách, giờ CĐ chặn lưu, lưu vào HIS, HA, bảng BN và đúng dòng lưới</summary>
@@ -180,6 +209,13 @@ namespace Xem_gio.Tests
                 Assert.Equal("01/12/2026 08:06:00 | 01/12/2026 08:21:00", Dong("XEM_GIO", "SELECT ngaygiobd, ngaygiokt FROM " + BangTheoMay() + "BN" + " WHERE stt = 2"));
                 Assert.Equal(new[] { "01/12/2026 08:00:00", "01/12/2026 08:06:00" }, Cot("ngaygiobd_bn"));
                 Assert.Equal(1, Chu("txt_da_sua").Split(';').Count(m => m == "2600000101"));
+
+                // Cập nhật bảng BN lỗi: báo lỗi, cập nhật bảng theo máy sau đó vẫn chạy
+                Goi("tao_tabel_temp");
+                KhiMatBang("XEM_GIO", BangTheoMay() + "BN", () => Bam("btn_luu_sua_bn"));
+                tb = LayThongBao();
+                Assert.Contains(tb, t => t.StartsWith("Lỗi lưu giờ|E3423: "));
+                Assert.Equal(1, tb.Count(t => t == "OK để copy|COPY SQL CODE LƯU"));
             }
             finally
             {

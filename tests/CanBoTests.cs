@@ -122,7 +122,7 @@ namespace Xem_gio.Tests
         [Fact]
         public void Tu_kiem_tra_khong_dong_thoi_van_ghi_cac_loi_khac()
         {
-            Assert.Contains(Xem("K02", "1003", tu_kiem_tra: true, dong_thoi: false), t => t.StartsWith("CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 3 lỗi"));
+            Assert.Contains(Xem("K02", "1003", tu_kiem_tra: true, dong_thoi: false), t => t.StartsWith("CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 2 lỗi"));
             Dictionary<string, string> kq = Luoi();
             Assert.Equal("ID004 ID005 ID008", string.Join(" ", kq.Keys.OrderBy(k => k)));
             Assert.Equal("Thiếu thời gian: 10", kq["ID004"]);

@@ -137,11 +137,18 @@ namespace Xem_gio.Tests
             }
         }
 
+        /// <summary>Chạy ham khi bảng tạm không có (chuyển sang bảng_tam), rồi trả bảng lại như cũ</summary>
+        public static void KhiMatBang(string du_lieu, string bang, Action ham)
+        {
+            Sql(du_lieu, "SELECT * INTO " + bang + "_tam FROM " + bang + "; DROP TABLE " + bang);
+            try { ham(); }
+            finally { Sql(du_lieu, "SELECT * INTO " + bang + " FROM " + bang + "_tam; DROP TABLE " + bang + "_tam"); }
+        }
+
         public static void GhiUpdateXml(string phien_ban_moi)
         {
             string xml = "<Danh_Muc_Phan_Mem><Phan_Mem><TEN>XEM_GIO</TEN><VERSION>" + phien_ban_moi + "</VERSION></Phan_Mem></Danh_Muc_Phan_Mem>";
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Form_xem_gio).Assembly.Location), "UPDATE.xml"), xml);
-            File.WriteAllText(Path.Combine(thu_muc, "UPDATE.xml"), xml);
         }
 
         /// <summary>Ghi config.sys bằng Load_Config rồi nạp lại như lúc khởi động (load_config_4750)</summary>

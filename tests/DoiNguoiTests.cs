@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
@@ -51,6 +52,41 @@ namespace Xem_gio.Tests
                 Assert.Equal("ID030 38710 1004;ID031 1003 38710", Dong("HIS_ST", "SELECT idtt, manv, manvktv FROM dalam WHERE idtt IN ('ID030', 'ID031') ORDER BY idtt"));
             }
             finally { Sql("HIS_ST", "UPDATE dalam SET manv = '1002' WHERE idtt = 'ID030'; UPDATE dalam SET manvktv = '1002' WHERE idtt = 'ID031'"); }
+        }
+
+        [Fact]
+        public void J10_dong_loi_khong_chan_dong_sau_va_nap_lai_sau_loi()
+        {
+            Sql("HIS_ST", "ALTER TABLE dalam ADD CONSTRAINT ck_tam CHECK (idtt <> 'ID030' OR manv <> '38710')");
+            try
+            {
+                Dat("1002", "38710", "03/12/2026");
+                Bam("btn_nap_ds_lam");
+                Bam("btn_update_nv");
+                Assert.Equal(new[] { "Lỗi lưu giờ", "1" }, LayThongBao().Select(t => t.Split('|')[0]));
+                Assert.Equal("ID030 1002 1004;ID031 1003 38710", Dong("HIS_ST", "SELECT idtt, manv, manvktv FROM dalam WHERE idtt IN ('ID030', 'ID031') ORDER BY idtt"));
+            }
+            finally { Sql("HIS_ST", "ALTER TABLE dalam DROP CONSTRAINT ck_tam; UPDATE dalam SET manvktv = '1002' WHERE idtt = 'ID031'"); }
+
+            // Tìm cán bộ lỗi (không có bảng cán bộ), nạp danh sách lỗi (6.0 trên HIS 3.0): lần sau vẫn chạy
+            foreach (string tim in new[] { "label96_Click", "label99_Click" })
+            {
+                KhiMatBang("HIS_ST", "dmnhanvien", () => Goi(tim, null, EventArgs.Empty));
+                Assert.Equal(2, LayThongBao().Count);
+                Goi(tim, null, EventArgs.Empty);
+                Assert.Empty(LayThongBao());
+            }
+            Assert.Equal("7 7", Chay(() => O<ComboBox>("cbo_ten_nv_cu").Items.Count + " " + O<ComboBox>("cbo_ten_nv_moi").Items.Count));
+            try
+            {
+                Chay(() => O<ComboBox>("cbo_phien_ban_his").Text = "6.0");
+                Bam("btn_nap_ds_lam");
+            }
+            finally { Chay(() => O<ComboBox>("cbo_phien_ban_his").Text = "3.0"); }
+            Assert.StartsWith("LỖI THỰC THI CLS EL_11|", LayThongBao().Single());
+            Bam("btn_nap_ds_lam");
+            Assert.Empty(LayThongBao());
+            Assert.Equal("ID030,ID031", Luoi());
         }
 
         [Fact]

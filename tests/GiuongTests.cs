@@ -30,6 +30,10 @@ namespace Xem_gio.Tests
         [Fact]
         public void J11_chon_khoa_nap_giuong_ngay_01_12()
         {
+            // Lần nạp khoa đầu lỗi (không có bảng xếp giường): báo, lần bấm sau nạp lại được
+            Chay(() => { form.load_dskhoa_giuong = 0; O<ComboBox>("cbo_khoa_xep_giuong").Items.Clear(); });
+            KhiMatBang("HIS_ST", "xepphonggiuong", () => Goi("cbo_khoa_xep_giuong_MouseClick", null, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            Assert.Equal(3, LayThongBao().Count);
             for (int i = 0; i < 2; i++) Goi("cbo_khoa_xep_giuong_MouseClick", null, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
             Assert.Equal(DateTime.Today.ToString("dd/MM/yyyy"), Chay(() => O<ChonNgayGio>("dateTimePicker_giuong").Text));
             Assert.Equal(new[] { "Khoa Ngoại (K02)" }, Chay(() => O<ComboBox>("cbo_khoa_xep_giuong").Items.Cast<string>().ToArray()));

@@ -129,6 +129,14 @@ namespace Xem_gio.Tests
             Assert.Equal("Ngày BĐ khác ngày KT", o("ID008", "ketqua"));
             Assert.Equal("-Ngày chỉ định > ngày bắt đầu-Ngày chỉ định > ngày kết thúc", o("ID012", "ketqua"));
             Assert.Equal("", o("ID009", "ketqua") + o("ID009", "trung") + o("ID009", "dongthoi"));
+
+            Sql("XEM_GIO", "UPDATE " + BangTheoMay() + " SET ngaychidinh = '2026-12-02' WHERE idtt IN ('ID004', 'ID008')");
+            TraLoi("phát hiện", DialogResult.Cancel);
+            Bam("btn_kiem_tra_ngay");
+            LayThongBao();
+            b = Bang();
+            Assert.Equal("-Ngày chỉ định > ngày bắt đầu-Ngày chỉ định > ngày kết thúc, Thiếu thời gian: 10", o("ID004", "ketqua"));
+            Assert.Equal("-Ngày chỉ định > ngày bắt đầu, Ngày BĐ khác ngày KT", o("ID008", "ketqua"));
         }
 
         /// <summary>Mở cbo_khoa_all nạp khoa; lọc lỗi theo khoa đã chọn ("tên (mã)" → lbl_ma_khoa)</summary>
@@ -252,6 +260,57 @@ namespace Xem_gio.Tests
                 Assert.Equal("01/12/2026 09:15:00", Luoi("ngaygiokt_all")[d]);
             }
             finally { Sql("HIS_V6", "UPDATE ketquacls SET ngayth = '2026-12-01 08:05:00', ngaylam = '2026-12-01 08:12:00', manvlam = '1001', maktvlam = '1002', InstrumentID = 'M01' WHERE mathanhtoanct = 'CT603'"); }
+
+            // Ngày duyệt mổ sau giờ bắt đầu: E001, không lưu cả khi đổi bác sĩ thực hiện
+            Sql("HIS_V6", "UPDATE phauthuat SET ngayduyetmo = '2026-12-01 09:45:00' WHERE sophieu = 'T60001'");
+            try
+            {
+                Nap("01/12/2026");
+                ChonDong("TT603");
+                Chay(() => O<TextBox>("txt_ma_bs_all").Text = "1004");
+                Assert.Equal(new[] { "LỖI LƯU GIỜ PTTT|NGÀY DUYỆT MỔ LỚN HƠN NGÀY BẮT ĐẦU MỔ", "THÔNG BÁO!!!|CẬP NHẬT THÔNG TIN KHÔNG THÀNH CÔNG. MÃ: E001" }, Luu("DT_gio_kt_all", "01/12/2026 10:40"));
+                Assert.Equal("1003", Dong("HIS_V6", "SELECT manv FROM phauthuatthuchien WHERE maphauthuat = 'PT601'"));
+            }
+            finally { Sql("HIS_V6", "UPDATE phauthuat SET ngayduyetmo = '2026-12-01 07:00:00', ngayketthucmo = '2026-12-01 10:30:00' WHERE sophieu = 'T60001'; UPDATE phauthuatthuchien SET manv = '1003' WHERE maphauthuat = 'PT601'"); }
+        }
+
+        /// <summary>Chèn vào bảng theo máy lỗi (mã khoa quá dài), lọc lỗi và hiện lưới khi bảng mất: báo lỗi, lần sau vẫn chạy</summary>
+        [Fact]
+        public void Loi_tren_bang_theo_may_khong_chan_lan_sau()
+        {
+            Sql("HIS_ST", "UPDATE thanhtoan SET makkn = 'K004' WHERE sophieu = 'D26001'");
+            try
+            {
+                List<string> tb = Nap("01/12/2026");
+                Assert.Contains(tb, t => t.StartsWith("*LỖI INSERT 2*|"));
+                Assert.DoesNotContain(tb, t => t.Contains("EL_11"));
+            }
+            finally { Sql("HIS_ST", "UPDATE thanhtoan SET makkn = 'K04' WHERE sophieu = 'D26001'"); }
+            Nap("01/12/2026");
+            KhiMatBang("XEM_GIO", BangTheoMay(), () => Bam("btn_loc_loi_all"));
+            Assert.StartsWith("LỖI KHI LỌC LỖI EL_12|", LayThongBao().Single());
+            Bam("btn_loc_loi_all");
+            Assert.Empty(LayThongBao());
+            KhiMatBang("XEM_GIO", BangTheoMay(), () => Goi("dua_ra_dataGridView", "HN"));
+            Assert.StartsWith("LỖI THỰC THI CLS EL_11|", LayThongBao().Single());
+            Goi("dua_ra_dataGridView", "HN");
+            Assert.Empty(LayThongBao());
+            Assert.Equal(16, Luoi().Count);
+        }
+
+        /// <summary>Danh sách BS/KTV và tên cán bộ theo mã nạp lại được sau một lần lỗi</summary>
+        [Fact]
+        public void Danh_sach_va_ten_can_bo_nap_lai_sau_loi()
+        {
+            KhiMatBang("HIS_ST", "dmnhanvien", () => Goi("cbo_ten_bs_all_DropDown", null, EventArgs.Empty));
+            Assert.Equal(new[] { "THÔNG BÁO", "" }, LayThongBao().Select(t => t.Split('|')[0]));
+            Goi("cbo_ten_bs_all_DropDown", null, EventArgs.Empty);
+            KhiMatBang("HIS_ST", "dmnhanvien", () => Chay(() => O<TextBox>("txt_ma_bs_all").Text = "1005"));
+            Assert.StartsWith("THÔNG BÁO|Lỗi tìm nhân viên: ", LayThongBao().Single());
+            Chay(() => O<TextBox>("txt_ma_bs_all").Text = "1006");
+            Assert.Empty(LayThongBao());
+            Assert.Equal("ĐỖ THỊ HOA", Chay(() => O<ComboBox>("cbo_ten_bs_all").Text));
+            Assert.Contains("Vũ Văn Giang (1005)", Chay(() => O<ComboBox>("cbo_ten_bs_all").Items.Cast<string>().ToList()));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -23,9 +24,11 @@ namespace Xem_gio.Tests
         [Fact]
         public void J1_nap_config_doc_CAUHINH_va_dung_o_cong_ban_quyen()
         {
-            Chay(() => { form.Connection_his = null; form.mo_btn(); });
+            Chay(() => { form.Connection_his = null; form.load_dskhoa = 0; form.mo_btn(); });
             NapCauHinh();
-            Assert.Contains(LayThongBao(), t => t.Contains("Bạn chưa đăng ký serial key"));
+            List<string> tb = LayThongBao();
+            Assert.Contains(tb, t => t.Contains("Bạn chưa đăng ký serial key"));
+            Assert.DoesNotContain(tb, t => t.Contains("E0002"));
             Assert.Equal("localhost", Chay(() => O<TextBox>("txt_server_his").Text));
             Assert.Equal("3.0", Chay(() => O<ComboBox>("cbo_phien_ban_his").Text));
             Assert.Equal("mabhyt", Chay(() => O<TextBox>("txt_ten_cot_madv").Text));

@@ -72,6 +72,14 @@ namespace Xem_gio.Tests
             Chay(() => O<TextBox>("txt_ma_bs_kb").Text = "");
             try
             {
+                // Không có bảng đơn thuốc: chỉ báo lỗi giờ kê đơn, các giờ khác vẫn nạp
+                List<string[]> ds_loi = null;
+                KhiMatBang("HIS_ST", "donthuoc", () => ds_loi = Xem("Ngày giờ kê đơn"));
+                List<string> tb_loi = LayThongBao();
+                Assert.Equal(5, tb_loi.Count);
+                Assert.All(tb_loi, t => Assert.StartsWith("LỖI E_RV_001|", t));
+                Assert.Equal(4, ds_loi.Count(d => d[3] == "" && d[4] != ""));
+
                 Chay(() => O<CheckBox>("chk_rvnt").Checked = true);
                 Dictionary<string, string> kq = KetQua(Xem("Ngày giờ kê đơn"));
                 Assert.Equal("Giờ BĐ khám trùng giờ BĐ khám STT 2", kq["2600000120"]);

@@ -48,6 +48,7 @@ namespace Xem_gio.Tests
                 MatKhauQuanTri();
                 Chay(() => O<ComboBox>("cbo_loai_loi").Text = "Chưa xử lý");
                 Assert.True(Chay(() => O<Button>("btn_bo_loi").Enabled));
+                KhiMatBang("XEM_GIO", "DS_HS_LOI", () => Assert.ThrowsAny<Exception>(() => Bam("btn_bo_loi")));
                 Bam("btn_bo_loi");
                 Assert.Equal("2600000101", DsMaLk());
                 Assert.Equal(1, Sql("XEM_GIO", "SELECT MA_LK FROM DS_HS_LOI WHERE MA_LK = '2600000102' AND LOAI_HS = 'NT' AND ngay_bo_loi IS NOT NULL").Rows.Count);
