@@ -8,7 +8,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>Tab bệnh nhân: J6 xem và kiểm tra dịch vụ của một bệnh nhân, J7 sửa giờ ("BN")</summary>
+    /// <summary>Tab bệnh nhân: xem và kiểm tra dịch vụ của một bệnh nhân, sửa giờ ("BN")</summary>
     public class BenhNhanTests
     {
         public BenhNhanTests() { BatDau(); MoKhoa(); }
@@ -47,7 +47,7 @@ namespace Xem_gio.Tests
 
         /// <summary>Mã có dấu cách + Enter, rồi nút Xem: tên, dịch vụ CLS và PTTT vào bảng BN và lưới; COPY mã</summary>
         [Fact]
-        public void J6_xem_bn_hien_ten_va_dich_vu()
+        public void xem_bn_hien_ten_va_dich_vu()
         {
             Assert.Empty(Xem("26000 00101"));
             Assert.Equal("2600000101", Chu("txt_makcb"));
@@ -67,7 +67,7 @@ namespace Xem_gio.Tests
 
         /// <summary>lay_ten_bn: mã ngắn thêm năm và số 0, mã không phải số và mã không có bệnh nhân</summary>
         [Fact]
-        public void J6_ma_kcb_ngan_them_nam_ma_sai_va_khong_tim_thay()
+        public void ma_kcb_ngan_them_nam_ma_sai_va_khong_tim_thay()
         {
             string nam = DateTime.Now.ToString("yy");
             Assert.Equal(new[] { "THÔNG BÁO|Không tìm thấy bệnh nhân:" }, Xem("999"));
@@ -81,7 +81,7 @@ namespace Xem_gio.Tests
 
         /// <summary>Kiểm tra BN 2600000101 (3.0): trùng giờ với BN khác (XN01 miễn), đồng thời, thuốc không thầu, thẻ tạm</summary>
         [Fact]
-        public void J6_kiem_tra_bn_trung_gio_dong_thoi_thuoc_the_tam()
+        public void kiem_tra_bn_trung_gio_dong_thoi_thuoc_the_tam()
         {
             List<string> tb = KiemTra("2600000101");
             Assert.Contains("CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 6 lỗi. Bạn có muốn lọc lỗi không?", tb);
@@ -114,7 +114,7 @@ namespace Xem_gio.Tests
 
         /// <summary>Các quy tắc còn lại trên mẫu 3.0: thiếu thời gian, kết quả trống, khác ngày, BS chỉ định đang làm; dòng sạch</summary>
         [Fact]
-        public void J6_quy_tac_kiem_tra_bn_tren_mau()
+        public void quy_tac_kiem_tra_bn_tren_mau()
         {
             Assert.Contains("CÓ LỖI KHI KIỂM TRA|Chương trình phát hiện 1 lỗi. Bạn có muốn lọc lỗi không?", KiemTra("2600000103"));
             Dictionary<string, string> kq = KetQua();
@@ -150,7 +150,7 @@ namespace Xem_gio.Tests
 
         /// <summary>HIS 6.0: trùng giờ qua ketquacls chỉ khi cùng cán bộ, đồng thời, thuốc; không đọc ketquadichvu, không thẻ tạm</summary>
         [Fact]
-        public void J6_kiem_tra_bn_his_6()
+        public void kiem_tra_bn_his_6()
         {
             try
             {
@@ -174,9 +174,9 @@ namespace Xem_gio.Tests
             finally { Sql("HIS_V6", "UPDATE ketquacls SET manvlam = '1004' WHERE idtt = 'CT604'"); MoKhoa(); }
         }
 
-        /// <summary>J7 trên tab BN: chọn dòng, chọn BS/KTV từ danh sách, giờ CĐ chặn lưu, lưu vào HIS, HA, bảng BN và đúng dòng lưới</summary>
+        /// <summary>Sửa giờ trên tab BN: chọn dòng, chọn BS/KTV từ danh sách, giờ CĐ chặn lưu, lưu vào HIS, HA, bảng BN và đúng dòng lưới</summary>
         [Fact]
-        public void J7_sua_gio_bn_luu_dung_dong()
+        public void sua_gio_bn_luu_dung_dong()
         {
             try
             {

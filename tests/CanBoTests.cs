@@ -9,7 +9,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>Tab kiểm tra cán bộ: J5 xem và kiểm tra dịch vụ một cán bộ trong ngày, J7 sửa giờ ("CB")</summary>
+    /// <summary>Tab kiểm tra cán bộ: xem và kiểm tra dịch vụ một cán bộ trong ngày, sửa giờ ("CB")</summary>
     public class CanBoTests
     {
         public CanBoTests() { BatDau(); MoKhoa(); }
@@ -79,9 +79,9 @@ namespace Xem_gio.Tests
         }
 
 
-        /// <summary>J5: khoa → cán bộ → ngày → Xem → Kiểm tra; bốn cặp bat_loi_trung, cặp không tính, ghi chú đồng thời</summary>
+        /// <summary>Khoa → cán bộ → ngày → Xem → Kiểm tra; bốn cặp bat_loi_trung, cặp không tính, ghi chú đồng thời</summary>
         [Fact]
-        public void J5_xem_va_kiem_tra_trung_gio_can_bo()
+        public void xem_va_kiem_tra_trung_gio_can_bo()
         {
             Assert.Empty(Xem("K01", "1001"));
             Assert.Equal("K01", Chay(() => O<Label>("lbl_makk_cb").Text));
@@ -131,9 +131,9 @@ namespace Xem_gio.Tests
             Assert.Equal("Tổng: 3", Tong());
         }
 
-        /// <summary>J7: chọn dòng, đổi bác sĩ và giờ, lưu vào HIS, dsbn, bảng theo máy và lưới; lỗi E005</summary>
+        /// <summary>Chọn dòng, đổi bác sĩ và giờ, lưu vào HIS, dsbn, bảng theo máy và lưới; lỗi E005</summary>
         [Fact]
-        public void J7_sua_gio_can_bo_luu_HIS_bang_may_va_luoi()
+        public void sua_gio_can_bo_luu_HIS_bang_may_va_luoi()
         {
             Xem("K01", "1001");
             string bang = BangTheoMay();

@@ -7,7 +7,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>J10 đổi người thực hiện: tìm người cũ và mới, nạp dịch vụ của ngày, chuyển sang mã mới (HIS 3.0 và 6.0)</summary>
+    /// <summary>Đổi người thực hiện: tìm người cũ và mới, nạp dịch vụ của ngày, chuyển sang mã mới (HIS 3.0 và 6.0)</summary>
     public class DoiNguoiTests
     {
         public DoiNguoiTests() { BatDau(); MoKhoa(); }
@@ -28,7 +28,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J10_tim_nguoi_nap_ngay_va_doi_ca_bac_si_lan_ky_thuat_vien()
+        public void tim_nguoi_nap_ngay_va_doi_ca_bac_si_lan_ky_thuat_vien()
         {
             try
             {
@@ -54,7 +54,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J10_dong_loi_khong_chan_dong_sau_va_nap_lai_sau_loi()
+        public void dong_loi_khong_chan_dong_sau_va_nap_lai_sau_loi()
         {
             Sql("HIS_ST", "ALTER TABLE dalam ADD CONSTRAINT ck_tam CHECK (idtt <> 'ID030' OR manv <> '38710')");
             try
@@ -89,7 +89,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J10_thieu_ma_cu_hoac_ma_moi_thi_bao()
+        public void thieu_ma_cu_hoac_ma_moi_thi_bao()
         {
             Dat("", "", "03/12/2026");
             Bam("btn_nap_ds_lam");
@@ -98,7 +98,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J10_phien_ban_6_0_doi_trong_ketquacls()
+        public void phien_ban_6_0_doi_trong_ketquacls()
         {
             MoKhoa("6.0", "HIS_V6");
             try

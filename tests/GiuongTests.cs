@@ -7,7 +7,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>J11 giường của khoa trong ngày: giường trùng, số thẻ, giường trống</summary>
+    /// <summary>Giường của khoa trong ngày: giường trùng, số thẻ, giường trống</summary>
     public class GiuongTests
     {
         public GiuongTests() { BatDau(); MoKhoa(); }
@@ -28,7 +28,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J11_chon_khoa_nap_giuong_ngay_01_12()
+        public void chon_khoa_nap_giuong_ngay_01_12()
         {
             // Lần nạp khoa đầu lỗi (không có bảng xếp giường): báo, lần bấm sau nạp lại được
             Chay(() => { form.load_dskhoa_giuong = 0; O<ComboBox>("cbo_khoa_xep_giuong").Items.Clear(); });
@@ -47,7 +47,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J11_giuong_trung_so_the_vien_phi_va_ngay_truoc_khi_nam()
+        public void giuong_trung_so_the_vien_phi_va_ngay_truoc_khi_nam()
         {
             Chay(() => O<Label>("label_ma_kk_giuong").Text = "K02");
             List<string[]> ds = NapGiuong(new DateTime(2026, 12, 1));

@@ -8,7 +8,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>Tab kiểm tra hàng ngày: J3 nạp, J4 kiểm tra và lọc lỗi, J7 sửa giờ ("HN")</summary>
+    /// <summary>Tab kiểm tra hàng ngày: nạp, kiểm tra và lọc lỗi, sửa giờ ("HN")</summary>
     public class HangNgayTests
     {
         public HangNgayTests() { BatDau(); MoKhoa(); }
@@ -61,9 +61,9 @@ namespace Xem_gio.Tests
         static readonly string[] thanh_cong = { "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không", "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không",
             "CẢNH BÁO CẬP NHẬT|Bạn có chắc cập nhật lại giờ không", "THÔNG BÁO!!!|CẬP NHẬT THÔNG TIN THÀNH CÔNG." };
 
-        /// <summary>J3: nạp ngày 01/12/2026 đưa 16 dịch vụ có nhóm (khác nhóm 1) vào bảng theo máy và lưới, theo giờ bắt đầu</summary>
+        /// <summary>Nạp ngày 01/12/2026 đưa 16 dịch vụ có nhóm (khác nhóm 1) vào bảng theo máy và lưới, theo giờ bắt đầu</summary>
         [Fact]
-        public void J3_nap_ngay_dua_dich_vu_vao_bang_va_luoi()
+        public void nap_ngay_dua_dich_vu_vao_bang_va_luoi()
         {
             Chay(() => O<RichTextBox>("richTextBox_sql").Text = "");
             Assert.Empty(Nap("01/12/2026"));
@@ -93,9 +93,9 @@ namespace Xem_gio.Tests
             Assert.Empty(Luoi());
         }
 
-        /// <summary>J4: nút Kiểm tra báo số lỗi, OK thì lưới chỉ còn các dòng có lỗi</summary>
+        /// <summary>Nút Kiểm tra báo số lỗi, OK thì lưới chỉ còn các dòng có lỗi</summary>
         [Fact]
-        public void J4_kiem_tra_bao_so_loi_va_loc_loi()
+        public void kiem_tra_bao_so_loi_va_loc_loi()
         {
             Nap("01/12/2026");
             Bam("btn_kiem_tra_ngay");
@@ -157,9 +157,9 @@ namespace Xem_gio.Tests
             finally { Chay(() => O<ComboBox>("cbo_khoa_all").Text = ""); }
         }
 
-        /// <summary>J7: bấm đầu dòng điền ô sửa, chọn BS/KTV từ danh sách, lưu vào dalam, dsbn (HA), bảng theo máy và đúng dòng lưới đã sửa</summary>
+        /// <summary>Bấm đầu dòng điền ô sửa, chọn BS/KTV từ danh sách, lưu vào dalam, dsbn (HA), bảng theo máy và đúng dòng lưới đã sửa</summary>
         [Fact]
-        public void J7_sua_dong_luu_vao_HIS_bang_va_dung_dong_luoi()
+        public void sua_dong_luu_vao_HIS_bang_va_dung_dong_luoi()
         {
             Nap("01/12/2026");
             int d = ChonDong("ID009");

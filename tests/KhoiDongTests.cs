@@ -9,20 +9,20 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>J1 khởi động, J2 thiết lập kết nối, J13 cập nhật phiên bản</summary>
+    /// <summary>Khởi động, thiết lập kết nối, cập nhật phiên bản</summary>
     public class KhoiDongTests
     {
         public KhoiDongTests() { BatDau(); }
 
         [Fact]
-        public void J1_khong_co_config_bao_loi_va_mo_tab_cau_hinh()
+        public void khong_co_config_bao_loi_va_mo_tab_cau_hinh()
         {
             Assert.Contains(thong_bao_khoi_dong, t => t.Contains("Lỗi config. Thông tin config trống."));
             Assert.Equal(2, tab_khoi_dong);
         }
 
         [Fact]
-        public void J1_nap_config_doc_CAUHINH_va_dung_o_cong_ban_quyen()
+        public void nap_config_doc_CAUHINH_va_dung_o_cong_ban_quyen()
         {
             Chay(() => { form.Connection_his = null; form.load_dskhoa = 0; form.mo_btn(); });
             NapCauHinh();
@@ -38,7 +38,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J2_kiem_tra_dang_nhap_liet_ke_co_so_du_lieu_va_luu_config()
+        public void kiem_tra_dang_nhap_liet_ke_co_so_du_lieu_va_luu_config()
         {
             NapCauHinh();
             LayThongBao();
@@ -65,7 +65,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J13_co_phien_ban_moi_thi_hoi_cap_nhat_va_Cancel_chay_tiep()
+        public void co_phien_ban_moi_thi_hoi_cap_nhat_va_Cancel_chay_tiep()
         {
             GhiUpdateXml("26.01.01.01");
             try

@@ -7,7 +7,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>J8 lịch khám trong ngày theo bác sĩ và các luật trùng giờ khám</summary>
+    /// <summary>Lịch khám trong ngày theo bác sĩ và các luật trùng giờ khám</summary>
     public class LichKhamTests
     {
         public LichKhamTests() { BatDau(); MoKhoa(); }
@@ -35,7 +35,7 @@ namespace Xem_gio.Tests
         static Dictionary<string, string> KetQua(List<string[]> ds) { return ds.ToDictionary(d => d[1], d => d[5]); }
 
         [Fact]
-        public void J8_chon_tab_chon_bac_si_xem_lich_kham()
+        public void chon_tab_chon_bac_si_xem_lich_kham()
         {
             ChonTab(); ChonTab();
             Assert.Equal(3, Chay(() => O<ComboBox>("cbo_dang_sap_xep").SelectedIndex));
@@ -52,7 +52,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J8_luat_trung_gio_OK_khong_gio_ra_va_thu_tu_sap_xep()
+        public void luat_trung_gio_OK_khong_gio_ra_va_thu_tu_sap_xep()
         {
             Chay(() => O<TextBox>("txt_ma_bs_kb").Text = "");
             List<string[]> ds = Xem("Ngày giờ kết thúc khám");
@@ -67,7 +67,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J8_gio_ra_vien_noi_tru_va_bang_ra_vien_khong_co()
+        public void gio_ra_vien_noi_tru_va_bang_ra_vien_khong_co()
         {
             Chay(() => O<TextBox>("txt_ma_bs_kb").Text = "");
             try
@@ -97,7 +97,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J8_his_6_0_lich_kham_va_trung_gio()
+        public void his_6_0_lich_kham_va_trung_gio()
         {
             try
             {

@@ -6,7 +6,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>J9 xem lỗi 4750: nạp DS_HS_LOI theo ngày/tháng, khoa, nội dung, chưa xử lý; xem, copy mã, bỏ lỗi</summary>
+    /// <summary>Xem lỗi 4750: nạp DS_HS_LOI theo ngày/tháng, khoa, nội dung, chưa xử lý; xem, copy mã, bỏ lỗi</summary>
     public class LoiTests
     {
         public LoiTests() { BatDau(); MoKhoa(); }
@@ -36,7 +36,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J9_nap_loi_theo_ngay_chon_dong_roi_bo_loi()
+        public void nap_loi_theo_ngay_chon_dong_roi_bo_loi()
         {
             try
             {
@@ -58,7 +58,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J9_xem_theo_ngay_va_theo_thang()
+        public void xem_theo_ngay_va_theo_thang()
         {
             Assert.Equal("2600000103,2600000104", Nap("02/12/2026"));
             Assert.Equal("Ngày thanh toán|True|False", Chay(() => O<Label>("label105").Text + "|" + O<DateTimePicker>("dateTimePicker_ngay_log_4750").Visible + "|" + O<ComboBox>("cbo_thang_xem").Visible));
@@ -69,7 +69,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J9_loc_theo_khoa_noi_dung_va_chua_xu_ly()
+        public void loc_theo_khoa_noi_dung_va_chua_xu_ly()
         {
             Assert.Equal("2600000101,2600000103", Nap("12/2026", "Khoa Nội"));
             Assert.Equal("Khoa Nội ", Chay(() => O<Label>("label_ten_khoa").Text));
@@ -80,7 +80,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J9_copy_danh_sach_ma_lk_khi_co_tu_hai_dong()
+        public void copy_danh_sach_ma_lk_khi_co_tu_hai_dong()
         {
             Nap("12/2026");
             Chay(() => Clipboard.SetText("truoc"));

@@ -5,7 +5,7 @@ using static Xem_gio.Tests.ChuongTrinh;
 
 namespace Xem_gio.Tests
 {
-    /// <summary>J12 câu trả lời của cổng BHXH: kiểm tra thẻ (KQ_thong_tin_the) và lịch sử KCB (KQ_lich_su_kcb)</summary>
+    /// <summary>Câu trả lời của cổng BHXH: kiểm tra thẻ (KQ_thong_tin_the) và lịch sử KCB (KQ_lich_su_kcb)</summary>
     public class TheBhytTests
     {
         public TheBhytTests() { BatDau(); MoKhoa(); }
@@ -30,14 +30,14 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J12_the_dung_thong_tin_khong_canh_bao()
+        public void the_dung_thong_tin_khong_canh_bao()
         {
             Assert.Equal("Kết quả: |Thẻ còn giá trị sử dụng", KiemTra(The()));
             Assert.Empty(LayThongBao());
         }
 
         [Fact]
-        public void J12_sai_ho_ten_va_han_the_deu_bao_tru_khi_laytt_1()
+        public void sai_ho_ten_va_han_the_deu_bao_tru_khi_laytt_1()
         {
             string sai = The(ten: "Nguyễn Văn Hưng", tu: "01/02/2026", den: "30/06/2026");
             Assert.Equal("Kết quả: Sai họ tên. Sai hạn thẻ từ. Sai hạn thẻ đến. |Thẻ còn giá trị sử dụng", KiemTra(sai));
@@ -48,7 +48,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J12_ma_050_bo_qua_ma_khac_000_hien_tom_tat_the()
+        public void ma_050_bo_qua_ma_khac_000_hien_tom_tat_the()
         {
             Assert.Equal("|", KiemTra(The("050", "Nguyễn Văn Hưng")));
             Assert.Empty(LayThongBao());
@@ -57,7 +57,7 @@ namespace Xem_gio.Tests
         }
 
         [Fact]
-        public void J12_lich_su_kcb_hai_ho_so_vao_ca_hai_luoi()
+        public void lich_su_kcb_hai_ho_so_vao_ca_hai_luoi()
         {
             string tra_loi = "{\"maKetQua\":\"000\",\"dsLichSuKCB2018\":["
                 + "{\"maHoSo\":\"HS1\",\"maCSKCB\":\"79001\",\"ngayVao\":\"202611010800\",\"ngayRa\":\"202611051030\",\"tenBenh\":\"Viêm phổi\",\"tinhTrang\":\"1\",\"kqDieuTri\":\"2\",\"lyDoVV\":\"3\"},"
