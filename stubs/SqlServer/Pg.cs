@@ -6,7 +6,7 @@ using Npgsql;
 sealed class Col
 {
     public string Name;
-    public char T;          // i int, l bigint, d decimal, f float, b bit, t datetime, s nvarchar (Len chars, 0 = MAX)
+    public char Type;       // i int, l bigint, d decimal, f float, b bit, t datetime, s nvarchar (Len chars, 0 = MAX)
     public int Len;
     public byte Prec, Scale;
 }
@@ -95,13 +95,13 @@ static class Pg
             n = n == "?column?" ? "" : st.Names != null && st.Names.TryGetValue(n, out var orig) ? orig : n;
             var ft = r.GetFieldType(i);
             var col = res.Cols[i] = new Col { Name = n };
-            if (ft == typeof(int) || ft == typeof(short)) col.T = 'i';
-            else if (ft == typeof(long)) col.T = 'l';
-            else if (ft == typeof(decimal)) { col.T = 'd'; col.Prec = (byte)(schema[i].NumericPrecision ?? 0); col.Scale = (byte)(schema[i].NumericScale ?? 0); }
-            else if (ft == typeof(double) || ft == typeof(float)) col.T = 'f';
-            else if (ft == typeof(bool)) col.T = 'b';
-            else if (ft == typeof(DateTime) || ft == typeof(DateOnly)) col.T = 't';
-            else { col.T = 's'; col.Len = ft == typeof(string) && schema[i].ColumnSize is int z and > 0 and <= 4000 ? z : 0; }
+            if (ft == typeof(int) || ft == typeof(short)) col.Type = 'i';
+            else if (ft == typeof(long)) col.Type = 'l';
+            else if (ft == typeof(decimal)) { col.Type = 'd'; col.Prec = (byte)(schema[i].NumericPrecision ?? 0); col.Scale = (byte)(schema[i].NumericScale ?? 0); }
+            else if (ft == typeof(double) || ft == typeof(float)) col.Type = 'f';
+            else if (ft == typeof(bool)) col.Type = 'b';
+            else if (ft == typeof(DateTime) || ft == typeof(DateOnly)) col.Type = 't';
+            else { col.Type = 's'; col.Len = ft == typeof(string) && schema[i].ColumnSize is int z and > 0 and <= 4000 ? z : 0; }
         }
         while (r.Read())
         {
@@ -111,16 +111,16 @@ static class Pg
                 object v = r.IsDBNull(i) ? null : r.GetValue(i);
                 var col = res.Cols[i];
                 if (v == null) { }
-                else if (col.T == 'i') v = Convert.ToInt32(v);
-                else if (col.T == 'f') v = Convert.ToDouble(v);
+                else if (col.Type == 'i') v = Convert.ToInt32(v);
+                else if (col.Type == 'f') v = Convert.ToDouble(v);
                 else if (v is DateOnly dd) v = dd.ToDateTime(TimeOnly.MinValue);
-                else if (col.T == 's' && v is not string) v = v is TimeSpan ts ? ts.ToString(@"hh\:mm\:ss") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
-                if (col.T == 'd' && v != null && col.Prec == 0) col.Scale = Math.Max(col.Scale, (byte)((decimal.GetBits((decimal)v)[3] >> 16) & 0xFF));
+                else if (col.Type == 's' && v is not string) v = v is TimeSpan ts ? ts.ToString(@"hh\:mm\:ss") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+                if (col.Type == 'd' && v != null && col.Prec == 0) col.Scale = Math.Max(col.Scale, (byte)((decimal.GetBits((decimal)v)[3] >> 16) & 0xFF));
                 row[i] = v;
             }
             res.Rows.Add(row);
         }
-        foreach (var col in res.Cols) if (col.T == 'd' && col.Prec == 0) col.Prec = 38;
+        foreach (var col in res.Cols) if (col.Type == 'd' && col.Prec == 0) col.Prec = 38;
         res.Affected = res.Rows.Count;
         return res;
     }

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server, for this project's tests and local runs only (not shipped).
-// Rewriter: turns the T-SQL that the program sends (and the project's T-SQL files) into
+// Rewriter: turns the Token-SQL that the program sends (and the project's Token-SQL files) into
 // PostgreSQL, one statement at a time, at the level of tokens. Only what the program uses.
 using System.Globalization;
 using System.Text;
@@ -22,8 +22,8 @@ sealed class PgStmt
 
 static class Rewriter
 {
-    enum K { Id, Str, Num, Kw, Op, P }
-    sealed class T { public K K; public string S; public T(K k, string s) { K = k; S = s; } }
+    enum TokenKind { Id, Str, Num, Kw, Op, P }
+    sealed class Token { public TokenKind Kind; public string Text; public Token(TokenKind kind, string text) { Kind = kind; Text = text; } }
 
     static readonly string[] TypeNames = { "int", "integer", "bigint", "smallint", "tinyint", "bit", "decimal", "numeric",
         "float", "real", "money", "smallmoney", "datetime", "datetime2", "smalldatetime", "date", "time", "datetimeoffset",
@@ -52,9 +52,9 @@ static class Rewriter
         return list;
     }
 
-    static List<T> Lex(TSqlStatement st, IDictionary<string, object> args, out Dictionary<string, string> names)
+    static List<Token> Lex(TSqlStatement st, IDictionary<string, object> args, out Dictionary<string, string> names)
     {
-        var r = new List<T>();
+        var r = new List<Token>();
         names = new Dictionary<string, string>();
         var aliases = new List<string>();
         for (int i = st.FirstTokenIndex; i <= st.LastTokenIndex; i++)
@@ -67,58 +67,58 @@ static class Rewriter
                 case TSqlTokenType.Semicolon: case TSqlTokenType.EndOfFile:
                     continue;
                 case TSqlTokenType.Identifier:
-                    r.Add(x.ToUpperInvariant() is "CAST" or "TEXTIMAGE_ON" ? new T(K.Kw, x.ToUpperInvariant()) : new T(K.Id, x)); break;
+                    r.Add(x.ToUpperInvariant() is "CAST" or "TEXTIMAGE_ON" ? new Token(TokenKind.Kw, x.ToUpperInvariant()) : new Token(TokenKind.Id, x)); break;
                 case TSqlTokenType.QuotedIdentifier:
-                    r.Add(new T(K.Id, x[0] == '[' ? x[1..^1].Replace("]]", "]") : x[1..^1].Replace("\"\"", "\""))); break;
-                case TSqlTokenType.AsciiStringLiteral: r.Add(new T(K.Str, x[1..^1].Replace("''", "'"))); break;
-                case TSqlTokenType.UnicodeStringLiteral: r.Add(new T(K.Str, x[2..^1].Replace("''", "'"))); break;
+                    r.Add(new Token(TokenKind.Id, x[0] == '[' ? x[1..^1].Replace("]]", "]") : x[1..^1].Replace("\"\"", "\""))); break;
+                case TSqlTokenType.AsciiStringLiteral: r.Add(new Token(TokenKind.Str, x[1..^1].Replace("''", "'"))); break;
+                case TSqlTokenType.UnicodeStringLiteral: r.Add(new Token(TokenKind.Str, x[2..^1].Replace("''", "'"))); break;
                 case TSqlTokenType.Integer: case TSqlTokenType.Numeric: case TSqlTokenType.Real: case TSqlTokenType.Money:
-                    r.Add(new T(K.Num, x)); break;
+                    r.Add(new Token(TokenKind.Num, x)); break;
                 case TSqlTokenType.Variable: r.Add(Arg(x, args)); break;
                 case TSqlTokenType.LessThan: case TSqlTokenType.GreaterThan: case TSqlTokenType.EqualsSign: case TSqlTokenType.Bang:
-                    if (r.Count > 0 && r[^1].K == K.Op) r[^1].S += x; else r.Add(new T(K.Op, x));
+                    if (r.Count > 0 && r[^1].Kind == TokenKind.Op) r[^1].Text += x; else r.Add(new Token(TokenKind.Op, x));
                     break;
                 default:
-                    r.Add(char.IsLetter(x[0]) || x[0] == '_' ? new T(K.Kw, x.ToUpperInvariant()) : new T(K.P, x)); break;
+                    r.Add(char.IsLetter(x[0]) || x[0] == '_' ? new Token(TokenKind.Kw, x.ToUpperInvariant()) : new Token(TokenKind.P, x)); break;
             }
-            if (r[^1].K == K.Id) names.TryAdd(r[^1].S.ToLowerInvariant(), r[^1].S);
+            if (r[^1].Kind == TokenKind.Id) names.TryAdd(r[^1].Text.ToLowerInvariant(), r[^1].Text);
             // aliases: "AS name", "expr name", "'' 'name'", "''name"
-            if (r.Count > 1 && (r[^1].K == K.Id || r[^1].K == K.Str) && (r[^2].S == "AS" && r[^2].K == K.Kw || r[^2].K == K.Str))
-                aliases.Add(r[^1].S);
+            if (r.Count > 1 && (r[^1].Kind == TokenKind.Id || r[^1].Kind == TokenKind.Str) && (r[^2].Text == "AS" && r[^2].Kind == TokenKind.Kw || r[^2].Kind == TokenKind.Str))
+                aliases.Add(r[^1].Text);
         }
         foreach (var a in aliases) names[a.ToLowerInvariant()] = a;
-        foreach (var t in r) if (t.K == K.Op && t.S == "!=") t.S = "<>";
+        foreach (var t in r) if (t.Kind == TokenKind.Op && t.Text == "!=") t.Text = "<>";
         return r;
     }
 
-    static T Arg(string name, IDictionary<string, object> args)
+    static Token Arg(string name, IDictionary<string, object> args)
     {
         if (args == null || !args.TryGetValue(name, out var v))
             throw new TsqlError(137, "Must declare the scalar variable \"" + name + "\".");
         switch (v)
         {
-            case null: case DBNull: return new T(K.Kw, "NULL");
-            case string s: return new T(K.Str, s);
-            case bool b: return new T(K.Num, b ? "1" : "0");
-            case DateTime d: return new T(K.Kw, "TIMESTAMP " + Lit(d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)));
-            case byte[] bs: return new T(K.Str, "\\x" + Convert.ToHexString(bs));
-            case IFormattable f when v is not Guid: return new T(K.Num, f.ToString(null, CultureInfo.InvariantCulture));
-            default: return new T(K.Str, v.ToString());
+            case null: case DBNull: return new Token(TokenKind.Kw, "NULL");
+            case string s: return new Token(TokenKind.Str, s);
+            case bool b: return new Token(TokenKind.Num, b ? "1" : "0");
+            case DateTime d: return new Token(TokenKind.Kw, "TIMESTAMP " + Lit(d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)));
+            case byte[] bs: return new Token(TokenKind.Str, "\\x" + Convert.ToHexString(bs));
+            case IFormattable f when v is not Guid: return new Token(TokenKind.Num, f.ToString(null, CultureInfo.InvariantCulture));
+            default: return new Token(TokenKind.Str, v.ToString());
         }
     }
 
-    static PgStmt One(List<T> t)
+    static PgStmt One(List<Token> t)
     {
-        string first = t[0].K == K.Kw ? t[0].S : "";
-        string second = t.Count > 1 ? t[1].S.ToUpperInvariant() : "";
+        string first = t[0].Kind == TokenKind.Kw ? t[0].Text : "";
+        string second = t.Count > 1 ? t[1].Text.ToUpperInvariant() : "";
         if (first == "SET" && second == "IDENTITY_INSERT")
         {
             // explicit values go into identity columns anyway (GENERATED BY DEFAULT); at OFF the
             // sequence is moved past the largest value, as SQL Server does.
-            if (t[^1].S != "OFF") return null;
+            if (t[^1].Text != "OFF") return null;
             int i = 2;
-            if (t[i].K == K.Id && t[i].S.ToLowerInvariant() == "dbo" && t[i + 1].S == ".") i += 2;
-            return new PgStmt { Sql = "SELECT xg_fix_identity(" + Lit(QI(t[i].S)) + ")", Silent = true };
+            if (t[i].Kind == TokenKind.Id && t[i].Text.ToLowerInvariant() == "dbo" && t[i + 1].Text == ".") i += 2;
+            return new PgStmt { Sql = "SELECT xg_fix_identity(" + Lit(QI(t[i].Text)) + ")", Silent = true };
         }
         if (first is "SET" or "USE" or "PRINT" or "DBCC" or "GO" || (first is "CREATE" or "ALTER") && second == "DATABASE")
             return null;
@@ -133,11 +133,11 @@ static class Rewriter
 
     sealed class Emitter
     {
-        public List<T> t;
+        public List<Token> t;
         public string kind;
 
-        bool Is(int i, string s) => i >= 0 && i < t.Count && t[i].K != K.Str && t[i].K != K.Id && t[i].S == s;
-        bool IsId(int i, string lower) => i >= 0 && i < t.Count && t[i].K == K.Id && t[i].S.ToLowerInvariant() == lower;
+        bool Is(int i, string s) => i >= 0 && i < t.Count && t[i].Kind != TokenKind.Str && t[i].Kind != TokenKind.Id && t[i].Text == s;
+        bool IsId(int i, string lower) => i >= 0 && i < t.Count && t[i].Kind == TokenKind.Id && t[i].Text.ToLowerInvariant() == lower;
 
         int Match(int open)
         {
@@ -165,16 +165,16 @@ static class Rewriter
             return r;
         }
 
-        // T-SQL type at i (name plus optional (n) / (p,s) / (MAX)) -> PostgreSQL type; end = index after it
+        // Token-SQL type at i (name plus optional (n) / (p,s) / (MAX)) -> PostgreSQL type; end = index after it
         string MapType(int i, out int end)
         {
-            string n = t[i].S.ToLowerInvariant();
+            string n = t[i].Text.ToLowerInvariant();
             end = i + 1;
             var a = new List<string>();
             if (Is(end, "("))
             {
                 int c = Match(end);
-                for (int j = end + 1; j < c; j++) if (!Is(j, ",")) a.Add(t[j].S.ToLowerInvariant());
+                for (int j = end + 1; j < c; j++) if (!Is(j, ",")) a.Add(t[j].Text.ToLowerInvariant());
                 end = c + 1;
             }
             bool max = a.Count > 0 && a[0] == "max";
@@ -220,8 +220,8 @@ static class Rewriter
             for (int i = a; i < b; i++)
             {
                 var x = t[i];
-                string u = x.S;
-                if (x.K == K.P)
+                string u = x.Text;
+                if (x.Kind == TokenKind.P)
                 {
                     if (u == "(") { d++; Add("("); continue; }
                     if (u == ")") { Close(d); d--; if (defaultDepth > d) defaultDepth = -1; Add(")"); continue; }
@@ -233,44 +233,44 @@ static class Rewriter
                     }
                     Add(u); continue;
                 }
-                if (x.K == K.Op) { Add(u); continue; }
-                if (x.K == K.Str)
+                if (x.Kind == TokenKind.Op) { Add(u); continue; }
+                if (x.Kind == TokenKind.Str)
                 {
                     // = and <> ignore trailing spaces in SQL Server: trim the literal being compared
-                    string v = i > a && t[i - 1].K == K.Op && !assign ? u.TrimEnd(' ') : u;
+                    string v = i > a && t[i - 1].Kind == TokenKind.Op && !assign ? u.TrimEnd(' ') : u;
                     Add(Lit(v));
-                    if (i + 1 < b && (t[i + 1].K == K.Str || t[i + 1].K == K.Id && !Is(i + 2, "(") && !Is(i + 2, ".")))
-                    { Add("AS " + QI(t[i + 1].S)); i++; }
+                    if (i + 1 < b && (t[i + 1].Kind == TokenKind.Str || t[i + 1].Kind == TokenKind.Id && !Is(i + 2, "(") && !Is(i + 2, ".")))
+                    { Add("AS " + QI(t[i + 1].Text)); i++; }
                     continue;
                 }
-                if (x.K == K.Num)
+                if (x.Kind == TokenKind.Num)
                 {
                     // a bare number compared with / assigned to / inserted into a column goes as an
                     // untyped literal, so that PostgreSQL converts it to the column's type (bit -> boolean)
                     bool arith(int j) => Is(j, "+") || Is(j, "-") || Is(j, "*") || Is(j, "/") || Is(j, "%");
-                    bool q = i > a && (t[i - 1].K == K.Op || Is(i - 1, "DEFAULT")) && !arith(i + 1);
+                    bool q = i > a && (t[i - 1].Kind == TokenKind.Op || Is(i - 1, "DEFAULT")) && !arith(i + 1);
                     q |= valuesDepth >= 0 && d == valuesDepth + 1 && (Is(i - 1, "(") || Is(i - 1, ",")) && (Is(i + 1, ")") || Is(i + 1, ","));
                     q |= defaultDepth >= 0 && Is(i - 1, "(") && Is(i + 1, ")");
                     Add(q ? Lit(u) : u);
                     continue;
                 }
-                if (x.K == K.Id)
+                if (x.Kind == TokenKind.Id)
                 {
                     string l = u.ToLowerInvariant();
                     if (l == "dbo" && Is(i + 1, ".")) { i++; continue; }
                     if (l is "master" or "sys" or "sysdatabases")
                     {
                         int j = i; var sb = new StringBuilder(l);
-                        while (j + 2 < b && Is(j + 1, ".") && (t[j + 2].K == K.Id || Is(j + 2, "."))) { j++; if (t[j + 1].K == K.Id) { j++; sb.Append('.').Append(t[j].S.ToLowerInvariant()); } }
+                        while (j + 2 < b && Is(j + 1, ".") && (t[j + 2].Kind == TokenKind.Id || Is(j + 2, "."))) { j++; if (t[j + 1].Kind == TokenKind.Id) { j++; sb.Append('.').Append(t[j].Text.ToLowerInvariant()); } }
                         string full = sb.ToString();
                         if (full.EndsWith("sysdatabases") || full.EndsWith("sys.databases"))
                         {
                             Add("(SELECT CASE WHEN lower(shobj_description(oid, 'pg_database')) = datname THEN shobj_description(oid, 'pg_database') ELSE datname::text END AS name, oid::int AS database_id FROM pg_database WHERE NOT datistemplate)");
-                            if (j + 1 >= b || t[j + 1].K != K.Id && !Is(j + 1, "AS")) Add("AS sysdatabases");
+                            if (j + 1 >= b || t[j + 1].Kind != TokenKind.Id && !Is(j + 1, "AS")) Add("AS sysdatabases");
                             i = j; continue;
                         }
                     }
-                    if (ddl && i > 0 && t[i - 1].K == K.Id && Array.IndexOf(TypeNames, l) >= 0)
+                    if (ddl && i > 0 && t[i - 1].Kind == TokenKind.Id && Array.IndexOf(TypeNames, l) >= 0)
                     { Add(MapType(i, out int end)); i = end - 1; continue; }
                     if (Is(i + 1, "(") && !(Is(i - 1, ".") || Is(i - 1, "INTO") || Is(i - 1, "TABLE") || Is(i - 1, "REFERENCES") || Is(i - 1, "ON") || Is(i - 1, "INSERT")))
                     {
@@ -289,7 +289,7 @@ static class Rewriter
                     case "LIKE": Add("ILIKE"); continue;
                     case "TOP":
                         if (Is(i + 1, "(")) { int c = Match(i + 1); limit[d] = Run(i + 2, c); i = c; }
-                        else { limit[d] = t[i + 1].S; i++; }
+                        else { limit[d] = t[i + 1].Text; i++; }
                         if (Is(i + 1, "PERCENT")) i++;
                         if (Is(i + 1, "WITH") && Is(i + 2, "TIES")) i += 2;
                         continue;
@@ -312,7 +312,7 @@ static class Rewriter
                     case "COLLATE": i++; continue;
                     case "TEXTIMAGE_ON": i++; continue;
                     case "ON" when ddl && (IsId(i + 1, "primary") || Is(i + 1, "PRIMARY")): i++; continue;
-                    case "AS" when i + 1 < b && t[i + 1].K == K.Str: Add("AS " + QI(t[i + 1].S)); i++; continue;
+                    case "AS" when i + 1 < b && t[i + 1].Kind == TokenKind.Str: Add("AS " + QI(t[i + 1].Text)); i++; continue;
                     case "SET": if (kind == "UPDATE" && d == 0) assign = true; break;
                     case "WHERE": case "FROM": if (d == 0) assign = false; break;
                     case "VALUES": valuesDepth = d; break;
@@ -335,7 +335,7 @@ static class Rewriter
         {
             var g = Args(open, close);
             if (g.Count < 2) throw new TsqlError(102, "Incorrect syntax near 'CONVERT'.");
-            string ty = t[g[0].Item1].S.ToLowerInvariant();
+            string ty = t[g[0].Item1].Text.ToLowerInvariant();
             string type = MapType(g[0].Item1, out _);
             string expr = Run(g[1].Item1, g[1].Item2);
             string style = g.Count > 2 ? Run(g[2].Item1, g[2].Item2).Trim('\'') : null;

@@ -36,8 +36,8 @@ sealed class TdsSession
                     case 0x10: if (!Login(m)) return; break;
                     case 0x01: if (!Execute(Encoding.Unicode.GetString(m, Headers(m), m.Length - Headers(m)), null, false)) return; break;
                     case 0x03: if (!Rpc(m)) return; break;
-                    case 0x06: { var w = new W(); w.Done(0xFD, 0x20, 0, 0); Send(w.ToArray()); break; }
-                    default: { var w = new W(); w.Error(50000, 16, "Request type " + type + " is not supported by the stand-in."); w.Done(0xFD, 2, 0, 0); Send(w.ToArray()); break; }
+                    case 0x06: { var w = new TdsWriter(); w.Done(0xFD, 0x20, 0, 0); Send(w.ToArray()); break; }
+                    default: { var w = new TdsWriter(); w.Error(50000, 16, "Request type " + type + " is not supported by the stand-in."); w.Done(0xFD, 2, 0, 0); Send(w.ToArray()); break; }
                 }
             }
         }
@@ -107,7 +107,7 @@ sealed class TdsSession
             int b = m[BitConverter.ToUInt16(m, 44) + i] ^ 0xA5;
             pw[i] = (byte)((b << 4 | b >> 4) & 0xFF);
         }
-        var w = new W();
+        var w = new TdsWriter();
         try
         {
             pg = Pg.Open(pgBase, user, Encoding.Unicode.GetString(pw), db == "" ? "postgres" : db.ToLowerInvariant());
@@ -124,7 +124,7 @@ sealed class TdsSession
         w.EnvChange(1, db == "" ? "master" : db, "master");
         w.U8(0xE3); w.U16(3 + Collation.Length); w.U8(7); w.U8((byte)Collation.Length); w.Bytes(Collation); w.U8(0);
         w.EnvChange(2, "us_english", "");
-        var ack = new W();
+        var ack = new TdsWriter();
         ack.U8(1); ack.Bytes(new byte[] { 0x74, 0, 0, 4 }); ack.BVar("Microsoft SQL Server"); ack.Bytes(new byte[] { 16, 0, 0x10, 0 });
         w.U8(0xAD); w.U16(ack.Length); w.Bytes(ack.ToArray());
         w.EnvChange(4, size.ToString(), packetSize.ToString());
@@ -155,11 +155,11 @@ sealed class TdsSession
         }
         catch (Exception e) when (e is not IOException)
         {
-            var w = new W(); w.Error(8016, 16, "The stand-in could not read the RPC parameters: " + e.Message); w.Done(0xFE, 2, 0, 0); Send(w.ToArray()); return true;
+            var w = new TdsWriter(); w.Error(8016, 16, "The stand-in could not read the RPC parameters: " + e.Message); w.Done(0xFE, 2, 0, 0); Send(w.ToArray()); return true;
         }
         if (!proc.ToLowerInvariant().EndsWith("sp_executesql") || vals.Count == 0 || vals[0].Item2 is not string sql)
         {
-            var w = new W(); w.Error(2812, 16, "Could not find stored procedure '" + proc + "'."); w.Done(0xFE, 2, 0, 0); Send(w.ToArray()); return true;
+            var w = new TdsWriter(); w.Error(2812, 16, "Could not find stored procedure '" + proc + "'."); w.Done(0xFE, 2, 0, 0); Send(w.ToArray()); return true;
         }
         var args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         for (int i = 2; i < vals.Count; i++) args[vals[i].Item1] = vals[i].Item2;
@@ -222,7 +222,7 @@ sealed class TdsSession
     // false when the PostgreSQL connection is lost: the session ends after the answer
     bool Execute(string sql, Dictionary<string, object> args, bool rpc)
     {
-        var w = new W();
+        var w = new TdsWriter();
         byte done = (byte)(rpc ? 0xFF : 0xFD);
         bool failed = false;
         int line = 1;
@@ -253,7 +253,7 @@ sealed class TdsSession
 }
 
 // token writer (little-endian)
-sealed class W
+sealed class TdsWriter
 {
     readonly MemoryStream m = new();
     public int Length => (int)m.Length;
@@ -290,7 +290,7 @@ sealed class W
         foreach (var c in r.Cols)
         {
             U32(0); U16(1);   // user type; flags: nullable
-            switch (c.T)
+            switch (c.Type)
             {
                 case 'i': U8(0x26); U8(4); break;
                 case 'l': U8(0x26); U8(8); break;
@@ -310,12 +310,12 @@ sealed class W
                 var c = r.Cols[i]; var v = row[i];
                 if (v == null)
                 {
-                    if (c.T != 's') U8(0);
+                    if (c.Type != 's') U8(0);
                     else if (c.Len > 0) U16(0xFFFF);
                     else I64(-1);
                     continue;
                 }
-                switch (c.T)
+                switch (c.Type)
                 {
                     case 'i': U8(4); I32((int)v); break;
                     case 'l': U8(8); I64(Convert.ToInt64(v)); break;
