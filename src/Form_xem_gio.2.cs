@@ -38,7 +38,7 @@ namespace Xem_gio
                 // The drop fails when the table does not exist yet, for example on first use, and
                 // that error is ignored so the create step still runs.
                 SqlCommand cmd = new SqlCommand("DROP TABLE temp_gio_kham", Connection_4750);
-                SqlDataReader read = cmd.ExecuteReader();
+                cmd.ExecuteReader();
             }
             catch (Exception) { }
 
@@ -48,7 +48,7 @@ namespace Xem_gio
             try
             {
                 SqlCommand cmd = new SqlCommand(tao_bang, Connection_4750);
-                SqlDataReader read = cmd.ExecuteReader();
+                cmd.ExecuteReader();
             }
             catch (Exception loi)
             {
@@ -86,17 +86,17 @@ namespace Xem_gio
             }
 
             Connection_his.Open();
-            SqlDataAdapter da_ds4750 = new SqlDataAdapter(kiem_tra_lich_kham, Connection_his);
+            SqlDataAdapter da_lich_kham = new SqlDataAdapter(kiem_tra_lich_kham, Connection_his);
             // All four parameters are always added, and each query text uses only the ones it
             // names.
-            da_ds4750.SelectCommand.Parameters.AddWithValue("@manv", txt_ma_bs_kb.Text);
-            da_ds4750.SelectCommand.Parameters.AddWithValue("@ngay", ngay);
-            da_ds4750.SelectCommand.Parameters.AddWithValue("@tungay", ngay6 + " 00:00:00");
-            da_ds4750.SelectCommand.Parameters.AddWithValue("@denngay", ngay6 + " 23:59:59");
-            DataTable dt_ds4570 = new DataTable();
+            da_lich_kham.SelectCommand.Parameters.AddWithValue("@manv", txt_ma_bs_kb.Text);
+            da_lich_kham.SelectCommand.Parameters.AddWithValue("@ngay", ngay);
+            da_lich_kham.SelectCommand.Parameters.AddWithValue("@tungay", ngay6 + " 00:00:00");
+            da_lich_kham.SelectCommand.Parameters.AddWithValue("@denngay", ngay6 + " 23:59:59");
+            DataTable dt_lich_kham = new DataTable();
             // Fill leaves Connection_his open because it was open before the call. That is why it
             // is closed before being reopened below.
-            da_ds4750.Fill(dt_ds4570);
+            da_lich_kham.Fill(dt_lich_kham);
 
             string bang_ra_vien = "";
             if (txt_bang_ra_vien.Text != "" && txt_bang_ra_vien.Text != "thanhtoanrv")
@@ -113,7 +113,7 @@ namespace Xem_gio
                 }
                 catch (Exception) { }
             }
-            foreach (DataRow row in dt_ds4570.Rows)
+            foreach (DataRow row in dt_lich_kham.Rows)
             {
                 string stt = row["STT"].ToString();
                 string makcb = row["makcb"].ToString();
@@ -130,8 +130,8 @@ namespace Xem_gio
 
 
                 // lấy mã phiếu dán viện nếu không có có tìm tiếp thông tin trả về - gán vào cột sophieu
-                SqlCommand read_giosophieu1 = new SqlCommand();
-                SqlDataReader readgiosophieu1;
+                SqlCommand cmd_giosophieu = new SqlCommand();
+                SqlDataReader dr_giosophieu;
                 try
                 {
                     // The earliest-looking prescription row is not guaranteed, because TOP 1 has
@@ -147,17 +147,17 @@ namespace Xem_gio
                         }
                     }
 
-                    read_giosophieu1 = new SqlCommand(kiem_tra_kcb, Connection_his);
-                    read_giosophieu1.Parameters.AddWithValue("@makcb", makcb);
+                    cmd_giosophieu = new SqlCommand(kiem_tra_kcb, Connection_his);
+                    cmd_giosophieu.Parameters.AddWithValue("@makcb", makcb);
                     // This closes the connection left open by the earlier Fill or by the previous
                     // loop pass, so that Open does not throw on an already-open connection.
                     Connection_his.Close();
                     Connection_his.Open();
-                    readgiosophieu1 = read_giosophieu1.ExecuteReader();
-                    if (readgiosophieu1.Read())
+                    dr_giosophieu = cmd_giosophieu.ExecuteReader();
+                    if (dr_giosophieu.Read())
                     {
-                        ngaygiokedon = readgiosophieu1["ngay"].ToString();
-                        sophieu = readgiosophieu1["sophieu"].ToString();
+                        ngaygiokedon = dr_giosophieu["ngay"].ToString();
+                        sophieu = dr_giosophieu["sophieu"].ToString();
                     }
                     Connection_his.Close();
                 }
@@ -182,13 +182,13 @@ namespace Xem_gio
                         }
                     }
 
-                    read_giosophieu1 = new SqlCommand(kiem_tra_kcb, Connection_his);
-                    read_giosophieu1.Parameters.AddWithValue("@makcb", makcb);
+                    cmd_giosophieu = new SqlCommand(kiem_tra_kcb, Connection_his);
+                    cmd_giosophieu.Parameters.AddWithValue("@makcb", makcb);
                     Connection_his.Open();
-                    readgiosophieu1 = read_giosophieu1.ExecuteReader();
-                    if (readgiosophieu1.Read())
+                    dr_giosophieu = cmd_giosophieu.ExecuteReader();
+                    if (dr_giosophieu.Read())
                     {
-                        ngaygiochidinh = readgiosophieu1["gio"].ToString();
+                        ngaygiochidinh = dr_giosophieu["gio"].ToString();
                     }
                     Connection_his.Close();
                 }
@@ -209,13 +209,13 @@ namespace Xem_gio
                     if (chk_rvnt.Checked && cbo_phien_ban_his.Text == "3.0") { kiem_tra_kcb = "SELECT gio FROM raviennt WHERE makcb = @makcb"; }
                     if (chk_rvnt.Checked && cbo_phien_ban_his.Text == "6.0") { kiem_tra_kcb = "SELECT ngay gio FROM dangkyravien WHERE makcb = @makcb"; }
 
-                    read_giosophieu1 = new SqlCommand(kiem_tra_kcb, Connection_his);
-                    read_giosophieu1.Parameters.AddWithValue("@makcb", makcb);
+                    cmd_giosophieu = new SqlCommand(kiem_tra_kcb, Connection_his);
+                    cmd_giosophieu.Parameters.AddWithValue("@makcb", makcb);
                     Connection_his.Open();
-                    readgiosophieu1 = read_giosophieu1.ExecuteReader();
-                    if (readgiosophieu1.Read())
+                    dr_giosophieu = cmd_giosophieu.ExecuteReader();
+                    if (dr_giosophieu.Read())
                     {
-                        ngaygioktkham = readgiosophieu1["gio"].ToString();
+                        ngaygioktkham = dr_giosophieu["gio"].ToString();
                     }
                     Connection_his.Close();
                 }
@@ -237,13 +237,13 @@ namespace Xem_gio
                     kiem_tra_kcb = "SELECT MIN(gio) giobdk FROM thanhtoan WHERE makcb = @makcb";
                     if (cbo_phien_ban_his.Text == "6.0") { kiem_tra_kcb = "SELECT MIN(ngay) giobdk FROM thanhtoan WHERE makcb = @makcb"; }
 
-                    read_giosophieu1 = new SqlCommand(kiem_tra_kcb, Connection_his);
-                    read_giosophieu1.Parameters.AddWithValue("@makcb", makcb);
+                    cmd_giosophieu = new SqlCommand(kiem_tra_kcb, Connection_his);
+                    cmd_giosophieu.Parameters.AddWithValue("@makcb", makcb);
                     Connection_his.Open();
-                    readgiosophieu1 = read_giosophieu1.ExecuteReader();
-                    if (readgiosophieu1.Read())
+                    dr_giosophieu = cmd_giosophieu.ExecuteReader();
+                    if (dr_giosophieu.Read())
                     {
-                        ngaygiobdkham = readgiosophieu1["giobdk"].ToString();
+                        ngaygiobdkham = dr_giosophieu["giobdk"].ToString();
                     }
                     Connection_his.Close();
 
@@ -271,18 +271,18 @@ namespace Xem_gio
                     Connection_4750.Open();
                     try
                     {
-                        SqlCommand cmd8 = new SqlCommand(addrow_kiemtragio, Connection_4750);
-                        cmd8.Parameters.AddWithValue("@stt", stt);
-                        cmd8.Parameters.AddWithValue("@makcb", makcb);
-                        cmd8.Parameters.AddWithValue("@hoten", hoten);
-                        cmd8.Parameters.AddWithValue("@ngaygiobdkham", ngaygiobdkham);
-                        cmd8.Parameters.AddWithValue("@ngaygiochidinh", ngaygiochidinh);
-                        cmd8.Parameters.AddWithValue("@ngaygiokedon", ngaygiokedon);
-                        cmd8.Parameters.AddWithValue("@ngaygioktkham", ngaygioktkham);
-                        cmd8.Parameters.AddWithValue("@sophieu", sophieu);
-                        cmd8.Parameters.AddWithValue("@manv", manv);
-                        cmd8.Parameters.AddWithValue("@tennv", tennv);
-                        cmd8.ExecuteNonQuery();
+                        SqlCommand cmd_them_dong = new SqlCommand(addrow_kiemtragio, Connection_4750);
+                        cmd_them_dong.Parameters.AddWithValue("@stt", stt);
+                        cmd_them_dong.Parameters.AddWithValue("@makcb", makcb);
+                        cmd_them_dong.Parameters.AddWithValue("@hoten", hoten);
+                        cmd_them_dong.Parameters.AddWithValue("@ngaygiobdkham", ngaygiobdkham);
+                        cmd_them_dong.Parameters.AddWithValue("@ngaygiochidinh", ngaygiochidinh);
+                        cmd_them_dong.Parameters.AddWithValue("@ngaygiokedon", ngaygiokedon);
+                        cmd_them_dong.Parameters.AddWithValue("@ngaygioktkham", ngaygioktkham);
+                        cmd_them_dong.Parameters.AddWithValue("@sophieu", sophieu);
+                        cmd_them_dong.Parameters.AddWithValue("@manv", manv);
+                        cmd_them_dong.Parameters.AddWithValue("@tennv", tennv);
+                        cmd_them_dong.ExecuteNonQuery();
                         Connection_4750.Close();
                     }
                     catch (Exception) { }
@@ -319,9 +319,9 @@ namespace Xem_gio
             try
             {
                 SqlDataAdapter da_ds4750_kiemtra = new SqlDataAdapter(select_ket_qua, Connection_4750);
-                DataTable skiemtrra_temp = new DataTable();
-                da_ds4750_kiemtra.Fill(skiemtrra_temp);
-                dataGridView_lich_kham.DataSource = skiemtrra_temp;
+                DataTable dt_kiemtra = new DataTable();
+                da_ds4750_kiemtra.Fill(dt_kiemtra);
+                dataGridView_lich_kham.DataSource = dt_kiemtra;
                 // The check runs on the grid rows after binding, so it uses the displayed sort
                 // order and the grid's column names.
                 kiem_tra_gio_kham();
@@ -364,10 +364,10 @@ namespace Xem_gio
                     DateTime giobdkham = DateTime.Parse(ngaygiobdkham);
                     // If the prescription time is empty or does not parse, this stays at the
                     // current time. The same applies to the end-of-visit time below.
+                    DateTime giokedon = DateTime.Now;
+                    try { giokedon = DateTime.Parse(ngaygiokedon); } catch (Exception) { }
                     DateTime gioktkham = DateTime.Now;
-                    try { gioktkham = DateTime.Parse(ngaygiokedon); } catch (Exception) { }
-                    DateTime gioktkhamCLS = DateTime.Now;
-                    try { gioktkhamCLS = DateTime.Parse(ngaygioktkham); } catch (Exception) { }
+                    try { gioktkham = DateTime.Parse(ngaygioktkham); } catch (Exception) { }
 
                     // This shows progress as current row / last row, and DoEvents keeps the form
                     // repainting during the nested loop, which grows with the square of the row
@@ -390,12 +390,12 @@ namespace Xem_gio
                             string manv2 = dataGridView_lich_kham.Rows[vong1].Cells["manv"].Value.ToString();
                             DateTime giobdkham2 = DateTime.Now;
                             try { giobdkham2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygiobdkham"].Value.ToString()); } catch { loikiemtra = "E1"; }
-                            DateTime gioktkham2 = DateTime.Now;
-                            try { gioktkham2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygiokedon"].Value.ToString()); } catch { loikiemtra = "E2"; }
+                            DateTime giokedon2 = DateTime.Now;
+                            try { giokedon2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygiokedon"].Value.ToString()); } catch { loikiemtra = "E2"; }
                             // A visit with no end time has no window: MinValue makes E5-E7 never
                             // match it (a DateTime.Now here never equals the later DateTime.Now checks).
-                            DateTime gioktkhamCLS2 = DateTime.MinValue;
-                            try { gioktkhamCLS2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygioktkham"].Value.ToString()); } catch { loikiemtra = "E3"; }
+                            DateTime gioktkham2 = DateTime.MinValue;
+                            try { gioktkham2 = DateTime.Parse(dataGridView_lich_kham.Rows[vong1].Cells["ngaygioktkham"].Value.ToString()); } catch { loikiemtra = "E3"; }
 
                             // Rule E4: two different visits of the same doctor with exactly the
                             // same start time. This overwrites ket_qua_kham instead of appending
@@ -408,7 +408,7 @@ namespace Xem_gio
 
                             // Rule E5: this visit starts inside the window from the other visit's
                             // prescription time to its end time, for the same doctor.
-                            if (giobdkham >= gioktkham2 && giobdkham <= gioktkhamCLS2 && (manv == manv2) && gioktkham2 != DateTime.Now && gioktkhamCLS2 != DateTime.Now && (!(vong2 == vong1)))
+                            if (giobdkham >= giokedon2 && giobdkham <= gioktkham2 && (manv == manv2) && giokedon2 != DateTime.Now && gioktkham2 != DateTime.Now && (!(vong2 == vong1)))
                             {
                                 if (dataGridView_lich_kham.Rows[vong2].Cells["ket_qua_kham"].Value.ToString() != "") { gach_phay = ", "; }
                                 // An "OK" left on the other row from an earlier pass is cleared
@@ -428,7 +428,7 @@ namespace Xem_gio
                             // Rule E6: this visit's prescription time falls inside the other
                             // visit's prescription-to-end window. It only applies when this row
                             // has a prescription time.
-                            if (gioktkham >= gioktkham2 && gioktkham <= gioktkhamCLS2 && (manv == manv2) && ngaygiokedon != "" && gioktkham2 != DateTime.Now && gioktkhamCLS2 != DateTime.Now && (!(vong2 == vong1)))
+                            if (giokedon >= giokedon2 && giokedon <= gioktkham2 && (manv == manv2) && ngaygiokedon != "" && giokedon2 != DateTime.Now && gioktkham2 != DateTime.Now && (!(vong2 == vong1)))
                             {
                                 if (dataGridView_lich_kham.Rows[vong2].Cells["ket_qua_kham"].Value.ToString() != "") { gach_phay = ", "; }
                                 if (dataGridView_lich_kham.Rows[vong1].Cells["ket_qua_kham"].Value.ToString() == "OK") { dataGridView_lich_kham.Rows[vong1].Cells["ket_qua_kham"].Value = ""; }
@@ -441,7 +441,7 @@ namespace Xem_gio
                             // Rule E7: this visit's end time falls inside the other visit's
                             // prescription-to-end window. It only applies when this row has an end
                             // time.
-                            if (gioktkhamCLS >= gioktkham2 && gioktkhamCLS <= gioktkhamCLS2 && (manv == manv2) && gioktkham2 != DateTime.Now && ngaygioktkham != "" && gioktkhamCLS2 != DateTime.Now && (!(vong2 == vong1)))
+                            if (gioktkham >= giokedon2 && gioktkham <= gioktkham2 && (manv == manv2) && giokedon2 != DateTime.Now && ngaygioktkham != "" && gioktkham2 != DateTime.Now && (!(vong2 == vong1)))
                             {
                                 if (dataGridView_lich_kham.Rows[vong2].Cells["ket_qua_kham"].Value.ToString() != "") { gach_phay = ", "; }
                                 if (dataGridView_lich_kham.Rows[vong1].Cells["ket_qua_kham"].Value.ToString() == "OK") { dataGridView_lich_kham.Rows[vong1].Cells["ket_qua_kham"].Value = ""; }
@@ -480,16 +480,16 @@ namespace Xem_gio
             // This builds its own connection from the text boxes each time, separate from
             // Connection_his.
             Connection_130.ConnectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", txt_server_130.Text, cbo_data_his.Text, txt_username_130.Text, txt_password_130.Text);
-            string tim_mnk1 = "SELECT manv FROM dmnhanvien WHERE tennv = @tennv";
+            string tim_manv = "SELECT manv FROM dmnhanvien WHERE tennv = @tennv";
             if (cbo_phien_ban_his.Text == "6.0")
             {
                 // Version 6.0 also selects chungchinghe, but only column 0 (manv) is used. With
                 // duplicate names, the first row read wins.
-                tim_mnk1 = "SELECT manv,chungchinghe FROM dmnhanvien WHERE tennv = @tennv";
+                tim_manv = "SELECT manv,chungchinghe FROM dmnhanvien WHERE tennv = @tennv";
             }
             try
             {
-                SqlCommand cmd_tim_ms_manv = new SqlCommand(tim_mnk1, Connection_130);
+                SqlCommand cmd_tim_ms_manv = new SqlCommand(tim_manv, Connection_130);
                 cmd_tim_ms_manv.Parameters.AddWithValue("@tennv", cbo_ten_bs_kham.Text);
                 Connection_130.Open();
                 SqlDataReader result_manv = cmd_tim_ms_manv.ExecuteReader();
@@ -526,19 +526,19 @@ namespace Xem_gio
                 date_ngay_kham.Text = DateTime.Now.ToString();
 
                 // nạp bác sỹ
-                string tao_table_cb_check = "SELECT * FROM dmnhanvien WHERE manv IN (SELECT manv FROM khambenh) ORDER BY tennv";
+                string lay_ds_bac_si = "SELECT * FROM dmnhanvien WHERE manv IN (SELECT manv FROM khambenh) ORDER BY tennv";
                 try
                 {
                     Connection_his.Open();
-                    SqlCommand data_cc_check = new SqlCommand(tao_table_cb_check, Connection_his);
-                    SqlDataAdapter da_cc_check = new SqlDataAdapter(data_cc_check);
-                    DataTable table_cc_check = new DataTable();
-                    da_cc_check.Fill(table_cc_check);
+                    SqlCommand cmd_ds_bac_si = new SqlCommand(lay_ds_bac_si, Connection_his);
+                    SqlDataAdapter da_ds_bac_si = new SqlDataAdapter(cmd_ds_bac_si);
+                    DataTable dt_ds_bac_si = new DataTable();
+                    da_ds_bac_si.Fill(dt_ds_bac_si);
                     // The list is refilled on every visit to the tab, so it is emptied first.
                     cbo_ten_bs_kham.Items.Clear();
-                    foreach (DataRow row_cc_check in table_cc_check.Rows)
+                    foreach (DataRow row_bac_si in dt_ds_bac_si.Rows)
                     {
-                        cbo_ten_bs_kham.Items.Add(row_cc_check["tennv"].ToString());
+                        cbo_ten_bs_kham.Items.Add(row_bac_si["tennv"].ToString());
                     }
                     Connection_his.Close();
                 }
@@ -546,7 +546,7 @@ namespace Xem_gio
                 {
                     MessageBox.Show("Không nạp được danh sách cán bộ do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                     MessageBox.Show(loi.Message);
-                    MessageBox.Show(tao_table_cb_check);
+                    MessageBox.Show(lay_ds_bac_si);
                 }
             }
 
@@ -558,26 +558,26 @@ namespace Xem_gio
         public void lay_ten_bn()
         {
 
-            // ti_le is the two-digit year. For example, yyyyMMdd "20240305" gives Substring(2, 2)
+            // nam_hai_so is the two-digit year. For example, yyyyMMdd "20240305" gives Substring(2, 2)
             // = "24".
-            string ti_le = DateTime.Now.ToString("yyyyMMdd").Substring(2, 2);
+            string nam_hai_so = DateTime.Now.ToString("yyyyMMdd").Substring(2, 2);
             try
             {
                 // This checks that the code is all digits; a non-numeric code jumps to the format
                 // message. The lookup below still runs with the text as typed.
-                long ckso6 = long.Parse(txt_makcb.Text);
+                long.Parse(txt_makcb.Text);
                 int so_so = txt_makcb.Text.Length;
                 // Short codes are padded to 10 characters as year + zeros + number. For example,
                 // "123" becomes "24" + "00000" + "123" = "2400000123". Codes of 9 or more digits
                 // are kept unchanged.
-                if (so_so == 1) { txt_makcb.Text = ti_le + "0000000" + txt_makcb.Text; }
-                if (so_so == 2) { txt_makcb.Text = ti_le + "000000" + txt_makcb.Text; }
-                if (so_so == 3) { txt_makcb.Text = ti_le + "00000" + txt_makcb.Text; }
-                if (so_so == 4) { txt_makcb.Text = ti_le + "0000" + txt_makcb.Text; }
-                if (so_so == 5) { txt_makcb.Text = ti_le + "000" + txt_makcb.Text; }
-                if (so_so == 6) { txt_makcb.Text = ti_le + "00" + txt_makcb.Text; }
-                if (so_so == 7) { txt_makcb.Text = ti_le + "0" + txt_makcb.Text; }
-                if (so_so == 8) { txt_makcb.Text = ti_le + txt_makcb.Text; }
+                if (so_so == 1) { txt_makcb.Text = nam_hai_so + "0000000" + txt_makcb.Text; }
+                if (so_so == 2) { txt_makcb.Text = nam_hai_so + "000000" + txt_makcb.Text; }
+                if (so_so == 3) { txt_makcb.Text = nam_hai_so + "00000" + txt_makcb.Text; }
+                if (so_so == 4) { txt_makcb.Text = nam_hai_so + "0000" + txt_makcb.Text; }
+                if (so_so == 5) { txt_makcb.Text = nam_hai_so + "000" + txt_makcb.Text; }
+                if (so_so == 6) { txt_makcb.Text = nam_hai_so + "00" + txt_makcb.Text; }
+                if (so_so == 7) { txt_makcb.Text = nam_hai_so + "0" + txt_makcb.Text; }
+                if (so_so == 8) { txt_makcb.Text = nam_hai_so + txt_makcb.Text; }
             }
             catch
             {
@@ -586,13 +586,13 @@ namespace Xem_gio
             string tim_ten = "SELECT hoten FROM dangky WHERE makcb = @makcb";
             try
             {
-                SqlCommand cmd_tim_ms_manv = new SqlCommand(tim_ten, Connection_his);
-                cmd_tim_ms_manv.Parameters.AddWithValue("@makcb", txt_makcb.Text);
+                SqlCommand cmd_tim_ten = new SqlCommand(tim_ten, Connection_his);
+                cmd_tim_ten.Parameters.AddWithValue("@makcb", txt_makcb.Text);
                 Connection_his.Open();
-                SqlDataReader result_manv = cmd_tim_ms_manv.ExecuteReader();
-                if (result_manv.Read())
+                SqlDataReader result_ten = cmd_tim_ten.ExecuteReader();
+                if (result_ten.Read())
                 {
-                    txt_ho_ten_bn.Text = result_manv[0].ToString().ToUpper();
+                    txt_ho_ten_bn.Text = result_ten[0].ToString().ToUpper();
                 }
                 else
                 {
@@ -614,13 +614,13 @@ namespace Xem_gio
             string tim_ten = "SELECT hoten FROM dangky WHERE makcb = @makcb";
             try
             {
-                SqlCommand cmd_tim_ms_manv = new SqlCommand(tim_ten, Connection_his);
-                cmd_tim_ms_manv.Parameters.AddWithValue("@makcb", txt_makcb.Text);
+                SqlCommand cmd_tim_ten = new SqlCommand(tim_ten, Connection_his);
+                cmd_tim_ten.Parameters.AddWithValue("@makcb", txt_makcb.Text);
                 Connection_his.Open();
-                SqlDataReader result_manv = cmd_tim_ms_manv.ExecuteReader();
-                if (result_manv.Read())
+                SqlDataReader result_ten = cmd_tim_ten.ExecuteReader();
+                if (result_ten.Read())
                 {
-                    txt_ho_ten_bn.Text = result_manv[0].ToString().ToUpper();
+                    txt_ho_ten_bn.Text = result_ten[0].ToString().ToUpper();
                 }
                 else
                 {
@@ -640,30 +640,30 @@ namespace Xem_gio
         public void KQ_thong_tin_the(string result)
         {
             KQLichSuKCB response = JsonConvert.DeserializeObject<KQLichSuKCB>(result);
-            string tiep_nhan = response.maKetQua;
+            string ma_ket_qua = response.maKetQua;
 
             // Results 050, 060 and 070 are ignored completely: no fields are filled and no message
             // is shown.
-            if (tiep_nhan != "050" && tiep_nhan != "060" && tiep_nhan != "070")///bỏ qua các lỗi thẻ hết hạn, quá 30 ngày...
+            if (ma_ket_qua != "050" && ma_ket_qua != "060" && ma_ket_qua != "070")///bỏ qua các lỗi thẻ hết hạn, quá 30 ngày...
             {
                 try
                 {
                     txt_ketqua.Text = response.ghiChu;
-                    string kiem_tra_ten_bn = "Kết quả: ";
+                    string loi_the = "Kết quả: ";
                     // The name comparison ignores case; the other fields must match exactly.
                     if (txt_hoten.Text.ToUpper() != (response.hoTen ?? "").ToUpper())
                     {
-                        kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai họ tên. ";
-                        txt_loi.Text = kiem_tra_ten_bn;
+                        loi_the = loi_the + "Sai họ tên. ";
+                        txt_loi.Text = loi_the;
                         // When laytt is 1, errors only go to txt_loi and no message box is shown.
-                        if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + kiem_tra_ten_bn, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
+                        if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + loi_the, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
                     }
 
                     if (txt_gioi.Text != response.gioiTinh)
                     {
-                        kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai giới tính. ";
-                        txt_loi.Text = kiem_tra_ten_bn;
-                        if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + kiem_tra_ten_bn, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
+                        loi_the = loi_the + "Sai giới tính. ";
+                        txt_loi.Text = loi_the;
+                        if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + loi_the, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
                     }
 
                     if (txt_hantu.Text != response.gtTheTu)
@@ -672,9 +672,9 @@ namespace Xem_gio
                         // the card has one.
                         if (txt_hantu.Text != response.gtTheTuMoi || response.gtTheTuMoi == "")
                         {
-                            kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai hạn thẻ từ. ";
-                            txt_loi.Text = kiem_tra_ten_bn;
-                            if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + kiem_tra_ten_bn, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
+                            loi_the = loi_the + "Sai hạn thẻ từ. ";
+                            txt_loi.Text = loi_the;
+                            if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + loi_the, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
                         }
                     }
 
@@ -682,9 +682,9 @@ namespace Xem_gio
                     {
                         if (txt_handen.Text != response.gtTheDenMoi || response.gtTheDenMoi == "")
                         {
-                            kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai hạn thẻ đến. ";
-                            txt_loi.Text = kiem_tra_ten_bn;
-                            if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + kiem_tra_ten_bn, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
+                            loi_the = loi_the + "Sai hạn thẻ đến. ";
+                            txt_loi.Text = loi_the;
+                            if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + loi_the, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
                         }
                     }
 
@@ -692,15 +692,15 @@ namespace Xem_gio
                     {
                         if (txt_noi_kbd.Text != response.maDKBDMoi || response.maDKBDMoi == "")
                         {
-                            kiem_tra_ten_bn = kiem_tra_ten_bn + "Sai nơi ĐK.KBĐ. ";
-                            txt_loi.Text = kiem_tra_ten_bn;
-                            if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + kiem_tra_ten_bn, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
+                            loi_the = loi_the + "Sai nơi ĐK.KBĐ. ";
+                            txt_loi.Text = loi_the;
+                            if (laytt != 1) { MessageBox.Show("Thông tin bệnh nhân không chính xác." + loi_the, "!!!!CẢNH BÁO!!!!!", MessageBoxButtons.OK, MessageBoxIcon.Stop); }
                         }
                     }
 
                     // Only result 000 counts as success. Any other result shows the full card
                     // summary in a message box.
-                    if (response.maKetQua == "000") { txt_loi.Text = kiem_tra_ten_bn; }
+                    if (response.maKetQua == "000") { txt_loi.Text = loi_the; }
                     else
                     {
                         string ketqua = "Mã kết quả: " + response.maKetQua + ", " + response.ghiChu +
@@ -721,11 +721,10 @@ namespace Xem_gio
             // This counts records by replacing each "maHoSo" key with "*" and counting the stars
             // from index 1 onward.
             string key_lsgd = result.Replace("maHoSo", "*");
-            int conguocngu = key_lsgd.Length;
-            int so_lan_cuoc_ngu = 0;
-            for (int i = 1; i <= conguocngu - 1; i++)
+            int so_ho_so = 0;
+            for (int i = 1; i <= key_lsgd.Length - 1; i++)
             {
-                if (key_lsgd[i].ToString() == "*") { so_lan_cuoc_ngu = so_lan_cuoc_ngu + 1; }
+                if (key_lsgd[i].ToString() == "*") { so_ho_so = so_ho_so + 1; }
             }
             KQLichSuKCB response = JsonConvert.DeserializeObject<KQLichSuKCB>(result);
             try
@@ -733,7 +732,7 @@ namespace Xem_gio
                 // Indexes run from 0 to the count inclusive, so any index past the end of the list
                 // ends the loop through the catch below. Rows added before that point stay in the
                 // grids.
-                for (int i = 0; i <= so_lan_cuoc_ngu; i++)
+                for (int i = 0; i <= so_ho_so; i++)
                 {
                     string maHoSo = response.dsLichSuKCB2018[i].maHoSo;
                     string maCSKCB = response.dsLichSuKCB2018[i].maCSKCB;
@@ -767,11 +766,11 @@ namespace Xem_gio
                     string TEMP4 = response.dsLichSuKCB2018[i].TEMP4;
                     string TEMP5 = response.dsLichSuKCB2018[i].TEMP5;
 
-                    object[] row1 = new object[] { maHoSo, maCSKCB, ngayVao, ngayRa, tenBenh, tinhTrang, kqDieuTri, lyDoVV, TEMP1, TEMP2, TEMP3, TEMP4, TEMP5 };
+                    object[] dong_ls = new object[] { maHoSo, maCSKCB, ngayVao, ngayRa, tenBenh, tinhTrang, kqDieuTri, lyDoVV, TEMP1, TEMP2, TEMP3, TEMP4, TEMP5 };
                     // The same row is added to both history grids, and the existing rows are not
                     // cleared first.
-                    dataGridView_lichsu_kcb.Rows.Add(row1);
-                    dataGridView_ls_kcb_tao.Rows.Add(row1);
+                    dataGridView_lichsu_kcb.Rows.Add(dong_ls);
+                    dataGridView_ls_kcb_tao.Rows.Add(dong_ls);
                 }
 
             }
