@@ -218,21 +218,21 @@ namespace Xem_gio
             try
             {
                 #region download
-                string path_exe1 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location).ToString();
+                string path_exe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 // Kiem tra tep Check_file.txt
-                if (File.Exists(path_exe1 + "\\Check_file.txt") == false)
+                if (File.Exists(path_exe + "\\Check_file.txt") == false)
                 {
                     // Kiem tra xem co ket noi Internet khong
-                    Ping x = new Ping();
-                    PingReply reply = x.Send("www.google.com", 200);
+                    Ping ping = new Ping();
+                    PingReply reply = ping.Send("www.google.com", 200);
                     if (reply.Status.ToString() == "Success")
                     {
-                        string fileName1 = "LIB.zip";
-                        if (File.Exists(path_exe1 + "\\" + fileName1) == true)
+                        string fileName = "LIB.zip";
+                        if (File.Exists(path_exe + "\\" + fileName) == true)
                         {
                             try
                             {
-                                File.Delete(path_exe1 + "\\" + fileName1);
+                                File.Delete(path_exe + "\\" + fileName);
                                 Thread.Sleep(1000);
                                 System.Windows.Forms.Application.DoEvents();
                             }
@@ -242,7 +242,7 @@ namespace Xem_gio
                         {
                             using (WebClient client = new WebClient())
                             {
-                                client.DownloadFile(new Uri("https://update-server.example/UPDATE/LIB.zip"), path_exe1 + "\\" + fileName1);
+                                client.DownloadFile(new Uri("https://update-server.example/UPDATE/LIB.zip"), path_exe + "\\" + fileName);
                             }
                         }
                         catch (Exception)
@@ -252,7 +252,7 @@ namespace Xem_gio
 
                         try
                         {
-                            Directory.Delete(path_exe1 + "\\LIB", true);
+                            Directory.Delete(path_exe + "\\LIB", true);
                         }
                         catch { }
                         Thread.Sleep(3000);
@@ -260,9 +260,9 @@ namespace Xem_gio
                         // giai phong tep thu vien
                         try
                         {
-                            if (File.Exists(path_exe1 + "\\" + fileName1) == true)
+                            if (File.Exists(path_exe + "\\" + fileName) == true)
                             {
-                                ZipFile.ExtractToDirectory(path_exe1 + "\\" + fileName1, path_exe1);
+                                ZipFile.ExtractToDirectory(path_exe + "\\" + fileName, path_exe);
                             }
                         }
                         catch (Exception ex)
@@ -273,18 +273,18 @@ namespace Xem_gio
                         System.Windows.Forms.Application.DoEvents();
                         try
                         {
-                            if (Directory.Exists(path_exe1 + "\\LIB"))
+                            if (Directory.Exists(path_exe + "\\LIB"))
                             {
-                                DirectoryInfo d1 = new DirectoryInfo(path_exe1 + "\\LIB");
-                                foreach (FileInfo file in d1.GetFiles())
+                                DirectoryInfo thu_muc_lib = new DirectoryInfo(path_exe + "\\LIB");
+                                foreach (FileInfo file in thu_muc_lib.GetFiles())
                                 {
-                                    if (File.Exists(path_exe1 + "\\LIB\\" + file.Name) == true)
+                                    if (File.Exists(path_exe + "\\LIB\\" + file.Name) == true)
                                     {
                                         try
                                         {
-                                            if (File.Exists(path_exe1 + "\\" + file.Name) == false)
+                                            if (File.Exists(path_exe + "\\" + file.Name) == false)
                                             {
-                                                File.Move(path_exe1 + "\\LIB\\" + file.Name, path_exe1 + "\\" + file.Name);
+                                                File.Move(path_exe + "\\LIB\\" + file.Name, path_exe + "\\" + file.Name);
                                             }
                                         }
                                         catch { }
@@ -298,12 +298,12 @@ namespace Xem_gio
                         }
                         try
                         {
-                            File.Delete(path_exe1 + "\\LIB.zip");
+                            File.Delete(path_exe + "\\LIB.zip");
                         }
                         catch { }
                         try
                         {
-                            Directory.Delete(path_exe1 + "\\LIB", true);
+                            Directory.Delete(path_exe + "\\LIB", true);
                         }
                         catch { }
                     }
@@ -326,23 +326,23 @@ namespace Xem_gio
             lbl_ver_2.Text = lbl_ver.Text;
             lbl_ver_3.Text = lbl_ver.Text;            
             String version = "";
-            String path_exe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location).ToString();
-            String path_openfile = path_exe + "\\Version.txt";
-            String path_openfile1 = path_exe + "\\UPDATE.xml";
+            String path_exe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            String path_version_txt = path_exe + "\\Version.txt";
+            String path_update_xml = path_exe + "\\UPDATE.xml";
             try
             {
-                if (File.Exists(path_openfile) == true || File.Exists(path_openfile1) == true)
+                if (File.Exists(path_version_txt) == true || File.Exists(path_update_xml) == true)
                 {
-                    if (File.Exists(path_openfile1) == false)
+                    if (File.Exists(path_update_xml) == false)
                     {
-                        string[] lines1 = System.IO.File.ReadAllLines(path_openfile);
-                        if (lines1.Length >= 1)
+                        string[] lines = System.IO.File.ReadAllLines(path_version_txt);
+                        if (lines.Length >= 1)
                         {
-                            for (int i = 0; i <= (lines1.Length - 1); i++)
+                            for (int i = 0; i <= (lines.Length - 1); i++)
                             {
-                                if (lines1[i].IndexOf("XEM") > -1)
+                                if (lines[i].IndexOf("XEM") > -1)
                                 {
-                                    version = lines1[i].Replace("2: XEM  - ", "");
+                                    version = lines[i].Replace("2: XEM  - ", "");
                                 }
                             }
                         }
@@ -353,15 +353,15 @@ namespace Xem_gio
                         {
                             XmlDocument doc = new XmlDocument();
                             doc.XmlResolver = null;
-                            doc.Load(path_openfile1);
-                            foreach (XmlNode node0 in doc.ChildNodes)
+                            doc.Load(path_update_xml);
+                            foreach (XmlNode node_danh_muc in doc.ChildNodes)
                             {
-                                if(node0.Name == "Danh_Muc_Phan_Mem")
+                                if(node_danh_muc.Name == "Danh_Muc_Phan_Mem")
                                 {
-                                    foreach (XmlNode node1 in node0.ChildNodes)
+                                    foreach (XmlNode node_phan_mem in node_danh_muc.ChildNodes)
                                     {
                                         String TEN = "", VERSION = "";
-                                        foreach (XmlNode node in node1.ChildNodes)
+                                        foreach (XmlNode node in node_phan_mem.ChildNodes)
                                         {                       
                                             if (node.Name == "TEN") { TEN = node.InnerText; }
                                             if (node.Name == "VERSION") { VERSION = node.InnerText; }
@@ -443,14 +443,14 @@ namespace Xem_gio
                 }
                 else
                 {
-                    MessageBox.Show("Lỗi không thấy file : " + path_openfile1);
+                    MessageBox.Show("Lỗi không thấy file : " + path_update_xml);
                 }
 
                 try
                 {
                     using (WebClient client = new WebClient())
                     {
-                        client.DownloadFileAsync(new Uri("https://update-server.example/UPDATE/UPDATE.xml"), path_openfile1);
+                        client.DownloadFileAsync(new Uri("https://update-server.example/UPDATE/UPDATE.xml"), path_update_xml);
                     }
                 }
                 catch { }
@@ -460,7 +460,7 @@ namespace Xem_gio
                 {
                     using (WebClient client = new WebClient())
                     {
-                        client.DownloadFileAsync(new Uri("https://update-server.example/UPDATE/Version.txt"), path_openfile);
+                        client.DownloadFileAsync(new Uri("https://update-server.example/UPDATE/Version.txt"), path_version_txt);
                     }
                 }
                 catch { }
