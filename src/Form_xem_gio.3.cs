@@ -29,8 +29,8 @@ namespace Xem_gio
             Command.ExecuteNonQuery();
             Connection.Close();
             dua_ra_dataGridView(loai_kt);
-            string log_loi_bn = " *** BS/KTV THỰC HIỆN TRÙNG GIỜ *** \r\n";
-            string log_loi_cb = "\r\n *** BỆNH NHÂN THỰC HIỆN ĐỒNG THỜI *** \r\n";
+            string tieu_de_trung_gio = " *** BS/KTV THỰC HIỆN TRÙNG GIỜ *** \r\n";
+            string tieu_de_dong_thoi = "\r\n *** BỆNH NHÂN THỰC HIỆN ĐỒNG THỜI *** \r\n";
             if (loai_kt == "HN")
             {
                 int so_dong_hn = dataGridView_xem_ngay.RowCount - 2;
@@ -245,7 +245,7 @@ namespace Xem_gio
                                                     Thread.Sleep(1);
                                                     Application.DoEvents();
                                                 }
-                                                lbl_dv.Text = stt.ToString() + " - " + tenhh;
+                                                lbl_dv.Text = stt + " - " + tenhh;
                                                 string trung = row["batloitrung"].ToString();
                                                 string mhom = row["manhom"].ToString();
                                                 if (mhom != "1" && trung == "1")
@@ -321,7 +321,7 @@ namespace Xem_gio
                                                     Thread.Sleep(1);
                                                     Application.DoEvents();
                                                 }
-                                                lbl_dv.Text = stt.ToString() + " - " + tenhh;
+                                                lbl_dv.Text = stt + " - " + tenhh;
                                                 tmp_dongthoi = tmp_dongthoi + "STT: " + row["STT"].ToString() + " - " + row["sophieu"].ToString();
                                                 so_loi++;
 
@@ -685,7 +685,7 @@ namespace Xem_gio
                                                             Thread.Sleep(1);
                                                             Application.DoEvents();
                                                         }
-                                                        lbl_dv.Text = sttcb.ToString() + " - " + tenhhcb;
+                                                        lbl_dv.Text = sttcb + " - " + tenhhcb;
                                                         if (ketquacb != "")
                                                         {
                                                             if (ketquacb.IndexOf("đồng") == -1)
@@ -755,7 +755,7 @@ namespace Xem_gio
                             }
                             if (loai_kt == "BN")
                             {
-                                richTextBox_log_loi_bn.Text = log_loi_bn + log_loi_cb;
+                                richTextBox_log_loi_bn.Text = tieu_de_trung_gio + tieu_de_dong_thoi;
                             }
                         }
                     }
@@ -814,7 +814,7 @@ namespace Xem_gio
                                     SqlDataReader dr = cmd.ExecuteReader();
                                     if (dr.Read())
                                     {
-                                        string mo_ta = dr["ailam"].ToString();
+                                        string ailam = dr["ailam"].ToString();
                                         tmp_ketqua = "BS chỉ định đang thực hiện dịch vụ khác";
                                         so_loi++;
                                         richTextBox_log_loi_bn.Text = richTextBox_log_loi_bn.Text + "\r\n" + sttbn + " - " + tenhhbn + " - " + tmp_ketqua + " \r\n";
@@ -1004,7 +1004,7 @@ namespace Xem_gio
                                                         }
                                                         lbl_dv.Text = so_stt_bn.ToString() + " - " + tenhhbn;
                                                         string madv = row_bs["madv"].ToString();
-                                                        string noichiphi_dv = "";
+                                                        string manhom_dv = "";
                                                         SqlConnection Connection_TT39 = new SqlConnection(connectionString_4750);
                                                         SqlCommand Command_TT39 = new SqlCommand("SELECT * FROM DM_TT39 WHERE ma_dv=@ma_dv", Connection_TT39);
                                                         Command_TT39.Parameters.AddWithValue("@ma_dv", madv);
@@ -1012,37 +1012,37 @@ namespace Xem_gio
                                                         SqlDataReader Dr = Command_TT39.ExecuteReader();
                                                         if (Dr.Read())
                                                         {
-                                                            noichiphi_dv = Dr["MN_5937"].ToString();
+                                                            manhom_dv = Dr["MN_5937"].ToString();
                                                         }
                                                         Connection_TT39.Close();
                                                         string manv = row_bs["manv"].ToString();
                                                         string manvktv = row_bs["manvktv"].ToString();
-                                                        string tennv = "";
+                                                        string manv_trung = "";
                                                         string chi_tiet = "";
                                                         if (manv == manvbn)
                                                         {
-                                                            tennv = manvbn; chi_tiet = chi_tiet + "-" + manvbn;
+                                                            manv_trung = manvbn; chi_tiet = chi_tiet + "-" + manvbn;
                                                         }
                                                         if (manv == manvktvbn)
                                                         {
-                                                            tennv = manvktvbn; chi_tiet = chi_tiet + "-" + manvktvbn;
+                                                            manv_trung = manvktvbn; chi_tiet = chi_tiet + "-" + manvktvbn;
                                                         }
                                                         if (manvktv == manvbn)
                                                         {
-                                                            tennv = manvbn; chi_tiet = chi_tiet + "-" + manvbn;
+                                                            manv_trung = manvbn; chi_tiet = chi_tiet + "-" + manvbn;
                                                         }
                                                         if (manvktv == manvktvbn)
                                                         {
-                                                            tennv = manvktvbn; chi_tiet = chi_tiet + "-" + manvktvbn;
+                                                            manv_trung = manvktvbn; chi_tiet = chi_tiet + "-" + manvktvbn;
                                                         }
-                                                        string thuchien = tennv;
+                                                        string thuchien = manv_trung;
                                                         string select_string_6 = "SELECT tennv FROM dmnhanvien WHERE manv = @manv";
                                                         if (cbo_phien_ban_his.Text == "6.0")
                                                         {
                                                             select_string_6 = "SELECT tennv FROM dmnhanvien WHERE manv = @manv";
                                                         }
                                                         SqlCommand Command_6 = new SqlCommand(select_string_6, Connection_his);
-                                                        Command_6.Parameters.AddWithValue("@manv", tennv);
+                                                        Command_6.Parameters.AddWithValue("@manv", manv_trung);
                                                         try
                                                         {
                                                             Connection_his.Open();
@@ -1060,9 +1060,9 @@ namespace Xem_gio
                                                         }
                                                         if (thuchien == "")
                                                         {
-                                                            thuchien = tennv;
+                                                            thuchien = manv_trung;
                                                         }
-                                                        if (row_bs["makcb"].ToString() != txt_makcb.Text && noichiphi_dv != "1")
+                                                        if (row_bs["makcb"].ToString() != txt_makcb.Text && manhom_dv != "1")
                                                         {
                                                             if (tmp_ketqua.IndexOf("giờ") == -1)
                                                             {
