@@ -27,7 +27,7 @@ namespace Xem_gio
             // The column name comes from a text box and cannot be passed as a parameter, so it is
             // bracket-quoted before being spliced into the query.
             string ten_cot = ten_cot_sql(txt_ten_cot_ma_thuoc.Text);
-            string cmdText = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.sophieu = ct. sophieu JOIN dmthuocvattu dm on dm.mahh = ct.mahh where TTThau130 IS NULL"
+            string lenh_sql = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.sophieu = ct. sophieu JOIN dmthuocvattu dm on dm.mahh = ct.mahh where TTThau130 IS NULL"
                 + " AND tienbh <>'0' AND makcb = @makcb"
                 + " AND ("+ten_cot+" <>'40.17' OR " + ten_cot + " IS NULL)";
 
@@ -35,46 +35,46 @@ namespace Xem_gio
             // on mabhyt instead of the column typed by the user.
             if (this.cbo_phien_ban_his.Text == "6.0")
             {
-                cmdText = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.mathanhtoan  = ct.mathanhtoan "
+                lenh_sql = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.mathanhtoan  = ct.mathanhtoan "
                     + " JOIN dmttthuocvattutheongay dm on dm.mahh = ct.mahh where TTThau130 IS NULL "
                     + " AND tienbh <>'0' AND makcb = @makcb"
                     + " AND (mabhyt <>'40.17' OR mabhyt IS NULL)";
             }
             // Holding Alt while the check runs shows the built query and offers to copy it.
-            if (ModifierKeys == Keys.Alt && MessageBox.Show(cmdText, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
+            if (ModifierKeys == Keys.Alt && MessageBox.Show(lenh_sql, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
             {
-                Clipboard.SetText(cmdText);
+                Clipboard.SetText(lenh_sql);
             }
-            SqlCommand selectCommand = new SqlCommand(cmdText, Connection_his);
-            selectCommand.Parameters.AddWithValue("@makcb", txt_makcb.Text);
+            SqlCommand cmd = new SqlCommand(lenh_sql, Connection_his);
+            cmd.Parameters.AddWithValue("@makcb", txt_makcb.Text);
             try
             {
                 Connection_his.Open();
-                SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(selectCommand);
-                DataTable dataTable = new DataTable();
-                sqlDataAdapter.Fill(dataTable);
+                SqlDataAdapter da = new SqlDataAdapter(cmd);
+                DataTable dt = new DataTable();
+                da.Fill(dt);
                 // Compares the row count as text; the loop alone would already do nothing on zero
                 // rows.
-                if (dataTable.Rows.Count.ToString() != "0")
+                if (dt.Rows.Count.ToString() != "0")
                 {
-                    foreach (DataRow row in dataTable.Rows)
+                    foreach (DataRow row in dt.Rows)
                     {
-                        string text = row["sophieu"].ToString();
-                        string str = row["tenhh"].ToString();
-                        string str2 = row["mahh1"].ToString();
+                        string sophieu = row["sophieu"].ToString();
+                        string tenhh = row["tenhh"].ToString();
+                        string mahh1 = row["mahh1"].ToString();
                         // DateTime.Parse uses the current culture, so a value it cannot read
                         // throws and is reported by the catch below, leaving the rows after it
                         // unlogged.
-                        string str3 = DateTime.Parse(row["ngay"].ToString()).ToString("dd/MM/yyyy");
-                        this.richTextBox_log_loi_bn.Text = this.richTextBox_log_loi_bn.Text + "\r\n - Ngày " + str3 + " - " + text + " - " + str + " - " + str2 + " (Thông tin thầu trống)";
+                        string ngay = DateTime.Parse(row["ngay"].ToString()).ToString("dd/MM/yyyy");
+                        this.richTextBox_log_loi_bn.Text = this.richTextBox_log_loi_bn.Text + "\r\n - Ngày " + ngay + " - " + sophieu + " - " + tenhh + " - " + mahh1 + " (Thông tin thầu trống)";
                     }
                 }
                 Connection_his.Close();
             }
             catch (Exception ex)
             {
-                MessageBox.Show("E0541: " + ex.Message + "\r\n" + cmdText, "Lỗi kiểm tra thuốc");
-                richTextBox_sql.Text = richTextBox_sql.Text + "\r\n" + cmdText;
+                MessageBox.Show("E0541: " + ex.Message + "\r\n" + lenh_sql, "Lỗi kiểm tra thuốc");
+                richTextBox_sql.Text = richTextBox_sql.Text + "\r\n" + lenh_sql;
                 // Closed so that the temporary card check below can open it again.
                 Connection_his.Close();
             }
@@ -83,73 +83,73 @@ namespace Xem_gio
             {
                 try
                 {
-                    SqlCommand sqlCommand = new SqlCommand("SELECT * FROM dangky where thetam = 1 AND makcb = @makcb", Connection_his);
-                    sqlCommand.Parameters.AddWithValue("@makcb", txt_makcb.Text);
+                    SqlCommand cmd_the_tam = new SqlCommand("SELECT * FROM dangky where thetam = 1 AND makcb = @makcb", Connection_his);
+                    cmd_the_tam.Parameters.AddWithValue("@makcb", txt_makcb.Text);
                     Connection_his.Open();
-                    SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
+                    SqlDataReader dr_the_tam = cmd_the_tam.ExecuteReader();
                     // One matching registration row is enough to add the warning once.
-                    if (sqlDataReader.Read())
+                    if (dr_the_tam.Read())
                     {
                         this.richTextBox_log_loi_bn.Text = this.richTextBox_log_loi_bn.Text + "\r\n\r\n * Kiểm tra kỹ mã thẻ tạm, BN đang được chọn trạng thải thẻ BHYT là thẻ tạm";
                     }
                     Connection_his.Close();
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    MessageBox.Show("Lỗi: " + ex4.Message, "*LỖI THỰC THI E0073*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show("Lỗi: " + ex.Message, "*LỖI THỰC THI E0073*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     Connection_his.Close();
                 }
             }
         }
 
         /// <summary>
-        /// Same drug check as kiem_tra_vat_tu... except the "6.0" query filters on TTThau against
+        /// Same drug check as kiem_tra_thuoc, except the "6.0" query filters on TTThau against
         /// dmthuocvattu, and errors are not copied into richTextBox_sql.
         /// </summary>
         public void kiem_tra_vat_tu1()
         {
 
             string ten_cot = ten_cot_sql(txt_ten_cot_ma_thuoc.Text);
-            string cmdText = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.sophieu = ct. sophieu JOIN dmthuocvattu dm on dm.mahh = ct.mahh where TTThau130 IS NULL "
+            string lenh_sql = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.sophieu = ct. sophieu JOIN dmthuocvattu dm on dm.mahh = ct.mahh where TTThau130 IS NULL "
                 + " AND tienbh <>'0' AND makcb = @makcb"
                 + " AND (" + ten_cot + " <>'40.17' OR " + ten_cot + " IS NULL)";
 
             if (this.cbo_phien_ban_his.Text == "6.0")
             {
-                cmdText = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.mathanhtoan  = ct.mathanhtoan  JOIN dmthuocvattu dm on dm.mahh = ct.mahh where TTThau IS NULL "
+                lenh_sql = "select * from thanhtoanct ct JOIN thanhtoan tt on tt.mathanhtoan  = ct.mathanhtoan  JOIN dmthuocvattu dm on dm.mahh = ct.mahh where TTThau IS NULL "
                     + " AND tienbh <>'0' AND makcb = @makcb"
                     + " AND (mabhyt <>'40.17' OR mabhyt IS NULL)";
             }
-            if (ModifierKeys == Keys.Alt && MessageBox.Show(cmdText, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
+            if (ModifierKeys == Keys.Alt && MessageBox.Show(lenh_sql, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
             {
-                Clipboard.SetText(cmdText);
+                Clipboard.SetText(lenh_sql);
             }
 
-            SqlCommand selectCommand = new SqlCommand(cmdText, Connection_his);
-            selectCommand.Parameters.AddWithValue("@makcb", txt_makcb.Text);
+            SqlCommand cmd = new SqlCommand(lenh_sql, Connection_his);
+            cmd.Parameters.AddWithValue("@makcb", txt_makcb.Text);
 
             try
             {
                 Connection_his.Open();
-                SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(selectCommand);
-                DataTable dataTable = new DataTable();
-                sqlDataAdapter.Fill(dataTable);
-                if (dataTable.Rows.Count.ToString() != "0")
+                SqlDataAdapter da = new SqlDataAdapter(cmd);
+                DataTable dt = new DataTable();
+                da.Fill(dt);
+                if (dt.Rows.Count.ToString() != "0")
                 {
-                    foreach (DataRow row in dataTable.Rows)
+                    foreach (DataRow row in dt.Rows)
                     {
-                        string text = row["sophieu"].ToString();
-                        string str = row["tenhh"].ToString();
-                        string str2 = row["mahh1"].ToString();
-                        string str3 = DateTime.Parse(row["ngay"].ToString()).ToString("dd/MM/yyyy");
-                        this.richTextBox_log_loi_bn.Text = this.richTextBox_log_loi_bn.Text + "\r\n - Ngày " + str3 + " - " + text + " - " + str + " - " + str2 + " (Thông tin thầu trống)";
+                        string sophieu = row["sophieu"].ToString();
+                        string tenhh = row["tenhh"].ToString();
+                        string mahh1 = row["mahh1"].ToString();
+                        string ngay = DateTime.Parse(row["ngay"].ToString()).ToString("dd/MM/yyyy");
+                        this.richTextBox_log_loi_bn.Text = this.richTextBox_log_loi_bn.Text + "\r\n - Ngày " + ngay + " - " + sophieu + " - " + tenhh + " - " + mahh1 + " (Thông tin thầu trống)";
                     }
                 }
                 Connection_his.Close();
             }
             catch (Exception ex)
             {
-                MessageBox.Show("E0541: " + ex.Message + "\r\n" + cmdText, "Lỗi kiểm tra thuốc");
+                MessageBox.Show("E0541: " + ex.Message + "\r\n" + lenh_sql, "Lỗi kiểm tra thuốc");
                 Connection_his.Close();
             }
         }
@@ -161,41 +161,41 @@ namespace Xem_gio
         /// </summary>
         public void dua_ra_dataGridView(string loai)
         {
-            string cmdText = "";
+            string lenh_sql = "";
             try
             {
                 Connection_4750.Open();
                 // The table name is the ProcessorId label text itself, so it must be a valid
                 // unquoted identifier; tao_tabel_temp creates a table under the same name.
-                cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + "  ORDER BY ngaygiobd";
-                SqlDataAdapter sqlDataAdapter = new SqlDataAdapter();
+                lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + "  ORDER BY ngaygiobd";
+                SqlDataAdapter da = new SqlDataAdapter();
                 if (loai == "BN")
                 {
-                    cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + "BN ORDER BY ngaygiobd";
-                    sqlDataAdapter = new SqlDataAdapter(cmdText, Connection_4750);
-                    DataTable dataTable = new DataTable();
-                    sqlDataAdapter.Fill(dataTable);
-                    dataGridView_cls_bn.DataSource = dataTable;
+                    lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + "BN ORDER BY ngaygiobd";
+                    da = new SqlDataAdapter(lenh_sql, Connection_4750);
+                    DataTable dt_bn = new DataTable();
+                    da.Fill(dt_bn);
+                    dataGridView_cls_bn.DataSource = dt_bn;
                 }
                 if (loai == "CB")
                 {
                     // The same staff code is matched against both the ordering staff and the
                     // technician column.
-                    cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE manv = @manv OR manvktv = @manv ORDER by ngaygiobd";
-                    sqlDataAdapter = new SqlDataAdapter(cmdText, Connection_4750);
-                    sqlDataAdapter.SelectCommand.Parameters.AddWithValue("@manv", txt_manv.Text);
-                    DataTable dataTable2 = new DataTable();
-                    sqlDataAdapter.Fill(dataTable2);
-                    dataGridView_cls_cb.DataSource = dataTable2;
+                    lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE manv = @manv OR manvktv = @manv ORDER by ngaygiobd";
+                    da = new SqlDataAdapter(lenh_sql, Connection_4750);
+                    da.SelectCommand.Parameters.AddWithValue("@manv", txt_manv.Text);
+                    DataTable dt_cb = new DataTable();
+                    da.Fill(dt_cb);
+                    dataGridView_cls_cb.DataSource = dt_cb;
                 }
                 if (loai == "HN")
                 {
                     // The "HN" query is copied to the clipboard on every run, not only on error.
-                    Clipboard.SetText(cmdText);
-                    sqlDataAdapter = new SqlDataAdapter(cmdText, Connection_4750);
-                    DataTable dataTable3 = new DataTable();
-                    sqlDataAdapter.Fill(dataTable3);
-                    dataGridView_xem_ngay.DataSource = dataTable3;
+                    Clipboard.SetText(lenh_sql);
+                    da = new SqlDataAdapter(lenh_sql, Connection_4750);
+                    DataTable dt_hn = new DataTable();
+                    da.Fill(dt_hn);
+                    dataGridView_xem_ngay.DataSource = dt_hn;
                 }
                 Connection_4750.Close();
             }
@@ -204,9 +204,9 @@ namespace Xem_gio
                 MessageBox.Show("Không thực hiện được câu lệnh truy vấn. Lỗi: " + exep.Message, "LỖI THỰC THI CLS EL_11", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 Connection_4750.Close();
                 // The query is copied on error only if it was built before the failure.
-                if (cmdText != "")
+                if (lenh_sql != "")
                 {
-                    Clipboard.SetText(cmdText);
+                    Clipboard.SetText(lenh_sql);
                 }
             }
 
@@ -220,25 +220,25 @@ namespace Xem_gio
         {
             try
             {
-                string cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE ketqua <> ''";
+                string lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE ketqua <> ''";
                 Connection_4750.Open();
                 if (loai == "BN")
                 {
-                    cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + "BN WHERE ketqua <> ''";
-                    SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(cmdText, Connection_4750);
-                    DataTable dataTable = new DataTable();
-                    sqlDataAdapter.Fill(dataTable);
-                    dataGridView_cls_bn.DataSource = dataTable;
+                    lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + "BN WHERE ketqua <> ''";
+                    SqlDataAdapter da = new SqlDataAdapter(lenh_sql, Connection_4750);
+                    DataTable dt_bn = new DataTable();
+                    da.Fill(dt_bn);
+                    dataGridView_cls_bn.DataSource = dt_bn;
                 }
                 if (loai == "CB")
                 {
                     // Only the rows of the staff member on view, as dua_ra_dataGridView lists them.
-                    cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE ketqua <> '' AND (manv = @manv OR manvktv = @manv)";
-                    SqlDataAdapter sqlDataAdapter2 = new SqlDataAdapter(cmdText, Connection_4750);
-                    sqlDataAdapter2.SelectCommand.Parameters.AddWithValue("@manv", txt_manv.Text);
-                    DataTable dataTable2 = new DataTable();
-                    sqlDataAdapter2.Fill(dataTable2);
-                    dataGridView_cls_cb.DataSource = dataTable2;
+                    lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE ketqua <> '' AND (manv = @manv OR manvktv = @manv)";
+                    SqlDataAdapter da = new SqlDataAdapter(lenh_sql, Connection_4750);
+                    da.SelectCommand.Parameters.AddWithValue("@manv", txt_manv.Text);
+                    DataTable dt_cb = new DataTable();
+                    da.Fill(dt_cb);
+                    dataGridView_cls_cb.DataSource = dt_cb;
                 }
                 if (loai == "HN")
               {
@@ -246,13 +246,13 @@ namespace Xem_gio
                     // parameter is always added and is unused without it.
                     if (cbo_khoa_all.Text != "")
                   {
-                       cmdText = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE  ketqua <> '' AND makhoa = @makhoa";
+                       lenh_sql = "SELECT * FROM " + lbl_ProcessorId.Text + " WHERE  ketqua <> '' AND makhoa = @makhoa";
                    }
-                    SqlDataAdapter sqlDataAdapter3 = new SqlDataAdapter(cmdText, Connection_4750);
-                    sqlDataAdapter3.SelectCommand.Parameters.AddWithValue("@makhoa", lbl_ma_khoa.Text);
-                    DataTable dataTable3 = new DataTable();
-                    sqlDataAdapter3.Fill(dataTable3);
-                    dataGridView_xem_ngay.DataSource = dataTable3;
+                    SqlDataAdapter da = new SqlDataAdapter(lenh_sql, Connection_4750);
+                    da.SelectCommand.Parameters.AddWithValue("@makhoa", lbl_ma_khoa.Text);
+                    DataTable dt_hn = new DataTable();
+                    da.Fill(dt_hn);
+                    dataGridView_xem_ngay.DataSource = dt_hn;
                 }
                 Connection_4750.Close();
             }
@@ -276,8 +276,8 @@ namespace Xem_gio
             try
             {
                 Connection_4750.Open();
-                SqlCommand sqlCommand = new SqlCommand("DROP TABLE " + lbl_ProcessorId.Text + "BN", Connection_4750);
-                SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
+                SqlCommand cmd = new SqlCommand("DROP TABLE " + lbl_ProcessorId.Text + "BN", Connection_4750);
+                cmd.ExecuteReader();
                 Connection_4750.Close();
             }
             catch (Exception)
@@ -288,16 +288,15 @@ namespace Xem_gio
             {
                 // Unlike the table in tao_tabel_temp, this table also has a mahh1 column; the
                 // check methods read mahh1 from their own query results, not from this table.
-                string cmdText = "CREATE TABLE [dbo].[" + lbl_ProcessorId.Text + "BN]([stt] [int] IDENTITY(1,1) NOT NULL, [ngaychidinh] [datetime] NULL, [ngaygiobd] [datetime] NULL, [ngaygiokt] [datetime] NULL,[makcb] [nvarchar](20) NULL,[tenhh] [nvarchar](500) NULL, [trung] [nvarchar](MAX) NULL, [dongthoi] [nvarchar](MAX) NULL, [ketqua] [nvarchar](MAX) NULL,[sophieu] [nvarchar](20) NULL,[manv] [nvarchar](30) NULL,[manvktv] [nvarchar](30) NULL,[mahh] [nvarchar](50) NULL ,[madv] [nvarchar](20) NULL,[manhom] [nvarchar](2) NULL,[batloitrung] [nvarchar](1) NULL, [ngayravien] [datetime] NULL, [idtt] [nvarchar](20) NULL, [so_phut_lam] [nvarchar](3) NULL, [mamay] [nvarchar](50) NULL, [makhoa] [nvarchar](3) NULL, [madoituong] [nvarchar](3) NULL, [mahh1] [nvarchar](30) NULL, [ngay_dk] [datetime] NULL, [bs_chi_dinh] [nvarchar](30) NULL )";
+                string lenh_sql = "CREATE TABLE [dbo].[" + lbl_ProcessorId.Text + "BN]([stt] [int] IDENTITY(1,1) NOT NULL, [ngaychidinh] [datetime] NULL, [ngaygiobd] [datetime] NULL, [ngaygiokt] [datetime] NULL,[makcb] [nvarchar](20) NULL,[tenhh] [nvarchar](500) NULL, [trung] [nvarchar](MAX) NULL, [dongthoi] [nvarchar](MAX) NULL, [ketqua] [nvarchar](MAX) NULL,[sophieu] [nvarchar](20) NULL,[manv] [nvarchar](30) NULL,[manvktv] [nvarchar](30) NULL,[mahh] [nvarchar](50) NULL ,[madv] [nvarchar](20) NULL,[manhom] [nvarchar](2) NULL,[batloitrung] [nvarchar](1) NULL, [ngayravien] [datetime] NULL, [idtt] [nvarchar](20) NULL, [so_phut_lam] [nvarchar](3) NULL, [mamay] [nvarchar](50) NULL, [makhoa] [nvarchar](3) NULL, [madoituong] [nvarchar](3) NULL, [mahh1] [nvarchar](30) NULL, [ngay_dk] [datetime] NULL, [bs_chi_dinh] [nvarchar](30) NULL )";
                 Connection_4750.Open();
-                SqlCommand sqlCommand2 = new SqlCommand(cmdText, Connection_4750);
-                SqlDataReader sqlDataReader2 = sqlCommand2.ExecuteReader();
+                SqlCommand cmd = new SqlCommand(lenh_sql, Connection_4750);
+                cmd.ExecuteReader();
                 Connection_4750.Close();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string message = ex2.Message;
-                MessageBox.Show("Lỗi: " + ex2.Message, "*LỖI THỰC THI E019*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Lỗi: " + ex.Message, "*LỖI THỰC THI E019*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 Connection_4750.Close();
             }
 
@@ -313,8 +312,8 @@ namespace Xem_gio
             try
             {
                 Connection_4750.Open();
-                SqlCommand sqlCommand = new SqlCommand("DROP TABLE " + lbl_ProcessorId.Text, Connection_4750);
-                SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
+                SqlCommand cmd = new SqlCommand("DROP TABLE " + lbl_ProcessorId.Text, Connection_4750);
+                cmd.ExecuteReader();
                 Connection_4750.Close();
             }
             catch (Exception)
@@ -323,16 +322,15 @@ namespace Xem_gio
             }
             try
             {
-                string cmdText = "CREATE TABLE [dbo].[" + lbl_ProcessorId.Text + "]([stt] [int] IDENTITY(1,1) NOT NULL, [ngaychidinh] [datetime] NULL, [ngaygiobd] [datetime] NULL, [ngaygiokt] [datetime] NULL,[makcb] [nvarchar](20) NULL,[tenhh] [nvarchar](500) NULL, [trung] [nvarchar](MAX) NULL, [dongthoi] [nvarchar](MAX) NULL, [ketqua] [nvarchar](MAX) NULL, [sophieu] [nvarchar](20) NULL,[manv] [nvarchar](30) NULL,[manvktv] [nvarchar](30) NULL,[mahh] [nvarchar](50) NULL ,[madv] [nvarchar](20) NULL,[manhom] [nvarchar](2) NULL,[batloitrung] [nvarchar](1) NULL, [ngayravien] [datetime] NULL, [idtt] [nvarchar](20) NULL, [so_phut_lam] [nvarchar](3) NULL, [mamay] [nvarchar](50) NULL, [makhoa] [nvarchar](3) NULL, [madoituong] [nvarchar](3) NULL, [ngay_dk] [datetime] NULL, [bs_chi_dinh] [nvarchar](30) NULL )";
+                string lenh_sql = "CREATE TABLE [dbo].[" + lbl_ProcessorId.Text + "]([stt] [int] IDENTITY(1,1) NOT NULL, [ngaychidinh] [datetime] NULL, [ngaygiobd] [datetime] NULL, [ngaygiokt] [datetime] NULL,[makcb] [nvarchar](20) NULL,[tenhh] [nvarchar](500) NULL, [trung] [nvarchar](MAX) NULL, [dongthoi] [nvarchar](MAX) NULL, [ketqua] [nvarchar](MAX) NULL, [sophieu] [nvarchar](20) NULL,[manv] [nvarchar](30) NULL,[manvktv] [nvarchar](30) NULL,[mahh] [nvarchar](50) NULL ,[madv] [nvarchar](20) NULL,[manhom] [nvarchar](2) NULL,[batloitrung] [nvarchar](1) NULL, [ngayravien] [datetime] NULL, [idtt] [nvarchar](20) NULL, [so_phut_lam] [nvarchar](3) NULL, [mamay] [nvarchar](50) NULL, [makhoa] [nvarchar](3) NULL, [madoituong] [nvarchar](3) NULL, [ngay_dk] [datetime] NULL, [bs_chi_dinh] [nvarchar](30) NULL )";
                 Connection_4750.Open();
-                SqlCommand sqlCommand2 = new SqlCommand(cmdText, Connection_4750);
-                SqlDataReader sqlDataReader2 = sqlCommand2.ExecuteReader();
+                SqlCommand cmd = new SqlCommand(lenh_sql, Connection_4750);
+                cmd.ExecuteReader();
                 Connection_4750.Close();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string message = ex2.Message;
-                MessageBox.Show("Lỗi: " + ex2.Message, "*LỖI THỰC THI E019*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Lỗi: " + ex.Message, "*LỖI THỰC THI E019*", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 Connection_4750.Close();
             }
 
@@ -399,8 +397,7 @@ namespace Xem_gio
                     mo_btn();
                 }
                 // Subtracts the placeholder row from the total.
-                int num = dataGridView_cls_cb.RowCount - 1;
-                lbl_tong.Text = "Tổng: " + num;
+                lbl_tong.Text = "Tổng: " + (dataGridView_cls_cb.RowCount - 1);
             }
         }
 
