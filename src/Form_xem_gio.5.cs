@@ -27,7 +27,6 @@ namespace Xem_gio
     {
         public void nap_ngay(string loai)
         {
-            int i = 0;
             try
             {
                 // "BN": Xem_bn đã tạo bảng BN, nạp dịch vụ của một bệnh nhân vào bảng đó
@@ -40,13 +39,13 @@ namespace Xem_gio
 
                 if (loai == "CB")
                 {
-                    string txt_ngay_cb = this.txt_ngay_cb.Text;
-                    tu_ngay = DateTime.ParseExact(txt_ngay_cb, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
-                    den_ngay = DateTime.ParseExact(txt_ngay_cb, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
+                    string ngay_cb = this.txt_ngay_cb.Text;
+                    tu_ngay = DateTime.ParseExact(ngay_cb, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
+                    den_ngay = DateTime.ParseExact(ngay_cb, "dd/MM/yyyy", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
                 }
 
                 int dem = 0;
-                string code_xoa = "";
+                string code_insert = "";
                 if (cbo_loai_kt_all.Text == "" || cbo_loai_kt_all.Text == "Tất cả" || cbo_loai_kt_all.Text == "CĐHA-TDCN" || loai == "BN")
                 {
                     string SQL_GIO_6 = "SELECT CONVERT(varchar, tt.ngay, 23) + ' ' + CONVERT(varchar, tt.gio, 24) AS ngaychidinh, dl.ngaygiobd, CONVERT(varchar, dl.ngay, 103) + ' ' + CONVERT(varchar, dl.gio, 108)AS ngaygiokt, tt.makcb, dm." + ten_cot_sql(txt_ngay_ad_gia.Text) + " tenhh, dl.manv, dl.manvktv, dmm.mamay, ct.sophieu, ct.mahh,dm." + ten_cot_sql(txt_ten_cot_madv.Text) + " madv,dl.idtt, rv.gio ngayrv, dl.InstrumentID, makkn,dk.ngay ngay_dk, tt.bschidinh bs_chi_dinh";
@@ -95,8 +94,7 @@ namespace Xem_gio
 
                     if (ModifierKeys == Keys.Alt)
                     {
-                        DialogResult a = MessageBox.Show(sql_full, "OK để copy 19", MessageBoxButtons.OKCancel);
-                        if (a == DialogResult.OK)
+                                                if (MessageBox.Show(sql_full, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
                         {
                             Clipboard.SetText(sql_full);
                         }
@@ -127,7 +125,7 @@ namespace Xem_gio
                                 try
                                 {
                                     string idtt = row["idtt"].ToString();
-                                    string ngaygioxn = DateTime.Parse(row["ngay_dk"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
+                                    string ngay_dk = DateTime.Parse(row["ngay_dk"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     string ngaychidinh = DateTime.Parse(row["ngaychidinh"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     string ngaygiobd = DateTime.Parse(row["ngaygiobd"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     string ngaygiokt = DateTime.Parse(row["ngaygiokt"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
@@ -158,10 +156,10 @@ namespace Xem_gio
 
                                     try
                                     {
-                                        SqlCommand myCommand_him = new SqlCommand(chuoi_sql_nhom, connection_4751);
-                                        myCommand_him.Parameters.AddWithValue("@ma_dv", madv);
+                                        SqlCommand myCommand_nhom = new SqlCommand(chuoi_sql_nhom, connection_4751);
+                                        myCommand_nhom.Parameters.AddWithValue("@ma_dv", madv);
                                         connection_4751.Open();
-                                        SqlDataReader kq = myCommand_him.ExecuteReader();
+                                        SqlDataReader kq = myCommand_nhom.ExecuteReader();
                                         if (kq.Read() == true)
                                         {
                                             manhom = kq["MN_5937"].ToString();
@@ -182,10 +180,9 @@ namespace Xem_gio
 
                                     if (idtt != "" &  manhom!="1" & batloitrung!="")
                                     {
-                                        string chuoi_insert = " INSERT INTO " + ten_bang + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,ngay_dk,bs_chi_dinh) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + ngaygioxn + "','" + chuoi_sql(bs_chi_dinh) + "') ";
+                                        string chuoi_insert = " INSERT INTO " + ten_bang + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,ngay_dk,bs_chi_dinh) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + ngay_dk + "','" + chuoi_sql(bs_chi_dinh) + "') ";
                                         lbl_dv.Text = dem + " - " + idtt + " - " + tenhh;
 
-                                        i++;
                                         if (loai == "HN") lbl_st.Text = "Thực hiên nạp dữ liệu CDHA-TDCN: " + datas1.Rows.Count + "/" + vong;
                                         if (loai == "CB") lbl_dv.Text = "Thực hiên nạp dữ liệu CDHA-TDCN: " + datas1.Rows.Count + "/" + vong;
                                         if (loai == "BN") lbl_st_bn.Text = "Thực hiên nạp dữ liệu CDHA-TDCN: " + datas1.Rows.Count + "/" + vong;
@@ -196,15 +193,14 @@ namespace Xem_gio
                                             Application.DoEvents();
                                         }
 
-                                        code_xoa = code_xoa + chuoi_insert;
+                                        code_insert = code_insert + chuoi_insert;
                                     }
                                 }
                                 catch (Exception E)
                                 {
                                     MessageBox.Show("Lỗi: " + E.Message, "*LỖI THỰC THI E023*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 
-                                    DialogResult a = MessageBox.Show(sql_full, "5 (OK để copy)", MessageBoxButtons.OKCancel);
-                                    if (a == DialogResult.OK)
+                                                                        if (MessageBox.Show(sql_full, "5 (OK để copy)", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                     {
                                         Clipboard.SetText(sql_full);
                                     }
@@ -264,8 +260,7 @@ namespace Xem_gio
 
                     if (ModifierKeys == Keys.Alt)
                     {
-                        DialogResult a = MessageBox.Show(sql_full, "OK để copy SQL_CODE_PTTT", MessageBoxButtons.OKCancel);
-                        if (a == DialogResult.OK)
+                                                if (MessageBox.Show(sql_full, "OK để copy SQL_CODE_PTTT", MessageBoxButtons.OKCancel) == DialogResult.OK)
                         {
                             Clipboard.SetText(sql_full);
                         }
@@ -285,7 +280,6 @@ namespace Xem_gio
                         if (datas_14.Rows.Count.ToString() != "0")
                         {
                             int vong = 0;
-                            string sophieu_cu = "";
                             string idtt = "";
                             SqlConnection connection_4751 = new SqlConnection(connectionString_4750);
                             foreach (DataRow row in datas_14.Rows)
@@ -295,7 +289,7 @@ namespace Xem_gio
                                 try
                                 {
                                     idtt = row["idtt"].ToString();
-                                    string ngaygioxn = DateTime.Parse(row["ngay_dk"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
+                                    string ngay_dk = DateTime.Parse(row["ngay_dk"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     string ngaychidinh = DateTime.Parse(row["ngaychidinh"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     string ngaygiobd = DateTime.Parse(row["ngaygiobd"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                                     string ngaygiokt = DateTime.Parse(row["ngaygiokt"].ToString()).ToString("yyyy-MM-dd HH:mm:ss");
@@ -328,10 +322,10 @@ namespace Xem_gio
                                     string so_phut_lam = "";
                                     try
                                     {
-                                        SqlCommand myCommand_him = new SqlCommand(chuoi_sql_nhom, connection_4751);
-                                        myCommand_him.Parameters.AddWithValue("@ma_dv", madv);
+                                        SqlCommand myCommand_nhom = new SqlCommand(chuoi_sql_nhom, connection_4751);
+                                        myCommand_nhom.Parameters.AddWithValue("@ma_dv", madv);
                                         connection_4751.Open();
-                                        SqlDataReader kq = myCommand_him.ExecuteReader();
+                                        SqlDataReader kq = myCommand_nhom.ExecuteReader();
                                         if (kq.Read() == true)
                                         {
                                             manhom = kq["MN_5937"].ToString();
@@ -352,8 +346,7 @@ namespace Xem_gio
 
                                     if (manhom != "1"  & batloitrung != "")
                                     {
-                                        string chuoi_insert = "\r\n INSERT INTO " + ten_bang + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,madoituong,ngay_dk,bs_chi_dinh) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + chuoi_sql(madoituong) + "','" + ngaygioxn + "','" + chuoi_sql(bs_chi_dinh) + "') ";
-                                        i++;
+                                        string chuoi_insert = "\r\n INSERT INTO " + ten_bang + " (idtt,makcb, ngaychidinh, ngaygiobd, ngaygiokt,sophieu, manv, manvktv, tenhh,madv, mahh,manhom,batloitrung,ngayravien,so_phut_lam,mamay,makhoa,madoituong,ngay_dk,bs_chi_dinh) VALUES ('" + chuoi_sql(idtt) + "','" + chuoi_sql(makcb) + "','" + ngaychidinh + "','" + ngaygiobd + "','" + ngaygiokt + "','" + chuoi_sql(sophieu) + "','" + chuoi_sql(manv) + "','" + chuoi_sql(manvktv) + "',N'" + chuoi_sql(tenhh) + "','" + chuoi_sql(madv) + "','" + chuoi_sql(mahh) + "','" + chuoi_sql(manhom) + "','" + chuoi_sql(batloitrung) + "','" + ngayravien + "','" + chuoi_sql(so_phut_lam) + "','" + chuoi_sql(instrumentid) + "','" + chuoi_sql(makkn) + "','" + chuoi_sql(madoituong) + "','" + ngay_dk + "','" + chuoi_sql(bs_chi_dinh) + "') ";
                                         if (loai == "HN") lbl_st.Text = "Thực hiên nạp dữ liệu PTTT: " + datas_14.Rows.Count + "/" + vong;
                                         if (loai == "CB") lbl_dv.Text = "Thực hiên nạp dữ liệu PTTT: " + datas_14.Rows.Count + "/" + vong;
                                         if (loai == "BN") lbl_st_bn.Text = "Thực hiên nạp dữ liệu PTTT: " + datas_14.Rows.Count + "/" + vong;
@@ -362,17 +355,15 @@ namespace Xem_gio
                                             System.Threading.Thread.Sleep(1);
                                             Application.DoEvents();
                                         }
-                                        code_xoa = code_xoa + chuoi_insert;
+                                        code_insert = code_insert + chuoi_insert;
 
-                                        sophieu_cu = idtt;
                                     }
                                 }
                                 catch (Exception E)
                                 {
                                     MessageBox.Show("Lỗi: " + E.Message, "*LỖI THỰC THI E021*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 
-                                    DialogResult a = MessageBox.Show(sql_full, "7 (OK để copy)", MessageBoxButtons.OKCancel);
-                                    if (a == DialogResult.OK)
+                                                                        if (MessageBox.Show(sql_full, "7 (OK để copy)", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                     {
                                         Clipboard.SetText(sql_full);
                                     }
@@ -393,24 +384,23 @@ namespace Xem_gio
                     }
                 }
 
-                if (code_xoa != "")
+                if (code_insert != "")
                 {
                     try
                     {
                         Connection_4750.Open();
-                        SqlCommand mycommand_468 = new SqlCommand(code_xoa, Connection_4750);
-                        mycommand_468.ExecuteNonQuery();
+                        SqlCommand myCommand_insert = new SqlCommand(code_insert, Connection_4750);
+                        myCommand_insert.ExecuteNonQuery();
                         Connection_4750.Close();
                     }
                     catch (Exception E)
                     {
                         MessageBox.Show("Lỗi: " + E.Message, "*LỖI INSERT 2*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                         Connection_4750.Close();
-                        richTextBox_sql.Text = code_xoa;
-                        DialogResult a = MessageBox.Show(code_xoa, "OK để copy", MessageBoxButtons.OKCancel);
-                        if (a == DialogResult.OK)
+                        richTextBox_sql.Text = code_insert;
+                                                if (MessageBox.Show(code_insert, "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                         {
-                            Clipboard.SetText(code_xoa);
+                            Clipboard.SetText(code_insert);
                         }
                     }
                 }
@@ -455,10 +445,9 @@ namespace Xem_gio
             try
             {
                 // Kiem tra xem co file chua
-                string[] Lines;
                 try
                 {
-                    Lines = System.IO.File.ReadAllLines(file_path);
+                    System.IO.File.ReadAllLines(file_path);
                     System.IO.File.Delete(file_path);
                 }
                 catch
@@ -466,22 +455,17 @@ namespace Xem_gio
                 }
 
                 //Add config              
-                string a = config.Save_config(this.txt_server_130.Text, "1");
-                string b = config.Save_config(this.txt_username_130.Text, "2");
-                string c = config.Save_config(this.txt_password_130.Text, "3");
-                string d = config.Save_config(this.cbo_data_130.Text, "4");
+                string[] config_sol = new string[4] { config.Save_config(this.txt_server_130.Text, "1"), config.Save_config(this.txt_username_130.Text, "2"),
+                    config.Save_config(this.txt_password_130.Text, "3"), config.Save_config(this.cbo_data_130.Text, "4") };
 
-                string[] config_sol;
-                config_sol = new string[4] { a, b, c, d };
-
-                System.IO.FileStream stream; stream = new FileStream(file_path, FileMode.Append);
-                StreamWriter WriteFileTest; WriteFileTest = new StreamWriter(stream, System.Text.Encoding.UTF8);
-                for (int runs = 0; runs <= 3; runs++)
+                FileStream stream = new FileStream(file_path, FileMode.Append);
+                StreamWriter ghi_file = new StreamWriter(stream, System.Text.Encoding.UTF8);
+                for (int dong = 0; dong <= 3; dong++)
                 {
-                    WriteFileTest.WriteLine(config_sol[runs]);
-                    WriteFileTest.Flush();
+                    ghi_file.WriteLine(config_sol[dong]);
+                    ghi_file.Flush();
                 }
-                WriteFileTest.Close();
+                ghi_file.Close();
                 MessageBox.Show("Lưu Config thành công", "THÔNG BÁO", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             catch (Exception E)
@@ -537,8 +521,8 @@ namespace Xem_gio
             {
                 try
                 {
-                    DateTime fakeDateTimeKT = DateTime.ParseExact(DT_gio_kt_all.Text, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture).AddMinutes(-1);
-                    DT_gio_kt_all.Text = fakeDateTimeKT.ToString();
+                    DateTime gio_kt_moi = DateTime.ParseExact(DT_gio_kt_all.Text, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture).AddMinutes(-1);
+                    DT_gio_kt_all.Text = gio_kt_moi.ToString();
 
                     btn_luu_sua_all.PerformClick();
                 }
