@@ -306,16 +306,16 @@ namespace Xem_gio
                                     // The target database name is the chosen HIS database name
                                     // with "ST" replaced by "HA". It uses the server and login
                                     // from the "130" fields.
-                                    string HA_connet = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", txt_server_130.Text, cbo_data_his.Text.Replace("ST", "HA"), txt_username_130.Text, txt_password_130.Text);
+                                    string connectionString_HA = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", txt_server_130.Text, cbo_data_his.Text.Replace("ST", "HA"), txt_username_130.Text, txt_password_130.Text);
                                     string sql_update = "update dsbn set NgayLap = @ngay_lap, giolap = @gio_lap where idtt=@idtt";
-                                    SqlConnection Xenlang = new SqlConnection(HA_connet);
-                                    SqlCommand cmd = new SqlCommand(sql_update, Xenlang);
+                                    SqlConnection Connection_HA = new SqlConnection(connectionString_HA);
+                                    SqlCommand cmd = new SqlCommand(sql_update, Connection_HA);
                                     cmd.Parameters.Add("@ngay_lap", SqlDbType.VarChar).Value = ngay_lap;
                                     cmd.Parameters.Add("@gio_lap", SqlDbType.VarChar).Value = gio_lap;
                                     cmd.Parameters.Add("@idtt", SqlDbType.VarChar).Value = idtt;
                                     try
                                     {
-                                        Xenlang.Open();
+                                        Connection_HA.Open();
                                         if (ModifierKeys == Keys.Alt)
                                         {
                                             if (MessageBox.Show(chuoi_sql(cmd),
@@ -325,12 +325,12 @@ namespace Xem_gio
                                             }
                                         }
                                         cmd.ExecuteNonQuery();
-                                        Xenlang.Close();
+                                        Connection_HA.Close();
                                     }
-                                    catch (Exception ex1)
+                                    catch (Exception ex)
                                     {
-                                        MessageBox.Show("E3424: " + ex1.Message, "Lỗi lưu giờ");
-                                        Xenlang.Close();
+                                        MessageBox.Show("E3424: " + ex.Message, "Lỗi lưu giờ");
+                                        Connection_HA.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -342,13 +342,13 @@ namespace Xem_gio
                                 MessageBox.Show("CẬP NHẬT THÔNG TIN THÀNH CÔNG.", "THÔNG BÁO!!!");
                                 if (loai == "HN")
                                 {
-                                    string TH_connect = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", txt_server_his.Text, cbo_data_130.Text, txt_username_130.Text, txt_password_130.Text);
+                                    string connectionString_130 = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", txt_server_his.Text, cbo_data_130.Text, txt_username_130.Text, txt_password_130.Text);
                                     // The table name comes from lbl_ProcessorId and is joined into
                                     // the text because SQL parameters cannot stand for table
                                     // names. ketqua is cleared together with the new times.
                                     string str_update_130 = "UPDATE " + lbl_ProcessorId.Text + " SET ngaygiobd = @ngaygiobd ,ngaygiokt = @ngaygiokt, ketqua = '' WHERE STT=@stt";
-                                    SqlConnection Xentunut_130 = new SqlConnection(TH_connect);
-                                    SqlCommand cmd_130 = new SqlCommand(str_update_130, Xentunut_130);
+                                    SqlConnection Connection_130 = new SqlConnection(connectionString_130);
+                                    SqlCommand cmd_130 = new SqlCommand(str_update_130, Connection_130);
                                     cmd_130.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_bd_all.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd_130.Parameters.Add("@ngaygiokt", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_kt_all.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd_130.Parameters.Add("@stt", SqlDbType.VarChar).Value = txt_stt_all.Text;
@@ -358,7 +358,7 @@ namespace Xem_gio
                                     Clipboard.SetText(chuoi_sql(cmd_130));
                                     try
                                     {
-                                        Xentunut_130.Open();
+                                        Connection_130.Open();
                                         if (ModifierKeys == Keys.Alt)
                                         {
                                             if (MessageBox.Show(chuoi_sql(cmd_130),
@@ -368,7 +368,7 @@ namespace Xem_gio
                                             }
                                         }
                                         cmd_130.ExecuteNonQuery();
-                                        Xentunut_130.Close();
+                                        Connection_130.Close();
                                         // The grid is updated only after the update succeeds.
                                         // dongchon must still point to the row being edited.
                                         dataGridView_xem_ngay.Rows[dongchon].Cells["ngaygiobd_all"].Value = DT_gio_bd_all.Text;
@@ -377,7 +377,7 @@ namespace Xem_gio
                                     catch (Exception ex)
                                     {
                                         MessageBox.Show("E3424: " + ex.Message, "Lỗi lưu giờ");
-                                        Xentunut_130.Close();
+                                        Connection_130.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -388,14 +388,14 @@ namespace Xem_gio
                                 if (loai == "CB")
                                 {
                                     string str_update_cb = "UPDATE " + lbl_ProcessorId.Text + " SET ngaygiobd = @ngaygiobd ,ngaygiokt = @ngaygiokt, ketqua = '' WHERE STT=@stt";
-                                    SqlConnection Xentunut = new SqlConnection(connectionString_4750);
-                                    SqlCommand cmd = new SqlCommand(str_update_cb, Xentunut);
+                                    SqlConnection connection_4750 = new SqlConnection(connectionString_4750);
+                                    SqlCommand cmd = new SqlCommand(str_update_cb, connection_4750);
                                     cmd.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_bd_cb.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd.Parameters.Add("@ngaygiokt", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_kt_cb.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd.Parameters.Add("@stt", SqlDbType.VarChar).Value = txt_stt_cb.Text;
                                     try
                                     {
-                                        Xentunut.Open();
+                                        connection_4750.Open();
                                         if (ModifierKeys == Keys.Alt)
                                         {
                                             if (MessageBox.Show(chuoi_sql(cmd),
@@ -405,14 +405,14 @@ namespace Xem_gio
                                             }
                                         }
                                         cmd.ExecuteNonQuery();
-                                        Xentunut.Close();
+                                        connection_4750.Close();
                                         dataGridView_cls_cb.Rows[dongchon].Cells["ngaygiobdclscb"].Value = DT_gio_bd_cb.Text;
                                         dataGridView_cls_cb.Rows[dongchon].Cells["ngaygioktclscb"].Value = DT_gio_kt_cb.Text;
                                     }
                                     catch (Exception ex)
                                     {
                                         MessageBox.Show("E342: " + ex.Message, "Lỗi lưu giờ");
-                                        Xentunut.Close();
+                                        connection_4750.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -426,14 +426,14 @@ namespace Xem_gio
                                     // then the same update is repeated on the table without the
                                     // suffix, using the same connection object.
                                     string str_update_bn = "UPDATE " + lbl_ProcessorId.Text + "BN SET ngaygiobd = @ngaygiobd ,ngaygiokt = @ngaygiokt, ketqua = '' WHERE STT=@stt";
-                                    SqlConnection Xentunut = new SqlConnection(connectionString_4750);
-                                    SqlCommand cmd = new SqlCommand(str_update_bn, Xentunut);
+                                    SqlConnection connection_4750 = new SqlConnection(connectionString_4750);
+                                    SqlCommand cmd = new SqlCommand(str_update_bn, connection_4750);
                                     cmd.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_bd_bn.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd.Parameters.Add("@ngaygiokt", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_kt_bn.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd.Parameters.Add("@stt", SqlDbType.VarChar).Value = txt_stt_bn.Text;
                                     try
                                     {
-                                        Xentunut.Open();
+                                        connection_4750.Open();
                                         if (ModifierKeys == Keys.Alt)
                                         {
                                             if (MessageBox.Show(chuoi_sql(cmd),
@@ -443,7 +443,7 @@ namespace Xem_gio
                                             }
                                         }
                                         cmd.ExecuteNonQuery();
-                                        Xentunut.Close();
+                                        connection_4750.Close();
 
                                         dataGridView_cls_bn.Rows[dongchon].Cells["ngaygiobd_bn"].Value = DT_gio_bd_bn.Text;
                                         dataGridView_cls_bn.Rows[dongchon].Cells["ngaygiokt_bn"].Value = DT_gio_kt_bn.Text;
@@ -452,7 +452,7 @@ namespace Xem_gio
                                     {
                                         MessageBox.Show("E3423: " + ex.Message, "Lỗi lưu giờ");
                                         // Closed so that the second update below can open it again.
-                                        Xentunut.Close();
+                                        connection_4750.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                      "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -460,7 +460,7 @@ namespace Xem_gio
                                         }
                                     }
                                     str_update_bn = "UPDATE " + lbl_ProcessorId.Text + " SET ngaygiobd = @ngaygiobd ,ngaygiokt = @ngaygiokt, ketqua = '' WHERE STT=@stt";
-                                    cmd = new SqlCommand(str_update_bn, Xentunut);
+                                    cmd = new SqlCommand(str_update_bn, connection_4750);
                                     cmd.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_bd_bn.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd.Parameters.Add("@ngaygiokt", SqlDbType.VarChar).Value = DateTime.Parse(DT_gio_kt_bn.Text).ToString("yyyy-MM-dd HH:mm:ss");
                                     cmd.Parameters.Add("@stt", SqlDbType.VarChar).Value = txt_stt_bn.Text;
@@ -468,13 +468,13 @@ namespace Xem_gio
                                     // the offer to copy the SQL.
                                     try
                                     {
-                                        Xentunut.Open();
+                                        connection_4750.Open();
                                         cmd.ExecuteNonQuery();
-                                        Xentunut.Close();
+                                        connection_4750.Close();
                                     }
                                     catch (Exception)
                                     {
-                                        Xentunut.Close();
+                                        connection_4750.Close();
                                         if (MessageBox.Show("COPY SQL CODE LƯU",
                                                  "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                         {
@@ -508,14 +508,14 @@ namespace Xem_gio
         }
         private static string chuoi_sql(SqlCommand cmd)
         {
-            string text = cmd.CommandText;
+            string lenh_sql = cmd.CommandText;
             foreach (SqlParameter p in cmd.Parameters.Cast<SqlParameter>().OrderByDescending(x => x.ParameterName.Length))
             {
                 // Single quotes inside a value are doubled, so a value like O'Hara shows as
                 // 'O''Hara'. A null value becomes ''.
-                text = text.Replace(p.ParameterName, "'" + Convert.ToString(p.Value).Replace("'", "''") + "'");
+                lenh_sql = lenh_sql.Replace(p.ParameterName, "'" + Convert.ToString(p.Value).Replace("'", "''") + "'");
             }
-            return text;
+            return lenh_sql;
         }
         /// <summary>
         /// Returns the staff name in upper case, or "" when the code matches no row or the lookup
@@ -527,10 +527,10 @@ namespace Xem_gio
             lbl_st_nv_all.Text = lbl_st_bn.Text;
             lbl_st_nv_cb.Text = lbl_st_bn.Text;
             string tennv = "";
-            string sqlqeury = "SELECT tennv FROM dmnhanvien WHERE manv = @manv";
+            string sqlquery = "SELECT tennv FROM dmnhanvien WHERE manv = @manv";
             try
             {
-                SqlCommand cmd = new SqlCommand(sqlqeury, Connection_his);
+                SqlCommand cmd = new SqlCommand(sqlquery, Connection_his);
                 // A null code is sent as "", which matches only a staff row whose code is empty.
                 cmd.Parameters.Add("@manv", SqlDbType.NVarChar).Value = manv ?? "";
                 Connection_his.Open();
@@ -560,14 +560,14 @@ namespace Xem_gio
         public string lay_ten_may_xn(string InstrumentID)
         {
             string tenmay = "";
-            string sqlqeury = "SELECT tenmay FROM dmmayxetnghiem WHERE InstrumentID = @InstrumentID";
+            string sqlquery = "SELECT tenmay FROM dmmayxetnghiem WHERE InstrumentID = @InstrumentID";
             if (cbo_phien_ban_his.Text == "6.0")
             {
-                sqlqeury = "SELECT tenmay FROM dmmaycls WHERE InstrumentID = @InstrumentID";
+                sqlquery = "SELECT tenmay FROM dmmaycls WHERE InstrumentID = @InstrumentID";
             }
             try
             {
-                SqlCommand cmd = new SqlCommand(sqlqeury, Connection_his);
+                SqlCommand cmd = new SqlCommand(sqlquery, Connection_his);
                 cmd.Parameters.Add("@InstrumentID", SqlDbType.NVarChar).Value = InstrumentID ?? "";
                 Connection_his.Open();
                 SqlDataReader data = cmd.ExecuteReader();
