@@ -35,8 +35,7 @@ namespace Xem_gio
                 try
                 {
                     Connection_4750.Open();
-                    SqlDataAdapter ad_ds_lam = new SqlDataAdapter();
-                    ad_ds_lam = new SqlDataAdapter(sql_ds_lam, connectionString_his);
+                    SqlDataAdapter ad_ds_lam = new SqlDataAdapter(sql_ds_lam, connectionString_his);
                     ad_ds_lam.SelectCommand.Parameters.AddWithValue("@ngay", ngay);
                     ad_ds_lam.SelectCommand.Parameters.AddWithValue("@manv", txt_manv_tim_doi.Text);
 
@@ -67,10 +66,10 @@ namespace Xem_gio
                 // 00:00:00". It must match the stored ngay or ngaylam value exactly for the UPDATE
                 // to hit anything.
                 string ngay = (DateTime.ParseExact(dateTimePicker_ngay_lam.Text, "dd/MM/yyyy", CultureInfo.InvariantCulture)).ToString("yyyy-MM-dd HH:mm:ss");
-                int row = dataGridView_ds_lam.RowCount;
-                System.Data.SqlClient.SqlConnection sqlConnection = new System.Data.SqlClient.SqlConnection(connectionString_his);
+                int so_dong = dataGridView_ds_lam.RowCount;
+                SqlConnection sqlConnection = new SqlConnection(connectionString_his);
                 // Stops at RowCount - 2 to skip the grid's empty new-row placeholder.
-                for (int ii = 0; ii <= row - 2; ii++)
+                for (int ii = 0; ii <= so_dong - 2; ii++)
                 {
                     // The grid must have an idtt column, as loaded by btn_nap_ds_lam. Each row is
                     // updated on its own by idtt.
@@ -97,7 +96,7 @@ namespace Xem_gio
                         // The same connection object is opened and closed once per row. If one row
                         // fails, a message is shown and the loop moves on to the next row.
                         sqlConnection.Open();
-                        System.Data.SqlClient.SqlCommand Sqlcmd = new System.Data.SqlClient.SqlCommand(query_dalam, sqlConnection);
+                        SqlCommand Sqlcmd = new SqlCommand(query_dalam, sqlConnection);
                         Sqlcmd.Parameters.AddWithValue("@manv_moi", txt_ma_nv_moi.Text);
                         Sqlcmd.Parameters.AddWithValue("@manv_cu", txt_manv_tim_doi.Text);
                         Sqlcmd.Parameters.AddWithValue("@ngay", ngay);
@@ -113,7 +112,7 @@ namespace Xem_gio
                     // The completion message appears only once, after the last data row. Its
                     // caption is the index of that row, for example "2" when three rows were
                     // processed. With an empty grid the loop never runs and no message appears.
-                    if (ii == row - 2)
+                    if (ii == so_dong - 2)
                     {
                         MessageBox.Show("Hoàn thành", ii.ToString());
                     }
@@ -163,11 +162,8 @@ namespace Xem_gio
         }
         private void cbo_ten_nv_cu_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string[] delimiters = new string[1];
-            delimiters[0] = "(";
-            var stringSplitOptions = StringSplitOptions.None;
 
-            string[] words = this.cbo_ten_nv_cu.Text.Split(delimiters, stringSplitOptions);
+            string[] words = this.cbo_ten_nv_cu.Text.Split(new string[] { "(" }, StringSplitOptions.None);
             // The combo text must have the "name (code)" form that label96_Click builds. The text
             // after "(" with ")" removed is the code, for example "Nguyen A (123)" gives "123".
             // Text without "(" throws IndexOutOfRange.
@@ -176,11 +172,11 @@ namespace Xem_gio
 
         private void label99_Click(object sender, EventArgs e)
         {
-            string query_manv_cu = "SELECT * FROM dmnhanvien  ORDER BY tennv";
+            string query_ds_nv_moi = "SELECT * FROM dmnhanvien  ORDER BY tennv";
             string ten_nv_tim = cbo_ten_nv_moi.Text;
             if (cbo_ten_nv_moi.Text != "")
             {
-                query_manv_cu = "SELECT * FROM dmnhanvien WHERE tennv LIKE N'%' + @tennv + N'%'  ORDER BY tennv";
+                query_ds_nv_moi = "SELECT * FROM dmnhanvien WHERE tennv LIKE N'%' + @tennv + N'%'  ORDER BY tennv";
             }
             this.cbo_ten_nv_moi.Items.Clear();
             this.cbo_ten_nv_moi.ResetText();
@@ -189,7 +185,7 @@ namespace Xem_gio
             {
 
                 Connection_his.Open();
-                SqlCommand command = new SqlCommand(query_manv_cu, Connection_his);
+                SqlCommand command = new SqlCommand(query_ds_nv_moi, Connection_his);
                 command.Parameters.AddWithValue("@tennv", ten_nv_tim);
                 SqlDataAdapter adapter = new SqlDataAdapter(command);
                 DataTable table = new DataTable();
@@ -211,11 +207,8 @@ namespace Xem_gio
 
         private void cbo_ten_nv_moi_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string[] delimiters = new string[1];
-            delimiters[0] = "(";
-            var stringSplitOptions = StringSplitOptions.None;
 
-            string[] words = this.cbo_ten_nv_moi.Text.Split(delimiters, stringSplitOptions);
+            string[] words = this.cbo_ten_nv_moi.Text.Split(new string[] { "(" }, StringSplitOptions.None);
             // Same "name (code)" rule as cbo_ten_nv_cu_SelectedIndexChanged.
             this.txt_ma_nv_moi.Text = words[1].Replace(")", "");    //Lấy ra mã cán bộ theo tên cán bộ
         }
@@ -335,10 +328,7 @@ namespace Xem_gio
 
         private void cbo_khoa_rv_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string[] delimiters = new string[1];
-            delimiters[0] = "(";
-            var stringSplitOptions = StringSplitOptions.None;
-            string[] words = this.cbo_khoa_rv.Text.Split(delimiters, stringSplitOptions);
+            string[] words = this.cbo_khoa_rv.Text.Split(new string[] { "(" }, StringSplitOptions.None);
             // Keeps the text before "(", which is the department name with its trailing space. The
             // Khoa = @khoa comparison still matches because SQL Server equality ignores trailing
             // spaces.
@@ -436,15 +426,15 @@ namespace Xem_gio
                     }
                 }
                 Connection_4750.Open();
-                SqlDataAdapter ad_ds_khoa = new SqlDataAdapter(query_load_loi + " ORDER BY ngay", Connection_4750);
+                SqlDataAdapter ad_ds_loi = new SqlDataAdapter(query_load_loi + " ORDER BY ngay", Connection_4750);
                 // All three parameters are always added, even when the query text does not use
                 // them.
-                ad_ds_khoa.SelectCommand.Parameters.AddWithValue("@thang_nam", cbo_nam_thanh_toan.Text + "-" + cbo_thang_xem.Text);
-                ad_ds_khoa.SelectCommand.Parameters.AddWithValue("@khoa", label_ten_khoa.Text);
-                ad_ds_khoa.SelectCommand.Parameters.AddWithValue("@noi_dung", cbo_noi_dung_chi_tiet.Text);
-                DataTable dt_ds_khoa = new DataTable();
-                ad_ds_khoa.Fill(dt_ds_khoa);
-                dataGridView_LOG.DataSource = dt_ds_khoa;
+                ad_ds_loi.SelectCommand.Parameters.AddWithValue("@thang_nam", cbo_nam_thanh_toan.Text + "-" + cbo_thang_xem.Text);
+                ad_ds_loi.SelectCommand.Parameters.AddWithValue("@khoa", label_ten_khoa.Text);
+                ad_ds_loi.SelectCommand.Parameters.AddWithValue("@noi_dung", cbo_noi_dung_chi_tiet.Text);
+                DataTable dt_ds_loi = new DataTable();
+                ad_ds_loi.Fill(dt_ds_loi);
+                dataGridView_LOG.DataSource = dt_ds_loi;
                 Connection_4750.Close();
             }
             catch (Exception ex)
@@ -519,12 +509,12 @@ namespace Xem_gio
             // is retried on the next click.
             if (load_dskhoa_giuong == 0)
             {
-                string query_manv_cu = "SELECT * FROM dmkk where makk in (select makk from xepphonggiuong)";
+                string query_ds_khoa = "SELECT * FROM dmkk where makk in (select makk from xepphonggiuong)";
                 try
                 {
                     Connection_his.Open();
 
-                    SqlCommand command = new SqlCommand(query_manv_cu, Connection_his);
+                    SqlCommand command = new SqlCommand(query_ds_khoa, Connection_his);
                     SqlDataAdapter adapter = new SqlDataAdapter(command);
                     DataTable table = new DataTable();
                     adapter.Fill(table);
@@ -541,7 +531,7 @@ namespace Xem_gio
                     MessageBox.Show("Không nạp được danh sách khoa do máy của bạn bị mất kết nối đến máy chủ. Hãy kiểm tra kết nối mạng và thử lại.", "THÔNG BÁO");
                     MessageBox.Show(ex.Message);
 
-                    MessageBox.Show(query_manv_cu);
+                    MessageBox.Show(query_ds_khoa);
                     Connection_his?.Close();
                 }
             }
@@ -588,24 +578,23 @@ namespace Xem_gio
             int hang = dataGridView_giuong.RowCount-2;
             // Both loops stop at RowCount - 2 because the grid's last row is the empty new-row
             // placeholder. With 5 beds, RowCount is 6 and rows 0..4 are checked.
-            int hang_trong = hang;
             List<string> ds_magiuong = new List<string>();
             for (int ii = 0; ii <= hang; ii++)
             {
                 // Builds a quoted list in richTextBox1, such as 'A','B','C'. The first item gets
                 // only an opening quote, and the closing quote is added after the loop.
-                string lb_ngan = "','";
-                if (ii == 0) { lb_ngan = "'"; }
+                string dau_ngan = "','";
+                if (ii == 0) { dau_ngan = "'"; }
                 string stt = this.dataGridView_giuong.Rows[ii].Cells["stt"].Value.ToString();
-                string makcb_fn = this.dataGridView_giuong.Rows[ii].Cells["makcb_g"].Value.ToString();
+                string makcb = this.dataGridView_giuong.Rows[ii].Cells["makcb_g"].Value.ToString();
                 string sogiuong = this.dataGridView_giuong.Rows[ii].Cells["sogiuong"].Value.ToString();
                 string magiuong = this.dataGridView_giuong.Rows[ii].Cells["magiuong"].Value.ToString();
                 // Each row makes a separate database call through doituong_kcb, so load time grows
                 // with the number of occupied beds.
-                this.dataGridView_giuong.Rows[ii].Cells["doituong"].Value = doituong_kcb(makcb_fn);
-                richTextBox1.Text = richTextBox1.Text + lb_ngan + magiuong;
+                this.dataGridView_giuong.Rows[ii].Cells["doituong"].Value = doituong_kcb(makcb);
+                richTextBox1.Text = richTextBox1.Text + dau_ngan + magiuong;
                 ds_magiuong.Add(magiuong);
-                for (int jj = 0; jj <= hang_trong; jj++)
+                for (int jj = 0; jj <= hang; jj++)
                 {
                     string stt_tam = this.dataGridView_giuong.Rows[jj].Cells["stt"].Value.ToString();
                     string makcb_tam = this.dataGridView_giuong.Rows[jj].Cells["makcb_g"].Value.ToString();
@@ -633,17 +622,16 @@ namespace Xem_gio
             string ds_in = ten_tham_so.Length > 0 ? string.Join(",", ten_tham_so) : "''";
             // A free bed is any bed of the selected department whose code is not among the beds
             // occupied on the chosen day.
-            string query_nhom = "SELECT * FROM dmgiuong WHERE magiuong NOT in (" + ds_in + ") and makk = @makk ORDER BY sogiuong";
+            string query_giuong_trong = "SELECT * FROM dmgiuong WHERE magiuong NOT in (" + ds_in + ") and makk = @makk ORDER BY sogiuong";
             SqlConnection sqlConnection = new SqlConnection(connectionString_his);
-            SqlCommand Sqlcmd = new SqlCommand(query_nhom, sqlConnection);
+            SqlCommand Sqlcmd = new SqlCommand(query_giuong_trong, sqlConnection);
             Sqlcmd.Parameters.AddWithValue("@makk", label_ma_kk_giuong.Text);
             for (int kk = 0; kk < ds_magiuong.Count; kk++)
             {
                 Sqlcmd.Parameters.AddWithValue(ten_tham_so[kk], ds_magiuong[kk]);
             }
             sqlConnection.Open();
-            SqlDataAdapter adapter;
-            adapter = new SqlDataAdapter(Sqlcmd);
+            SqlDataAdapter adapter = new SqlDataAdapter(Sqlcmd);
             DataTable dt = new DataTable();
             adapter.Fill(dt);
 
@@ -692,10 +680,7 @@ namespace Xem_gio
         }
         private void cbo_khoa_xep_giuong_SelectedIndexChanged(object sender, EventArgs e)
         {
-            string[] delimiters = new string[1];
-            delimiters[0] = "(";
-            var stringSplitOptions = StringSplitOptions.None;
-            string[] words = this.cbo_khoa_xep_giuong.Text.Split(delimiters, stringSplitOptions);
+            string[] words = this.cbo_khoa_xep_giuong.Text.Split(new string[] { "(" }, StringSplitOptions.None);
             // Same "name (code)" rule. The code goes into label_ma_kk_giuong, which is the @makk
             // parameter in the bed queries.
             label_ma_kk_giuong.Text = words[1].Replace(")", "");    //Lấy ra mã khoa
