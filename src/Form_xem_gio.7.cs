@@ -308,9 +308,9 @@ namespace Xem_gio
 
         private void cbo_khoa_rv_DropDown(object sender, EventArgs e)
         {
-            SqlConnection Connection_4750 = new SqlConnection(connectionString_4750);
-            Connection_4750.Open();
-            SqlCommand command = new SqlCommand("SELECT * from DM_KHOA_AX WHERE ten in (SELECT khoa FROM DS_HS_LOI)", Connection_4750);
+            SqlConnection connection_khoa_rv = new SqlConnection(connectionString_4750);
+            connection_khoa_rv.Open();
+            SqlCommand command = new SqlCommand("SELECT * from DM_KHOA_AX WHERE ten in (SELECT khoa FROM DS_HS_LOI)", connection_khoa_rv);
             // Only departments that currently have error records in DS_HS_LOI are offered, each
             // shown as "name (code)".
             SqlDataAdapter adapter = new SqlDataAdapter(command);
@@ -323,7 +323,7 @@ namespace Xem_gio
             {
                 cbo_khoa_rv.Items.Add(dr["ten"].ToString() + " (" + dr["ma"].ToString() + ")");
             }
-            Connection_4750.Close();
+            connection_khoa_rv.Close();
         }
 
         private void cbo_khoa_rv_SelectedIndexChanged(object sender, EventArgs e)
@@ -382,7 +382,7 @@ namespace Xem_gio
 
         private void btn_nap_loi_Click(object sender, EventArgs e)
         {
-            SqlConnection Connection_4750 = new SqlConnection(connectionString_4750);
+            SqlConnection connection_loi = new SqlConnection(connectionString_4750);
             string query_load_loi = "SELECT * FROM DS_HS_LOI WHERE loi <>'' ";
             if (this.cbo_dang_xem.Text == "Xem theo tháng")
             {
@@ -425,8 +425,8 @@ namespace Xem_gio
                         Clipboard.SetText(query_load_loi);
                     }
                 }
-                Connection_4750.Open();
-                SqlDataAdapter ad_ds_loi = new SqlDataAdapter(query_load_loi + " ORDER BY ngay", Connection_4750);
+                connection_loi.Open();
+                SqlDataAdapter ad_ds_loi = new SqlDataAdapter(query_load_loi + " ORDER BY ngay", connection_loi);
                 // All three parameters are always added, even when the query text does not use
                 // them.
                 ad_ds_loi.SelectCommand.Parameters.AddWithValue("@thang_nam", cbo_nam_thanh_toan.Text + "-" + cbo_thang_xem.Text);
@@ -435,12 +435,12 @@ namespace Xem_gio
                 DataTable dt_ds_loi = new DataTable();
                 ad_ds_loi.Fill(dt_ds_loi);
                 dataGridView_LOG.DataSource = dt_ds_loi;
-                Connection_4750.Close();
+                connection_loi.Close();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Lỗi: " + ex.Message, "Lỗi thực thi E0076", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Connection_4750.Close();
+                connection_loi.Close();
                 MessageBox.Show(query_load_loi);
             }
         }
