@@ -26,6 +26,8 @@ namespace Xem_gio.Tests
             Chay(() =>
             {
                 Chon(O<ComboBox>("cbo_hoten"), manv);
+                // Lưới trống như lần xem đầu, để câu hỏi nạp lại không phụ thuộc thứ tự chạy các test
+                O<DataGridView>("dataGridView_cls_cb").DataSource = null;
                 O<DateTimePicker>("txt_ngay_cb").Text = "02/12/2026";
                 O<DateTimePicker>("txt_ngay_cb").Text = "01/12/2026";
                 foreach (string c in new[] { "chk_trung_cb", "chk_thoi_gian_cb", "chk_mo_ta_cb" }) O<CheckBox>(c).Checked = true;
