@@ -38,8 +38,8 @@ namespace Xem_gio
                 DateTime ngaychidinh = DateTime.Now;
                 DateTime ngaygiobd = DateTime.Now;
                 DateTime ngaygiokt = DateTime.Now;
-                DateTime ngayketqua = DateTime.Now;
-                string ngaygiobattdau = "";
+                DateTime ngayravien = DateTime.Now;
+                string ngaygiobatdau = "";
                 string ngay = "";
                 string gio = "";
                 string ngay_lap = "";
@@ -61,14 +61,14 @@ namespace Xem_gio
                     ngaychidinh = DateTime.Parse(lbl_ngay_cd_all.Text);
                     ngaygiobd = DateTime.Parse(DT_gio_bd_all.Text);
                     ngaygiokt = DateTime.Parse(DT_gio_kt_all.Text);
-                    // If the discharge date cannot be parsed, ngayketqua keeps DateTime.Now. The
+                    // If the discharge date cannot be parsed, ngayravien keeps DateTime.Now. The
                     // discharge checks below then compare the end time against the current time.
                     try
                     {
-                        ngayketqua = DateTime.Parse(DT_gio_rv_all.Text);
+                        ngayravien = DateTime.Parse(DT_gio_rv_all.Text);
                     }
                     catch { }
-                    ngaygiobattdau = DateTime.Parse(DT_gio_bd_all.Text).ToString("yyyy-MM-dd HH:mm:ss");
+                    ngaygiobatdau = DateTime.Parse(DT_gio_bd_all.Text).ToString("yyyy-MM-dd HH:mm:ss");
                     gio_kt = DT_gio_kt_all.Text;
                     InstrumentID = txt_ma_may_all.Text;
                     mabs_cls = txt_ma_bs_all.Text;
@@ -87,10 +87,10 @@ namespace Xem_gio
                     ngaygiokt = DateTime.Parse(DT_gio_kt_cb.Text);
                     try
                     {
-                        ngayketqua = DateTime.Parse(DT_gio_rv_cb.Text);
+                        ngayravien = DateTime.Parse(DT_gio_rv_cb.Text);
                     }
                     catch { }
-                    ngaygiobattdau = DateTime.Parse(DT_gio_bd_cb.Text).ToString("yyyy-MM-dd HH:mm:ss");
+                    ngaygiobatdau = DateTime.Parse(DT_gio_bd_cb.Text).ToString("yyyy-MM-dd HH:mm:ss");
                     gio_kt = DT_gio_kt_cb.Text;
                     InstrumentID = txt_ma_may_cb.Text;
                     mabs_cls = txt_ma_bs_cb.Text;
@@ -109,10 +109,10 @@ namespace Xem_gio
                     ngaygiokt = DateTime.Parse(DT_gio_kt_bn.Text);
                     try
                     {
-                        ngayketqua = DateTime.Parse(DT_gio_rv_bn.Text);
+                        ngayravien = DateTime.Parse(DT_gio_rv_bn.Text);
                     }
                     catch { }
-                    ngaygiobattdau = DateTime.Parse(DT_gio_bd_bn.Text).ToString("yyyy-MM-dd HH:mm:ss");
+                    ngaygiobatdau = DateTime.Parse(DT_gio_bd_bn.Text).ToString("yyyy-MM-dd HH:mm:ss");
                     gio_kt = DT_gio_kt_bn.Text;
                     InstrumentID = txt_ma_may_bn.Text;
                     mabs_cls = txt_ma_bs_bn.Text;
@@ -179,7 +179,7 @@ namespace Xem_gio
                         // means the surgery update is dropped and the error code is E001.
                         sqlquery = "SELECT * FROM phauthuat WHERE ngayduyetmo <= @ngaygiobd AND sophieu = @sophieu AND mahh= @mahh AND makcb = @makcb AND mathanhtoan=@idtt";
                         SqlCommand cmd_check_phauthuat = new SqlCommand(sqlquery, Connection_his);
-                        cmd_check_phauthuat.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = ngaygiobattdau;
+                        cmd_check_phauthuat.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = ngaygiobatdau;
                         cmd_check_phauthuat.Parameters.Add("@sophieu", SqlDbType.VarChar).Value = sophieu;
                         cmd_check_phauthuat.Parameters.Add("@mahh", SqlDbType.VarChar).Value = mahh;
                         cmd_check_phauthuat.Parameters.Add("@makcb", SqlDbType.VarChar).Value = makcb;
@@ -235,19 +235,19 @@ namespace Xem_gio
 
                 // The end time is checked against the discharge date only when the tab's
                 // "discharged" box is ticked.
-                if (ngayketqua < ngaygiokt && loai == "HN" && chk_da_rv_all.Checked)
+                if (ngayravien < ngaygiokt && loai == "HN" && chk_da_rv_all.Checked)
                 {
                     MessageBox.Show("NGÀY KẾT THÚC LỚN HƠN NGÀY RA VIỆN", "LỖI LƯU GIỜ CLS");
                     sqlquery = "";
 					mauloi = "E005";
                 }
-                if (ngayketqua < ngaygiokt && loai == "CB" && chk_da_rv_cb.Checked)
+                if (ngayravien < ngaygiokt && loai == "CB" && chk_da_rv_cb.Checked)
                 {
                     MessageBox.Show("NGÀY KẾT THÚC LỚN HƠN NGÀY RA VIỆN", "LỖI LƯU GIỜ CLS");
                     sqlquery = "";
 					mauloi = "E005";
                 }
-                if (ngayketqua < ngaygiokt && loai == "BN" && chk_da_rv_bn.Checked)
+                if (ngayravien < ngaygiokt && loai == "BN" && chk_da_rv_bn.Checked)
                 {
                     MessageBox.Show("NGÀY KẾT THÚC LỚN HƠN NGÀY RA VIỆN", "LỖI LƯU GIỜ CLS");
                     sqlquery = "";
@@ -261,7 +261,7 @@ namespace Xem_gio
                 if (sqlquery != "")
                 {
                     SqlCommand cmd_luu = new SqlCommand(sqlquery, Connection_his);
-                    cmd_luu.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = ngaygiobattdau;
+                    cmd_luu.Parameters.Add("@ngaygiobd", SqlDbType.VarChar).Value = ngaygiobatdau;
                     cmd_luu.Parameters.Add("@ngay", SqlDbType.VarChar).Value = ngay;
                     cmd_luu.Parameters.Add("@gio", SqlDbType.VarChar).Value = gio;
                     cmd_luu.Parameters.Add("@ngay_lap", SqlDbType.VarChar).Value = ngay_lap;
