@@ -94,7 +94,7 @@ namespace Xem_gio
 
                     if (ModifierKeys == Keys.Alt)
                     {
-                                                if (MessageBox.Show(sql_full, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                        if (MessageBox.Show(sql_full, "OK để copy 19", MessageBoxButtons.OKCancel) == DialogResult.OK)
                         {
                             Clipboard.SetText(sql_full);
                         }
@@ -200,7 +200,7 @@ namespace Xem_gio
                                 {
                                     MessageBox.Show("Lỗi: " + E.Message, "*LỖI THỰC THI E023*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 
-                                                                        if (MessageBox.Show(sql_full, "5 (OK để copy)", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                                    if (MessageBox.Show(sql_full, "5 (OK để copy)", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                     {
                                         Clipboard.SetText(sql_full);
                                     }
@@ -260,7 +260,7 @@ namespace Xem_gio
 
                     if (ModifierKeys == Keys.Alt)
                     {
-                                                if (MessageBox.Show(sql_full, "OK để copy SQL_CODE_PTTT", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                        if (MessageBox.Show(sql_full, "OK để copy SQL_CODE_PTTT", MessageBoxButtons.OKCancel) == DialogResult.OK)
                         {
                             Clipboard.SetText(sql_full);
                         }
@@ -363,7 +363,7 @@ namespace Xem_gio
                                 {
                                     MessageBox.Show("Lỗi: " + E.Message, "*LỖI THỰC THI E021*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 
-                                                                        if (MessageBox.Show(sql_full, "7 (OK để copy)", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                                    if (MessageBox.Show(sql_full, "7 (OK để copy)", MessageBoxButtons.OKCancel) == DialogResult.OK)
                                     {
                                         Clipboard.SetText(sql_full);
                                     }
@@ -398,7 +398,7 @@ namespace Xem_gio
                         MessageBox.Show("Lỗi: " + E.Message, "*LỖI INSERT 2*", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                         Connection_4750.Close();
                         richTextBox_sql.Text = code_insert;
-                                                if (MessageBox.Show(code_insert, "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
+                        if (MessageBox.Show(code_insert, "OK để copy", MessageBoxButtons.OKCancel) == DialogResult.OK)
                         {
                             Clipboard.SetText(code_insert);
                         }
